@@ -1,0 +1,11 @@
+namespace Tobii.EyeX.Configuration.Calibration
+{
+    public enum CalibrationResult
+    {
+        Success,
+        AllPointsFailed,
+        CalibrationError,
+        ConnectionError,
+        Aborted
+    }
+}

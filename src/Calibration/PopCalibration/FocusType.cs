@@ -1,0 +1,9 @@
+namespace Tobii.EyeX.Configuration.Calibration.PopCalibration
+{
+    public enum FocusType
+    {
+        Gained,
+        Lost,
+        Maintained
+    }
+}

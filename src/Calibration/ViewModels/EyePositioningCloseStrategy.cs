@@ -1,0 +1,8 @@
+namespace Tobii.EyeX.Configuration.Calibration.ViewModels
+{
+    public enum EyePositioningCloseStrategy
+    {
+        ClosableByUser,
+        ClosedIfValidEyePosition
+    }
+}

@@ -1,0 +1,10 @@
+namespace Tobii.EyeX.Configuration.ConfigurationFlows
+{
+    public enum CalibrationType
+    {
+        Recalibration,
+        NewProfile,
+        GuestCalibration,
+        QuickCalibration
+    }
+}

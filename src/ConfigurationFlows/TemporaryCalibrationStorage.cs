@@ -1,0 +1,33 @@
+using Tobii.EyeX.Configuration.Calibration;
+
+namespace Tobii.EyeX.Configuration.ConfigurationFlows
+{
+    /// <summary>
+    /// Keeps calibration data in memory only, so it is lost with the instance.
+    /// </summary>
+    public class TemporaryCalibrationStorage : ICalibrationDataStorage
+    {
+        private byte[] _data;
+
+        public string ProfileName { get; set; }
+        public string TrackedEyes { get; private set; }
+        public int NumberOfCalibrationPoints { get; private set; }
+
+        public void SetCalibrationData(string profileName, string trackedEyes, int numberOfCalibrationPoints, byte[] value)
+        {
+            ProfileName = profileName;
+            TrackedEyes = trackedEyes;
+            NumberOfCalibrationPoints = numberOfCalibrationPoints;
+            // The array is stored as given, so later changes by the caller show through GetData.
+            _data = value;
+        }
+
+        /// <summary>
+        /// Returns null until SetCalibrationData has been called.
+        /// </summary>
+        public byte[] GetData()
+        {
+            return _data;
+        }
+    }
+}

@@ -1,0 +1,158 @@
+namespace Tobii.EyeX.Configuration.EyeTrackerConnection
+{
+    #region Using directives
+
+    using System;
+    using System.Collections.Generic;
+    using System.Windows.Media.Media3D;
+    using Tobii.Common.Logging;
+    using Tobii.EyeX.Common.Extensions;
+    using Tobii.EyeX.Configuration.Common;
+    using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
+    using Tobii.EyeX.Configuration.Extensions;
+    using Tobii.StreamEngine.Net;
+    using Interop = Tobii.StreamEngine.Net.Interop;
+
+    #endregion
+
+    /// <summary>
+    /// Lists trackers through Stream Engine and reads data from each one over a short-lived
+    /// connection.
+    /// </summary>
+    public class EyeTrackerDiscovery : Tobii.EyeX.Common.DisposableBase, IEyeTrackerDiscovery
+    {
+        private readonly IConnectedEyeTrackerFactory _connectedEyeTrackerFactory;
+        private readonly IEyeTrackerSpecificationsProvider _eyeTrackerSpecificationsProvider;
+        private readonly CustomLog _customLog;
+        private readonly List<EyeTrackerData> _deviceInfos = new List<EyeTrackerData>();
+
+        public EyeTrackerDiscovery(IConnectedEyeTrackerFactory connectedEyeTrackerFactory, IEyeTrackerSpecificationsProvider eyeTrackerSpecificationsProvider)
+        {
+            if (connectedEyeTrackerFactory == null)
+            {
+                throw new ArgumentNullException("connectedEyeTrackerFactory");
+            }
+            _connectedEyeTrackerFactory = connectedEyeTrackerFactory;
+            _eyeTrackerSpecificationsProvider = eyeTrackerSpecificationsProvider;
+
+            _customLog = new CustomLog
+            {
+                LogCallback = OnLog
+            };
+            // Routes native Stream Engine log output into this app's debug log.
+            EyeTrackerFactory.Init(_customLog);
+        }
+
+        /// <summary>
+        /// Returns the live list itself; the lock is released on return, so enumerating the list
+        /// can overlap with DetectEyeTrackers.
+        /// </summary>
+        public IEnumerable<EyeTrackerData> DetectedEyeTrackers
+        {
+            get
+            {
+                lock (_deviceInfos)
+                {
+                    return _deviceInfos;
+                }
+            }
+        }
+
+        public void Reset()
+        {
+            lock (_deviceInfos)
+            {
+                _deviceInfos.Clear();
+            }
+        }
+
+        private void OnLog(IntPtr logContext, LogLevel level, string text)
+        {
+            this.LogDebug("Stream Engine native: [" + level + "] " + text);
+        }
+        /// <summary>
+        /// Clears the list and rebuilds it while holding the lock. A failed listing throws, leaving
+        /// the list empty.
+        /// </summary>
+        public void DetectEyeTrackers()
+        {
+            lock (_deviceInfos)
+            {
+                _deviceInfos.Clear();
+                List<string> urlList;
+
+                var apiResult = Interop.ListDevices(out urlList);
+                if (apiResult != ApiResult.Success)
+                    throw new TobiiApiException(apiResult);
+
+                // One failed tracker is logged and skipped so the rest can still be read; only
+                // TobiiApiException is caught, so any other exception ends the scan.
+                foreach (var url in urlList)
+                {
+                    try
+                    {   
+                        using (var eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new Uri(url)))
+                        {
+                            if (eyeTracker == null)
+                            {
+                                this.LogWarning("EyeTrackerDiscovery: Could not create eyetracker " + url);
+                                continue;
+                            }
+                            DisplayArea displayArea = eyeTracker.GetDisplayArea();
+                            var hasWritablePermissions = eyeTracker.IsXConfigWritable();
+                            DeviceInfo deviceInfo = eyeTracker.GetDeviceInfo();
+
+                            // Geometry stored on the device takes precedence; the static table per
+                            // model is used only when the device has none.
+                            var eyeTrackerSpecification = TryGetDynamicGeometry(eyeTracker, deviceInfo.Model);
+
+                            if (eyeTrackerSpecification == null)
+                            {
+                                eyeTrackerSpecification = _eyeTrackerSpecificationsProvider.GetSpecifications(deviceInfo.Model);
+                            }
+
+                            EyeTrackerData eyeTrackerData = new EyeTrackerData(new ExtendedDeviceInfo(deviceInfo, new Uri(url), hasWritablePermissions, eyeTrackerSpecification), displayArea);
+                            _deviceInfos.Add(eyeTrackerData);
+                        }
+                    }
+                    catch (TobiiApiException apiException)
+                    {
+                        this.LogWarning("EyeTrackerDiscovery: Could not connect or read data from eye tracker with uri " + url + " " + apiException);
+                    }
+                    
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns null when the device reports no geometry, so the caller falls back to static
+        /// specifications.
+        /// </summary>
+        private EyeTrackerSpecifications TryGetDynamicGeometry(IConnectedEyeTracker eyeTracker, string modelName)
+        {
+            try
+            {
+                var geometryMounting = eyeTracker.GetGeometryMounting();
+                
+                // A width near zero means the device has no stored mounting geometry.
+                if (geometryMounting.WidthMm < 0.01)
+                {
+                    return null; // Backwards compability for eye tracker that does not yet implement API function
+                }
+
+                // Total width is derived from the model, the guide count and the device width.
+                double totalWidth = EyeTrackerStaticSpecificationsProvider.GetTotalWidth(modelName, (NumberOfGuides)geometryMounting.NumberOfGuides, geometryMounting.WidthMm);
+
+                return new EyeTrackerSpecifications((NumberOfGuides)geometryMounting.NumberOfGuides, geometryMounting.WidthMm, totalWidth, Angle.FromDegrees(geometryMounting.AngleDeg), 
+                    new Vector3D(geometryMounting.InternalOffset.X, geometryMounting.InternalOffset.Y, geometryMounting.InternalOffset.Z), 
+                    new Vector3D(geometryMounting.ExternalOffset.X, geometryMounting.ExternalOffset.Y, geometryMounting.ExternalOffset.Z));
+                
+            }
+            catch (TobiiApiException ex) when (ex.ResultCode == ApiResult.TrackerError || ex.ResultCode == ApiResult.NotSupported)
+            {
+                // Backwards compability for eye tracker that does not yet implement API function or does not save the dynamic geometry
+                return null; 
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Tobii.EyeX.Configuration.HardwareTest
+{
+    using Common.EyeTrackerConnection;
+
+    public interface IHardwareValidator
+    {
+        bool Validate(EyeTrackerUrl connectedEyeTrackerUri);
+        string ValidationFailText { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Tobii.EyeX.Configuration.HardwareTest
+{
+    using Common.EyeTrackerConnection;
+
+    public interface IMonitorHardwareInfo
+    {
+        bool HawkMonitorExists();
+        bool MonitorWithBuiltInTrackerExists(EyeTrackerUrl uri);
+    }
+}

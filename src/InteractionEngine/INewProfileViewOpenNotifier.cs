@@ -1,0 +1,8 @@
+namespace Tobii.EyeX.Configuration.InteractionEngine
+{
+    public interface INewProfileViewOpenNotifier
+    {
+        void NotifyNewProfileViewOpened();
+        void NotifyNewProfileViewClosed();
+    }
+}

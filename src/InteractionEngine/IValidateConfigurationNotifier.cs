@@ -1,0 +1,7 @@
+namespace Tobii.EyeX.Configuration.InteractionEngine
+{
+    public interface IValidateConfigurationNotifier
+    {
+        void ValidateConfiguration();
+    }
+}

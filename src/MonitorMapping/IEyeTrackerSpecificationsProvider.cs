@@ -1,0 +1,7 @@
+namespace Tobii.EyeX.Configuration.MonitorMapping
+{
+    public interface IEyeTrackerSpecificationsProvider
+    {
+        EyeTrackerSpecifications GetSpecifications(string eyeTrackerModelHint);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Tobii.EyeX.Configuration.MonitorMapping
+{
+    public enum MonitorMappingState
+    {
+        Idle,
+        Loading,
+        Mapping,
+        SavingConfiguration,
+        Error
+    }
+}

@@ -1,0 +1,9 @@
+namespace Tobii.EyeX.Configuration.MonitorMapping
+{
+    public enum NumberOfGuides
+    {
+        NoGuides,
+        OneGuide,
+        TwoGuides
+    }
+}

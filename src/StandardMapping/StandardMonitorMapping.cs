@@ -1,0 +1,68 @@
+using System;
+using Tobii.EyeX.Configuration.Common.DisplayHandling;
+using Tobii.EyeX.Configuration.DisplayHandling;
+using Tobii.EyeX.Config;
+using Tobii.EyeX.Configuration.TetConfig;
+using Tobii.StreamEngine.Net;
+
+namespace Tobii.EyeX.Configuration.StandardMapping
+{
+    /// <summary>
+    /// A standard mapping adds the relative positions of the left and right lines from the
+    /// moving-lines setup to the resolution and aspect ratio.
+    /// </summary>
+    public sealed class StandardMonitorMapping : EyeTrackerToMonitorMapping
+    {
+        private readonly uint _monitorResolutionWidth;
+        private readonly uint _monitorResolutionHeight;
+        private readonly AspectRatio _aspectRatio;
+        private readonly double _leftLineRelativePosition;
+        private readonly double _rightLineRelativePosition;
+
+        public StandardMonitorMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId,
+            DisplayArea displayArea, uint monitorResolutionWidth, uint monitorResolutionHeight,
+            AspectRatio aspectRatio, double leftLineRelativePosition, double rightLineRelativePosition)
+            : base(eyeTrackerUrl, monitorInstanceId, displayArea)
+        {
+            MappingMode = MappingMode.Standard;
+            _monitorResolutionWidth = monitorResolutionWidth;
+            _monitorResolutionHeight = monitorResolutionHeight;
+            _aspectRatio = aspectRatio;
+            _leftLineRelativePosition = leftLineRelativePosition;
+            _rightLineRelativePosition = rightLineRelativePosition;
+        }
+
+        public AspectRatio AspectRatio
+        {
+            get { return _aspectRatio; }
+        }
+
+        public double LeftLineRelativePosition
+        {
+            get { return _leftLineRelativePosition; }
+        }
+
+        public double RightLineRelativePosition
+        {
+            get { return _rightLineRelativePosition; }
+        }
+
+        /// <summary>
+        /// Sends the resolution, aspect ratio, line positions and display area to the native
+        /// configuration in one call.
+        /// </summary>
+        public override void Save(ITetConfigNativeMethods nativeMethods)
+        {
+            nativeMethods.SetStandardMapping(EyeTrackerUrl, MonitorInstanceId, _monitorResolutionWidth,
+                _monitorResolutionHeight, _aspectRatio, _leftLineRelativePosition, _rightLineRelativePosition,
+                DisplayArea);
+        }
+
+        public override EyeTrackerToMonitorMapping Clone()
+        {
+            return new StandardMonitorMapping(EyeTrackerUrl, MonitorInstanceId, DisplayArea,
+                _monitorResolutionWidth, _monitorResolutionHeight, AspectRatio, LeftLineRelativePosition,
+                RightLineRelativePosition);
+        }
+    }
+}
