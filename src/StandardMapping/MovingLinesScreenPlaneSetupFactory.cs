@@ -61,7 +61,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
             var aspectRatio = new AspectRatio(previousMapping.MonitorSizeMillimeters.Width,
                     previousMapping.MonitorSizeMillimeters.Height);
 
-            if (aspectRatio.Orientation == MonitorOrientation.Unknown)
+            if (aspectRatio.Orientation == MonitorOrientation.Undetermined)
             {
                 return null;
             }
