@@ -43,7 +43,7 @@ namespace Tobii.EyeX.Configuration
             {
                 // The 3000 ms connector only checks that the engine can be reached; it is disposed
                 // before the flow starts.
-                using (var interactionEngineConnector = new InteractionEngineConnector(_context, timeout: 3000))
+                using (var interactionEngineConnector = new InteractionEngineConnector(_context, timeoutMS: 3000))
                 {
                     // Blocks the calling thread until the connection attempt completes or times
                     // out.

@@ -1,4 +1,6 @@
+using System.Threading.Tasks;
 using Tobii.EyeX.Configuration.Calibration;
+using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
 
 namespace Tobii.EyeX.Configuration.ConfigurationFlows
 {
@@ -28,6 +30,24 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         public byte[] GetData()
         {
             return _data;
+        }
+
+        /// <summary>
+        /// Nothing is kept for a profile until its calibration is set; the name is only remembered.
+        /// </summary>
+        public Task<bool> TryCreateNewProfile(string profileName)
+        {
+            ProfileName = profileName;
+            return Task.FromResult(true);
+        }
+
+        /// <summary>
+        /// Keeps the calibration in memory; the tracker's url is not kept.
+        /// </summary>
+        public Task<bool> TrySetCalibrationData(EyeTrackerUrl eyeTrackerUrl, string profileName, int numberOfCalibrationPoints, byte[] value)
+        {
+            SetCalibrationData(profileName, TrackedEyes, numberOfCalibrationPoints, value);
+            return Task.FromResult(true);
         }
     }
 }

@@ -72,7 +72,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
 
     public sealed class EyeTrackerToMonitorMapping
     {
-        public EyeTrackerToMonitorMapping(EyeTrackerConnection.EyeTrackerUrl eyeTrackerUrl, string monitorInstanceId, Size monitorSizeMillimeters, Vector3 externalOffsetMillimeters)
+        public EyeTrackerToMonitorMapping(Common.EyeTrackerConnection.EyeTrackerUrl eyeTrackerUrl, string monitorInstanceId, Size monitorSizeMillimeters, Vector3 externalOffsetMillimeters)
         {
             EyeTrackerUrl = eyeTrackerUrl;
             MonitorInstanceId = monitorInstanceId;
@@ -84,13 +84,13 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
         /// Leaves size and offset at their defaults; IsMappingValid then rejects this mapping until
         /// a size is set.
         /// </summary>
-        public EyeTrackerToMonitorMapping(EyeTrackerConnection.EyeTrackerUrl eyeTrackerUrl, string monitorInstanceId)
+        public EyeTrackerToMonitorMapping(Common.EyeTrackerConnection.EyeTrackerUrl eyeTrackerUrl, string monitorInstanceId)
         {
             EyeTrackerUrl = eyeTrackerUrl;
             MonitorInstanceId = monitorInstanceId;
         }
 
-        public EyeTrackerConnection.EyeTrackerUrl EyeTrackerUrl { get; }
+        public Common.EyeTrackerConnection.EyeTrackerUrl EyeTrackerUrl { get; }
         public string MonitorInstanceId { get; }
         public Size MonitorSizeMillimeters { get; set; }
         public Vector3 ExternalOffsetMillimeters { get; set; }
