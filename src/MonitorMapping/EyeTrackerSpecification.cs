@@ -144,7 +144,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
         /// </summary>
         public static double GetTotalWidth(string modelName, NumberOfGuides numberOfGuides, double eyeTrackerWidth)
         {
-            if (numberOfGuides == NumberOfGuides.None || numberOfGuides == NumberOfGuides.OneGuide)
+            if (numberOfGuides == NumberOfGuides.NoGuides || numberOfGuides == NumberOfGuides.OneGuide)
                 return eyeTrackerWidth;
 
             // These two-guide models still use the width reported by the tracker.

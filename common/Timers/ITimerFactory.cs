@@ -1,0 +1,10 @@
+namespace Tobii.EyeX.Configuration.Common.Timers
+{
+    /// <summary>
+    ///     Creates timers.
+    /// </summary>
+    public interface ITimerFactory
+    {
+        ITimer CreateTimer();
+    }
+}

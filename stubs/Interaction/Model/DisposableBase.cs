@@ -1,0 +1,29 @@
+// Stand-in for the device maker's interaction-engine client library (namespace M.Interaction.Model), which cannot be had: its dispose base.
+namespace Tobii.Interaction.Model
+{
+    using System;
+
+    /// <summary>
+    ///     The dispose pattern: <see cref="Dispose()"/> runs <see cref="Dispose(bool)"/> once.
+    /// </summary>
+    public abstract class DisposableBase : IDisposable
+    {
+        protected bool IsDisposed { get; private set; }
+
+        public void Dispose()
+        {
+            if (IsDisposed)
+            {
+                return;
+            }
+
+            IsDisposed = true;
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposeManaged)
+        {
+        }
+    }
+}
