@@ -1,28 +1,38 @@
-// TEMPORARY (issue 5): a minimal EyeTrackerUrl so the engine classes build; issue 4's version replaces it.
 namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
 {
     using System;
 
     /// <summary>
-    ///     The address of a tracker, compared by value.
+    ///     The address of an eye tracker as the engine and the command line give it, e.g. "tet-tcp://&lt;id&gt;.local."
+    ///     or "tet-usb://&lt;id&gt;". The live program's form of the address; src's EyeTrackerConnection.EyeTrackerUri,
+    ///     which builds such addresses from a protocol and a product id, stays for the other version's discovery.
+    ///     Two URLs are equal when their text is.
     /// </summary>
     public class EyeTrackerUrl : IEquatable<EyeTrackerUrl>
     {
         private readonly string _url;
 
+        /// <summary>
+        ///     Takes the address as given; "" (no tracker known) is allowed.
+        /// </summary>
         public EyeTrackerUrl(string url)
         {
-            _url = url ?? throw new ArgumentNullException(nameof(url));
+            if (url == null)
+            {
+                throw new ArgumentNullException("url");
+            }
+
+            _url = url;
         }
 
-        public static bool operator ==(EyeTrackerUrl a, EyeTrackerUrl b)
+        public static bool operator ==(EyeTrackerUrl left, EyeTrackerUrl right)
         {
-            return ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
+            return ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
         }
 
-        public static bool operator !=(EyeTrackerUrl a, EyeTrackerUrl b)
+        public static bool operator !=(EyeTrackerUrl left, EyeTrackerUrl right)
         {
-            return !(a == b);
+            return !(left == right);
         }
 
         public bool Equals(EyeTrackerUrl other)
@@ -40,6 +50,9 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
             return _url.GetHashCode();
         }
 
+        /// <summary>
+        ///     The address as given.
+        /// </summary>
         public override string ToString()
         {
             return _url;
