@@ -31,10 +31,7 @@ namespace Tobii.EyeX.Configuration.Common.Presentation
 
         public void Execute(object parameter)
         {
-            if (CanExecute(parameter))
-            {
-                _execute(parameter);
-            }
+            _execute(parameter);
         }
     }
 }
