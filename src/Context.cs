@@ -86,12 +86,12 @@ namespace Tobii.EyeX.Configuration
             windsorContainer.Register(Component.For<IMonitorHardwareInfo>().ImplementedBy<MonitorHardwareInfo>().LifestyleSingleton());
             windsorContainer.Register(Component.For<IGazeDataValidator>().ImplementedBy<GazeDataValidator>().LifestyleSingleton());
             windsorContainer.Register(Component.For<IHardwareValidator>().ImplementedBy<HawkMonitorValidator>().LifestyleSingleton());
-            windsorContainer.Register(Component.For<IShowWindow>().ImplementedBy<ShowHardWareWindow>().LifestyleSingleton());
+            windsorContainer.Register(Component.For<ConfigurationFlows.IShowWindow>().ImplementedBy<ConfigurationFlows.ShowHardWareWindow>().LifestyleSingleton());
             windsorContainer.Register(Component.For<HardwareTestFlow>().LifestyleSingleton());
 
             windsorContainer.Register(Component.For<IDisplaySetupStorage>().ImplementedBy<DisplaySetupStorage>().LifestyleSingleton());
             windsorContainer.Register(Component.For<IMovingLinesScreenPlaneSetupFactory>().ImplementedBy<MovingLinesScreenPlaneSetupFactory>().LifestyleSingleton());
-            windsorContainer.Register(Component.For<IMappingModel>().ImplementedBy<MonitorMappingModel>().LifestyleSingleton());
+            windsorContainer.Register(Component.For<DisplayHandling.IMappingModel>().ImplementedBy<MonitorMappingModel>().LifestyleSingleton());
             windsorContainer.Register(Component.For<ScreenPlaneSetupViewModel>());
             windsorContainer.Register(Component.For<MonitorMappingViewModel>());
 

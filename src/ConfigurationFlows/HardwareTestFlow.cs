@@ -13,7 +13,6 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 	using Tobii.EyeX.Configuration.Common.Presentation;
 	using Tobii.EyeX.Configuration.HardwareTest;
 	using Tobii.EyeX.Configuration.InteractionEngine;
-	using Tobii.EyeX.Configuration.Presentation;
 	using Tobii.Interaction.Model;
 
 	/// <summary>

@@ -15,14 +15,14 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
     public class SetupDisplayFlow : DisposableBase, IConfigurationFlow
     {
         private readonly IVirtualScreen _virtualScreen;
-        private IMappingModel _mappingModel;
+        private DisplayHandling.IMappingModel _mappingModel;
 
         private readonly IFlowConfigurationResolver _configurationResolver;
         private InteractionEngine.SetupDisplayFlowConfiguration _configuration;
 
         public event EventHandler<ConfigurationResultEventArgs> Done;
 
-        public SetupDisplayFlow(IVirtualScreen virtualScreen,IMappingModel mappingModel, IFlowConfigurationResolver configurationResolver)
+        public SetupDisplayFlow(IVirtualScreen virtualScreen,DisplayHandling.IMappingModel mappingModel, IFlowConfigurationResolver configurationResolver)
         {
             _virtualScreen = virtualScreen;
 

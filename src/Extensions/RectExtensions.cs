@@ -25,7 +25,7 @@ namespace Tobii.EyeX.Configuration.Extensions
         /// </summary>
         public static Rect ToRect(this Tobii.EyeX.Common.Mathematics.Rectangle rectangle)
         {
-            return new Rect(new Point(rectangle.X, rectangle.Y), new Size(rectangle.Width, rectangle.Height));
+            return new Rect(new Point(rectangle.X, rectangle.Y), new System.Windows.Size(rectangle.Width, rectangle.Height));
         }
     }
 }

@@ -9,10 +9,8 @@ using Tobii.Common.Logging;
 using Tobii.EyeX.Common.Mathematics;
 using Tobii.EyeX.Common.Utils;
 using Tobii.EyeX.Configuration.Calibration.PopCalibration;
-using Tobii.EyeX.Configuration.CommonUi;
 using Tobii.EyeX.Configuration.ConfigurationFlows;
 using Tobii.EyeX.Configuration.Extensions;
-using Tobii.EyeX.Configuration.Settings.Stepping;
 using Tobii.EyeX.Configuration.Common;
 using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
 using Tobii.EyeX.Configuration.Common.Extensions;
@@ -20,7 +18,6 @@ using Tobii.EyeX.Configuration.Common.StreamEngine;
 using Tobii.EyeX.Configuration.Common.Statistics;
 using Tobii.Interaction.Framework;
 using Tobii.StreamEngine;
-using ResetReason = Tobii.EyeX.Configuration.CommonUi.ResetReason;
 
 namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 {
@@ -242,7 +239,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 ShowWelcomeMessage = false;
 
                 var tcs = new TaskCompletionSource<bool>();
-                _dispatcher.BeginInvoke(() => ResetCalibration(this, new CommonUi.CompletionEventArgs<CommonUi.ResetReason, bool>(tcs, CommonUi.ResetReason.BadCalibration)));
+                _dispatcher.BeginInvoke(() => ResetCalibration(this, new CompletionEventArgs<ResetReason, bool>(tcs, ResetReason.BadCalibration)));
                 await tcs.Task;
 
                 // On the first bad try of a quick calibration the run restarts on the tracker and
@@ -635,7 +632,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
             {
                 // Improving an existing calibration only applies to ContinueWithGuest and is
                 // skipped for the G5 and IS3 generations.
-                return CalibrationType == CalibrationType.ContinueWithGuest
+                return CalibrationType == CalibrationType.Recalibration
                        && _deviceInfo.generation != "G5"
                        && _deviceInfo.generation != "IS3";
             }
@@ -808,7 +805,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 if (!_calibrationStateManager.VerifyHashCode(hash)) return;
 
                 if (_calibrationParameter.CalibrationType == CalibrationType.GuestCalibration
-                    || _calibrationParameter.CalibrationType == CalibrationType.ContinueWithGuest)
+                    || _calibrationParameter.CalibrationType == CalibrationType.Recalibration)
                 {
                     tcs = new TaskCompletionSource<object>();
                     _dispatcher.BeginInvoke(() => ShowCalibrationCompleted(this, new CompletionEventArgs<object>(tcs)));
@@ -825,7 +822,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     case CalibrationType.NewProfile:
                         _statisticsRecorder.Record("calibration.newcalibration.done");
                         break;
-                    case CalibrationType.ContinueWithGuest:
+                    case CalibrationType.Recalibration:
                         _statisticsRecorder.Record("calibration.recalibration.done");
                         break;
                 }

@@ -386,7 +386,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         {
             // AlwaysClosable allows moving on in any state. ClosedIfValidEyePosition allows it
             // only while the accepted status is Valid. ClosableByUser never sets it.
-            CanMoveForward = EyePositioningCloseStrategy == EyePositioningCloseStrategy.AlwaysClosable ||
+            CanMoveForward = EyePositioningCloseStrategy == EyePositioningCloseStrategy.ClosableByUser ||
                 (EyePositioningCloseStrategy == EyePositioningCloseStrategy.ClosedIfValidEyePosition && eyePositionStatus == EyesPositionStatus.Valid);
         }
 

@@ -19,7 +19,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.ViewModels
     /// Coordinates one mapping session: picks a monitor, shows the setup window on it and reports a
     /// MappingResult through Completed.
     /// </summary>
-    public class MonitorMappingModel : PropertyChangedBase, IMappingModel
+    public class MonitorMappingModel : PropertyChangedBase, DisplayHandling.IMappingModel
     {
         private readonly IInvoker _invoker;
         private readonly IVirtualScreen _virtualScreen;

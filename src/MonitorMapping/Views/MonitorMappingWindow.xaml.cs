@@ -4,7 +4,6 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Tobii.EyeX.Configuration.Common.MessageBox;
 using Tobii.EyeX.Configuration.MonitorMapping.ViewModels;
-using Tobii.EyeX.Configuration.Presentation;
 
 namespace Tobii.EyeX.Configuration.MonitorMapping.Views
 {
