@@ -5,15 +5,14 @@ namespace Tobii.EyeX.Configuration.Common
     using System.ComponentModel;
     using System.Linq.Expressions;
     using System.Runtime.CompilerServices;
+    using Tobii.EyeX.Common;
 
     /// <summary>
     ///     Base of the view models: raises <see cref="PropertyChanged"/> for a property named by an
     ///     expression or by the caller, and follows the dispose pattern.
     /// </summary>
-    public abstract class PropertyChangedBase : INotifyPropertyChanged, IDisposable
+    public abstract class PropertyChangedBase : DisposableBase, INotifyPropertyChanged
     {
-        private bool _isDisposed;
-
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
@@ -61,22 +60,6 @@ namespace Tobii.EyeX.Configuration.Common
             field = value;
             NotifyPropertyChanged(propertyName);
             return true;
-        }
-
-        public void Dispose()
-        {
-            if (_isDisposed)
-            {
-                return;
-            }
-
-            _isDisposed = true;
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposeManaged)
-        {
         }
     }
 }

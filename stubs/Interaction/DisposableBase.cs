@@ -3,29 +3,10 @@
 // neither, while Context.cs and MainModel.cs import both M.Interaction.Model and P.Common (CS0104 there).
 namespace Tobii
 {
-    using System;
-
     /// <summary>
-    ///     The dispose pattern: <see cref="Dispose()"/> runs <see cref="Dispose(bool)"/> once.
+    ///     The dispose pattern, the same as the shared helper library's.
     /// </summary>
-    public abstract class DisposableBase : IDisposable
+    public abstract class DisposableBase : EyeX.Common.DisposableBase
     {
-        private bool _isDisposed;
-
-        public void Dispose()
-        {
-            if (_isDisposed)
-            {
-                return;
-            }
-
-            _isDisposed = true;
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposeManaged)
-        {
-        }
     }
 }
