@@ -56,3 +56,35 @@ namespace Tobii.EyeX.Common.Extensions
         }
     }
 }
+
+namespace Tobii.EyeX.Common.Extensions
+{
+    using System;
+    using System.Collections.Generic;
+
+    /// <summary>
+    ///     Runs an action on each item of a sequence, in order.
+    /// </summary>
+    public static class EnumerableExtensions
+    {
+        public static void ForEach<T>(this IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source)
+            {
+                action(item);
+            }
+        }
+    }
+
+    /// <summary>
+    ///     The native handle of a WPF window (kept apart so that the classes above load where WPF
+    ///     cannot).
+    /// </summary>
+    public static class WindowExtensions
+    {
+        public static IntPtr GetHandle(this System.Windows.Window window)
+        {
+            return new System.Windows.Interop.WindowInteropHelper(window).Handle;
+        }
+    }
+}
