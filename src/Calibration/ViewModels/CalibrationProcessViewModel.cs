@@ -21,7 +21,7 @@ using Tobii.StreamEngine;
 
 namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 {
-    public class CalibrationProcessViewModel : PropertyChangedBase, IStep
+    public class CalibrationProcessViewModel : PropertyChangedBase, IStep, ICalibrationProcessViewModel
     {
         private const double RadiusSizeModifier = 0.45;
         private readonly IInvoker _dispatcher;

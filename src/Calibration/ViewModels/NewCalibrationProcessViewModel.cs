@@ -712,7 +712,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 
         private async Task CalibratePointAsync()
         {
-            CalibrationState currentState = _calibrationStateManager.CurrentState;
+            CalibrationStateManager.CalibrationState currentState = _calibrationStateManager.CurrentState;
             int focusedPoint = _calibrationStateManager.FocusedIndex;
             // FocusedIndex must be valid (>= 0) here, because both callers only come in after
             // setting or checking a valid focus.
