@@ -1,0 +1,206 @@
+namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using Tobii.EyeX.Configuration.Common;
+    using Tobii.EyeX.Configuration.Common.DisplayHandling;
+    using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
+    using Tobii.EyeX.Configuration.Common.Statistics;
+    using Tobii.EyeX.Configuration.ConfigurationFlows;
+    using Tobii.EyeX.Configuration.DisplayHandling;
+    using Tobii.EyeX.Configuration.InteractionEngine;
+    using Tobii.EyeX.Configuration.MonitorMapping;
+    using Tobii.EyeX.Configuration.MonitorMapping.ViewModels;
+    using Tobii.EyeX.Configuration.Tests.DisplayHandling;
+    using Tobii.EyeX.Configuration.Tests.InteractionEngine;
+    using Xunit;
+
+    /// <summary>
+    ///     The SetupDisplay job, through the classes Context joins for it: the flow, the mapping model,
+    ///     its view model and the line view model, the virtual screen over a test description of the
+    ///     monitors, the display setup storage over the engine stand-in.
+    ///     Under Mono the tracker's specifications (WPF Vector3D), the model's StartMapping (it names
+    ///     the setup window) and the aspect warning (WPF message box types) cannot run, so the tracker
+    ///     data loader is a test one that never delivers data, and the test plays what StartMapping
+    ///     and the window do: it hands the view model its monitor and tracker and starts it.
+    /// </summary>
+    public class SetupDisplayTests
+    {
+        private const string MonitorId = "MONITOR\\DEL40B7\\1";
+
+        [Theory]
+        [InlineData("engine not connected", null)]
+        [InlineData("another tracker asked for", "tet-tcp://another-tracker.local.")]
+        public void Without_the_engine_configuration_the_flow_ends_InteractionEngineFailed_before_any_window(string reason, string trackerUrlArgument)
+        {
+            using (var job = new Job())
+            {
+                if (reason == "engine not connected")
+                {
+                    job.Engine.Host.DisableConnection();
+                }
+
+                // Run returning at all shows that no window was asked for: under Mono that would throw.
+                job.Flow.Run(trackerUrlArgument == null ? null : new EyeTrackerUrl(trackerUrlArgument));
+
+                Assert.Equal(new ConfigurationResult?[] { ConfigurationResult.InteractionEngineFailed }, job.Results.ToArray());
+                Assert.Equal(0, job.Loader.Calls);
+            }
+        }
+
+        [Fact]
+        public void Tracker_data_that_cannot_be_loaded_shows_the_error_and_retry_loads_it_again()
+        {
+            using (var job = new Job())
+            {
+                var view = job.ShowSetupWindow();
+                Assert.True(view.ShowWaiting);
+
+                job.Loader.Finish(null);
+                WaitUntil(() => view.ShowError);
+                Assert.False(view.ShowWaiting);
+
+                view.Retry();
+                Assert.True(view.ShowWaiting);
+                Assert.Equal(2, job.Loader.Calls);
+
+                job.Loader.Finish(null);
+                WaitUntil(() => view.ShowError);
+                Assert.Empty(job.Results);
+            }
+        }
+
+        [Fact]
+        public void The_user_cancelling_stops_the_setup_and_ends_the_flow_Aborted()
+        {
+            using (var job = new Job())
+            {
+                var view = job.ShowSetupWindow();
+                job.Loader.Finish(null);
+                WaitUntil(() => view.ShowError);
+
+                // Cancel, Escape, closing the window and a session lock all stop the mapping.
+                job.Model.StopMapping();
+
+                Assert.Equal(new ConfigurationResult?[] { ConfigurationResult.Aborted }, job.Results.ToArray());
+                Assert.False(view.ShowError);
+            }
+        }
+
+        [Theory]
+        [InlineData(0.6, 0.3, 0.3, 0.6)]
+        [InlineData(0.6, 0.58, 0.55, 0.6)]
+        [InlineData(0.99, 0.01, 0.02, 0.98)]
+        public void The_dragged_lines_stay_on_screen_and_apart(double rightTo, double leftTo, double left, double right)
+        {
+            var lines = new ScreenPlaneSetupViewModel();
+
+            lines.RightLineXNormalized = rightTo;
+            lines.LeftLineXNormalized = leftTo;
+
+            Assert.Equal(left, lines.LeftLineXNormalized, 10);
+            Assert.Equal(right, lines.RightLineXNormalized, 10);
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "timed out");
+                Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>The job's classes joined as Context joins them, on one 1920 x 1080 monitor.</summary>
+        private sealed class Job : IDisposable
+        {
+            private readonly VirtualScreen _virtualScreen;
+            private readonly IDisplaySetupStorage _storage;
+
+            public Job()
+            {
+                Engine = new EngineStatesFile(EngineStatesFile.Seed);
+                var tetConfig = new TestTetConfig();
+                tetConfig.AddDisplay(new TestMonitor(MonitorId, new PixelRect(0, 0, 1920, 1080), new PixelSize(1920, 1080)));
+                _virtualScreen = new VirtualScreen(tetConfig);
+                var storageType = typeof(IDisplaySetupStorage).Assembly.GetType("Tobii.EyeX.Configuration.MonitorMapping.DisplaySetupStorage", true);
+                _storage = (IDisplaySetupStorage)Activator.CreateInstance(storageType, Engine.Context, tetConfig);
+                Loader = new TrackerDataLoader();
+                ViewModel = new MonitorMappingViewModel(_virtualScreen, Loader, _storage, new MovingLinesScreenPlaneSetupFactory(tetConfig), new ScreenPlaneSetupViewModel());
+                Model = new MonitorMappingModel(_virtualScreen, tetConfig, new Invoker(), new StatisticRecorder(), ViewModel);
+                Flow = new SetupDisplayFlow(_virtualScreen, Model, new FlowConfigurationResolver(new InteractionStateProvider(Engine.Context)));
+                Flow.Done += (sender, e) => Results.Add(e.ConfigurationResult);
+            }
+
+            public EngineStatesFile Engine { get; }
+
+            public TrackerDataLoader Loader { get; }
+
+            public MonitorMappingViewModel ViewModel { get; }
+
+            public MonitorMappingModel Model { get; }
+
+            public SetupDisplayFlow Flow { get; }
+
+            public List<ConfigurationResult?> Results { get; } = new List<ConfigurationResult?>();
+
+            /// <summary>
+            ///     What StartMapping hands the view model for the only monitor, then the setup view's
+            ///     Loaded, which starts it.
+            /// </summary>
+            public MonitorMappingViewModel ShowSetupWindow()
+            {
+                _virtualScreen.Init();
+                ViewModel.PhysicalMonitorInstanceId = MonitorId;
+                ViewModel.PersistedMonitorInstanceId = MonitorId;
+                ViewModel.EyeTrackerUri = new EyeTrackerUrl(EngineStatesFile.TrackerUrl);
+                ViewModel.Start();
+                return ViewModel;
+            }
+
+            public void Dispose()
+            {
+                Flow.Dispose();
+                _storage.Dispose();
+                _virtualScreen.Dispose();
+                Engine.Dispose();
+            }
+        }
+
+        /// <summary>The tracker's data arrives when the test says, and never holds any: the load fails.</summary>
+        private sealed class TrackerDataLoader : IEyeTrackerDataLoader
+        {
+            private TaskCompletionSource<CachedEyeTrackerData> _load;
+
+            public int Calls { get; private set; }
+
+            public Task<CachedEyeTrackerData> LoadEyeTrackerData(EyeTrackerUrl url, CancellationToken cancellationToken)
+            {
+                Calls++;
+                _load = new TaskCompletionSource<CachedEyeTrackerData>();
+                return _load.Task;
+            }
+
+            public void Finish(CachedEyeTrackerData data)
+            {
+                _load.SetResult(data);
+            }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>Runs the action at once on the caller's thread.</summary>
+        private sealed class Invoker : IInvoker
+        {
+            public void BeginInvoke(Action action) => action();
+
+            public void Invoke(Action action) => action();
+        }
+    }
+}
