@@ -96,7 +96,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
         /// </summary>
         public static double GetTotalWidth(string modelName, NumberOfGuides numberOfGuides, double eyeTrackerWidth)
         {
-            if (numberOfGuides == NumberOfGuides.None || numberOfGuides == NumberOfGuides.OneGuide)
+            if (numberOfGuides == NumberOfGuides.NoGuides || numberOfGuides == NumberOfGuides.OneGuide)
             {
                 return eyeTrackerWidth;
             }

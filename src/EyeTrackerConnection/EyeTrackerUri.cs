@@ -31,7 +31,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
         {
             switch (protocol)
             {
-                case Protocol.Tcp:
+                case Protocol.TcpIP:
                     return CreateTcpUri(productId);
 
                 default:

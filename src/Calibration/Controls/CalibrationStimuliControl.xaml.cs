@@ -143,7 +143,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Controls
                 var thicknessStory = AnimationHelpers.CreateThicknessAnimationStoryboard(control._ellipse,
                     FrameworkElement.MarginProperty,
                     (StimuliDefaultSize - targetDotDiuSize)/2, 0,
-                    MoveDuration.TimeSpan);
+                    MoveDuration.TimeSpan, false);
 
                 story.Children.Add(thicknessStory);
 
@@ -205,7 +205,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Controls
             var thicknessStory = AnimationHelpers.CreateThicknessAnimationStoryboard(control._ellipse,
                 FrameworkElement.MarginProperty,
                 0, 0,
-                shrinkDuration);
+                shrinkDuration, false);
 
             story.Children.Add(thicknessStory);
 

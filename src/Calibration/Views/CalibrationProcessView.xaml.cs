@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Tobii.EyeX.Configuration.Calibration.ViewModels;
+using Tobii.EyeX.Configuration.ConfigurationFlows;
 
 namespace Tobii.EyeX.Configuration.Calibration.Views
 {
@@ -19,7 +20,8 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             var viewModel = DataContext as CalibrationProcessViewModel;
             if (viewModel != null)
             {
-                viewModel.OnStimuliActivated();
+                // The live view model raises StimuliActivated itself when it activates a point:
+                // there is nothing to tell it here.
             }
         }
 
@@ -36,7 +38,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
                 ResetContentVisibility();
                 viewModel.Activate();
                 // The full intro plays unless this is a recalibration without intro text.
-                if (viewModel.ShowIntroText || !viewModel.IsRecalibration)
+                if (viewModel.ShowWelcomeMessage || viewModel.CalibrationType != CalibrationType.Recalibration)
                 {
                     ShowCalibrationIntro();
                 }
@@ -119,7 +121,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             // calibration starts.
             await signInAnimator.StartAsync();
 
-            viewModel.StartCalibration();
+            viewModel.Activate();
         }
 
         private async void ShowRecalibrateIntro()
@@ -159,7 +161,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             var signInAnimator = new SerialAnimator(animators);
             await signInAnimator.StartAsync();
 
-            viewModel.StartCalibration();
+            viewModel.Activate();
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
 
                     // The fade always starts from opacity 0, not the current opacity.
                     var storyboard = new SerialAnimator(
-                        AnimationHelpers.CreateDoubleAnimationStoryboard(element, UIElement.OpacityProperty, 0, 1, Duration));
+                        AnimationHelpers.CreateDoubleAnimationStoryboard(element, UIElement.OpacityProperty, 0, 1, Duration, false));
                     await storyboard.StartAsync();
 
                     break;
@@ -82,7 +82,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
                     if (element.Opacity > 0)
                     {
                         var storyboard2 = new SerialAnimator(
-                            AnimationHelpers.CreateDoubleAnimationStoryboard(element, UIElement.OpacityProperty, element.Opacity, 0, Duration));
+                            AnimationHelpers.CreateDoubleAnimationStoryboard(element, UIElement.OpacityProperty, element.Opacity, 0, Duration, false));
                         await storyboard2.StartAsync();
                     }
 

@@ -21,7 +21,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
     /// Runs a mapping session: picks a monitor, shows the window on it, restarts on display changes
     /// or moves, and reports the outcome through Completed.
     /// </summary>
-    public class MonitorMappingModel : PropertyChangedBase, IMappingModel
+    public class MonitorMappingModel : PropertyChangedBase
     {
         private readonly IInvoker _invoker;
         private readonly IVirtualScreen _virtualScreen;

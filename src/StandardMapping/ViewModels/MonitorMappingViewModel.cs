@@ -6,7 +6,6 @@ using System.Windows;
 using Tobii.Common.Logging;
 using Tobii.EyeX.Common;
 using Tobii.EyeX.Common.Extensions;
-using Tobii.EyeX.Common.Windows;
 using Tobii.EyeX.Common.WindowsRegistry;
 using Tobii.EyeX.Config;
 using Tobii.EyeX.Configuration.Common;
