@@ -25,5 +25,10 @@ namespace Tobii.EyeX.Configuration
         /// controlled when the machine is replaced.
         /// </summary>
         ITimerFactory TimerFactory { get; }
+        /// <summary>
+        /// Background workers are created through this factory, so the work can be run otherwise
+        /// when the machine is replaced.
+        /// </summary>
+        IBackgroundWorkerFactory BackgroundWorkerFactory { get; }
     }
 }

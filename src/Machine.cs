@@ -1,4 +1,5 @@
 using Tobii.EyeX.Common;
+using Tobii.EyeX.Configuration.Common;
 using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
 using Tobii.EyeX.Configuration.Common.Timers;
 using Tobii.EyeX.Configuration.DisplayHandling;
@@ -12,6 +13,7 @@ namespace Tobii.EyeX.Configuration
         public IVirtualScreen VirtualScreen { get; set; }
         public IConnectedEyeTrackerFactory ConnectedEyeTrackerFactory { get; set; }
         public ITimerFactory TimerFactory { get; set; }
+        public IBackgroundWorkerFactory BackgroundWorkerFactory { get; set; }
 
         /// <summary>
         /// Disposes only the virtual screen, and only on the managed path.

@@ -37,6 +37,15 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         /// The lock and the flag make a second Run while the flow is active a no-op that only logs.
         /// The flag is cleared only when the view model reports completion.
         /// </summary>
+        /// <summary>
+        /// The form the live flows are started in; this flow works on the tracker its loading page
+        /// finds, so the URL is not used.
+        /// </summary>
+        public void Run(Common.EyeTrackerConnection.EyeTrackerUrl eyeTrackerUri)
+        {
+            Run();
+        }
+
         public void Run()
         {
             lock (_lock)

@@ -2,6 +2,7 @@ using System;
 using Tobii.EyeX.Common;
 using Tobii.EyeX.Common.Extensions;
 using Tobii.EyeX.Configuration.Common;
+using Tobii.EyeX.Configuration.Common.Timers;
 using Tobii.EyeX.Configuration.FirmwareUpgrade;
 using Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels;
 using Tobii.EyeX.Configuration.FirmwareUpgrade.Views;
@@ -42,6 +43,15 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         /// connection, Run is called again through the invoker, and this time it continues past
         /// this check.
         /// </summary>
+        /// <summary>
+        /// The form the live flows are started in; this flow upgrades the default eye tracker of the
+        /// configuration, so the URL is not used.
+        /// </summary>
+        public void Run(Common.EyeTrackerConnection.EyeTrackerUrl eyeTrackerUri)
+        {
+            Run();
+        }
+
         public void Run()
         {
             if (!_engineStateStore.Connected)

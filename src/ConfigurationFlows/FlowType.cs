@@ -10,6 +10,9 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         GuestCalibration,
         HardwareTest,
         HardwareTestWithMonitorVerification,
-        QuickCalibration
+        QuickCalibration,
+        // The flows of another version name these two; the command line starts neither.
+        AdvancedMapping,
+        FirmwareUpgrade
     }
 }

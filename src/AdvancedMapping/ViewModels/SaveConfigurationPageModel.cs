@@ -1,6 +1,7 @@
 using System;
 using System.Linq.Expressions;
 using Tobii.EyeX.Configuration.Common;
+using Tobii.EyeX.Configuration.Common.Timers;
 using Tobii.EyeX.Configuration.Common.Localization;
 using Tobii.EyeX.Configuration.Connection;
 using Tobii.EyeX.Configuration.EyeTrackerConnection;

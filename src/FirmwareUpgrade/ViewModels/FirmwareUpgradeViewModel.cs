@@ -7,6 +7,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels
     using System.Globalization;
     using Common;
     using Common.EyeTrackerConnection;
+    using Common.Timers;
     using Localization;
     using Tobii.Common.Logging;
     using Tobii.StreamEngine.Net;
