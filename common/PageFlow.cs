@@ -1,6 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common
 {
     using System;
+    using Tobii.EyeX.Common;
 
     /// <summary>
     ///     A wizard: an ordered set of page models, one of them current. Entering a page runs the
@@ -9,11 +10,10 @@ namespace Tobii.EyeX.Configuration.Common
     ///     closing actions for it. Pages are found by their <see cref="PageType"/>, so the set of
     ///     pages may change while the flow runs.
     /// </summary>
-    public abstract class PageFlow : IDisposable
+    public abstract class PageFlow : DisposableBase
     {
         private IPageModel[] _pageModels;
         private PageType _currentPage;
-        private bool _isDisposed;
 
         protected PageFlow(IPageModel[] pageModels)
         {
@@ -57,22 +57,6 @@ namespace Tobii.EyeX.Configuration.Common
 
         /// <summary>Starts the flow.</summary>
         public abstract void Run();
-
-        public void Dispose()
-        {
-            if (_isDisposed)
-            {
-                return;
-            }
-
-            _isDisposed = true;
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
-
-        protected virtual void Dispose(bool disposeManaged)
-        {
-        }
 
         /// <summary>Work the flow does on entering <see cref="CurrentPage"/>, before the page runs.</summary>
         protected abstract void PerformPageInitializationActions();

@@ -8,7 +8,6 @@ using Tobii.EyeX.Configuration.Common.Presentation;
 using Tobii.EyeX.Configuration.Common.Settings;
 using Tobii.EyeX.Configuration.DisplayHandling;
 using Tobii.EyeX.Configuration.EyeTrackerConnection;
-using Tobii.EyeX.ExportedConfigContract;
 using Tobii.EyeX.Config;
 
 namespace Tobii.EyeX.Configuration.ConfigurationFlows

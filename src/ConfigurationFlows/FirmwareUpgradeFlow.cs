@@ -7,7 +7,6 @@ using Tobii.EyeX.Configuration.FirmwareUpgrade;
 using Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels;
 using Tobii.EyeX.Configuration.FirmwareUpgrade.Views;
 using Tobii.EyeX.Configuration.Common.Settings;
-using Tobii.EyeX.ExportedConfigContract;
 using System.Threading;
 using Tobii.EyeX.Config;
 

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Tobii.EyeX.Client;
 using Tobii.EyeX.Configuration.AdvancedMapping.ViewModels;
 
 namespace Tobii.EyeX.Configuration.AdvancedMapping.Views

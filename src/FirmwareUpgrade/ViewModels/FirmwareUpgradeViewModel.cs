@@ -317,7 +317,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels
             {
                 try
                 {
-                    connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(_eyeTrackerUri);
+                    connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(_eyeTrackerUri.OriginalString));
                 }
                 catch (TobiiApiException)
                 {

@@ -1,0 +1,29 @@
+// Stand-in for the device maker's stream library of the older generation (namespace M.StreamEngine.Net), which cannot be had.
+namespace Tobii.StreamEngine.Net
+{
+    using System.Globalization;
+
+    /// <summary>
+    ///     A point in the eye tracker's coordinates, in millimeters.
+    /// </summary>
+    public struct Point3D
+    {
+        public Point3D(double x, double y, double z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+
+        public double X { get; }
+
+        public double Y { get; }
+
+        public double Z { get; }
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2})", X, Y, Z);
+        }
+    }
+}
