@@ -1,10 +1,10 @@
-// Stand-in for the device maker's stream library of the older generation (namespace M.StreamEngine.Net), which cannot be had.
+// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: a point in the tracker's space.
 namespace Tobii.StreamEngine.Net
 {
     using System.Globalization;
 
     /// <summary>
-    ///     A point in the eye tracker's coordinates, in millimeters.
+    ///     A point in millimetres in the tracker's coordinate system.
     /// </summary>
     public struct Point3D
     {
