@@ -1,4 +1,5 @@
 using System;
+using Tobii.EyeX.Configuration.Common.Settings;
 using Tobii.EyeX.Configuration.TetConfig;
 using Tobii.EyeX.Config;
 using Tobii.StreamEngine.Net;
@@ -38,6 +39,17 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
         #endregion
 
         #region Public methods
+
+        /// <summary>
+        /// The mapping stored for the tracker and monitor. The configuration library keeps the
+        /// mappings it is given in its own service and offers no call to read them back, and the
+        /// settings store holds none, so the mapping found is always an <see cref="UnknownMapping"/>:
+        /// the mapping pages then start from empty parameters.
+        /// </summary>
+        public static EyeTrackerToMonitorMapping Load(ISettingsStore settingsStore, ITetConfigNativeMethods nativeMethods, Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, bool isXConfigWritable)
+        {
+            return new UnknownMapping(eyeTrackerUrl, monitorInstanceId);
+        }
 
         /// <summary>
         /// Called after mapping has finished in order to persist the mapping settings to server and win service.

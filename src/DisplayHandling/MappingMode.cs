@@ -9,5 +9,6 @@ namespace Tobii.EyeX.Configuration.DisplayHandling {
         Unknown,
         Standard,
         Static,
+        Advanced,
     }
 }

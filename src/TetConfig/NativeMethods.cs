@@ -6,6 +6,8 @@ namespace Tobii.EyeX.Configuration.TetConfig
     using Common;
     using Common.DisplayHandling;
     using Common.EyeTrackerConnection;
+    using DisplayHandling;
+    using Tobii.EyeX.Config;
     using Tobii.StreamEngine;
 
     /// <summary>
@@ -111,6 +113,31 @@ namespace Tobii.EyeX.Configuration.TetConfig
         public bool IsHawkMonitorConnected()
         {
             return EyeTrackerSettings.Load().IntegratedMonitor;
+        }
+
+        public void SetStandardMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, double leftLineRelativePosition, double rightLineRelativePosition, Tobii.StreamEngine.Net.DisplayArea displayArea)
+        {
+            throw MappingStoreMissing(eyeTrackerUrl, monitorInstanceId);
+        }
+
+        public void SetStaticMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, Tobii.StreamEngine.Net.DisplayArea displayArea)
+        {
+            throw MappingStoreMissing(eyeTrackerUrl, monitorInstanceId);
+        }
+
+        public void SetAdvancedMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, MonitorOrientation orientation, AdvancedMappingParameters parameters, Tobii.StreamEngine.Net.DisplayArea displayArea)
+        {
+            throw MappingStoreMissing(eyeTrackerUrl, monitorInstanceId);
+        }
+
+        /// <summary>
+        ///     The mappings of the other versions are kept by the configuration library's own service
+        ///     alone, which this machine does not have; the live program stores its display setup in
+        ///     the interaction engine instead.
+        /// </summary>
+        private static ConfigurationException MappingStoreMissing(Uri eyeTrackerUrl, string monitorInstanceId)
+        {
+            return new ConfigurationException(string.Format(CultureInfo.InvariantCulture, "The mapping of {0} to the monitor {1} cannot be stored: the configuration library's service is not installed", eyeTrackerUrl, monitorInstanceId));
         }
 
         private static string FindDisplayDeviceName(string monitorInstanceId)

@@ -1,12 +1,15 @@
 namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
 {
+    using System;
     using System.Collections.Generic;
     using System.Linq;
     using Tobii.EyeX.Configuration.Common;
     using Tobii.EyeX.Configuration.Common.DisplayHandling;
     using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
     using Tobii.EyeX.Configuration.DisplayHandling;
+    using Tobii.EyeX.Config;
     using Tobii.EyeX.Configuration.TetConfig;
+    using Tobii.StreamEngine.Net;
     using Xunit;
 
     /// <summary>
@@ -151,6 +154,21 @@ namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
             public bool IsHawkMonitorConnected()
             {
                 return false;
+            }
+
+            public void SetStandardMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, double leftLineRelativePosition, double rightLineRelativePosition, DisplayArea displayArea)
+            {
+                throw new NotSupportedException();
+            }
+
+            public void SetStaticMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, DisplayArea displayArea)
+            {
+                throw new NotSupportedException();
+            }
+
+            public void SetAdvancedMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, MonitorOrientation orientation, AdvancedMappingParameters parameters, DisplayArea displayArea)
+            {
+                throw new NotSupportedException();
             }
 
             private TestMonitor Monitor(string monitorDeviceName)

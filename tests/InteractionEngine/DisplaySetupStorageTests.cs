@@ -106,6 +106,12 @@ namespace Tobii.EyeX.Configuration.Tests.InteractionEngine
             public string GetMonitorThatContainsTracker(EyeTrackerUrl eyeTrackerUri) => throw new NotSupportedException();
 
             public bool IsHawkMonitorConnected() => throw new NotSupportedException();
+
+            public void SetStandardMapping(Uri eyeTrackerUrl, Tobii.EyeX.Config.PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, double leftLineRelativePosition, double rightLineRelativePosition, Tobii.StreamEngine.Net.DisplayArea displayArea) => throw new NotSupportedException();
+
+            public void SetStaticMapping(Uri eyeTrackerUrl, Tobii.EyeX.Config.PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, Tobii.StreamEngine.Net.DisplayArea displayArea) => throw new NotSupportedException();
+
+            public void SetAdvancedMapping(Uri eyeTrackerUrl, Tobii.EyeX.Config.PhysicalMonitorInstanceId monitorInstanceId, MonitorOrientation orientation, Tobii.EyeX.Configuration.DisplayHandling.AdvancedMappingParameters parameters, Tobii.StreamEngine.Net.DisplayArea displayArea) => throw new NotSupportedException();
         }
     }
 }
