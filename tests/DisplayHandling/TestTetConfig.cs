@@ -1,11 +1,15 @@
 namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
 {
+    using System;
     using System.Collections.Generic;
     using System.Linq;
     using Tobii.EyeX.Configuration.Common;
     using Tobii.EyeX.Configuration.Common.DisplayHandling;
     using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
+    using Tobii.EyeX.Configuration.DisplayHandling;
     using Tobii.EyeX.Configuration.TetConfig;
+    using Tobii.EyeX.Config;
+    using Tobii.StreamEngine.Net;
 
     /// <summary>A monitor as the system reports it; a null id makes its look-up fail.</summary>
     internal sealed class TestMonitor
@@ -82,6 +86,21 @@ namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
         public bool IsHawkMonitorConnected()
         {
             return false;
+        }
+
+        public void SetStandardMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, double leftLineRelativePosition, double rightLineRelativePosition, DisplayArea displayArea)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetStaticMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, DisplayArea displayArea)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetAdvancedMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, MonitorOrientation orientation, AdvancedMappingParameters parameters, DisplayArea displayArea)
+        {
+            throw new NotSupportedException();
         }
 
         private TestMonitor Monitor(string monitorDeviceName)

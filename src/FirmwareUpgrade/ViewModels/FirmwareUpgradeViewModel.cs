@@ -7,6 +7,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels
     using System.Globalization;
     using Common;
     using Common.EyeTrackerConnection;
+    using Common.Timers;
     using Localization;
     using Tobii.Common.Logging;
     using Tobii.StreamEngine.Net;
@@ -316,7 +317,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels
             {
                 try
                 {
-                    connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(_eyeTrackerUri);
+                    connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(_eyeTrackerUri.OriginalString));
                 }
                 catch (TobiiApiException)
                 {
