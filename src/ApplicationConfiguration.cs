@@ -44,11 +44,8 @@ namespace Tobii.EyeX.Configuration
             }
 
             FlowType flowType;
-            if (!char.IsLetter(args[0], 0) || !Enum.TryParse(args[0], true, out flowType) || !Enum.IsDefined(typeof(FlowType), flowType)
-                || flowType == FlowType.AdvancedMapping || flowType == FlowType.FirmwareUpgrade)
+            if (!char.IsLetter(args[0], 0) || !Enum.TryParse(args[0], true, out flowType) || !Enum.IsDefined(typeof(FlowType), flowType))
             {
-                // The two flows of another version have a flow type but no route: the command line
-                // does not start them.
                 throw new ArgumentException("Unknown flow type: " + args[0]);
             }
 
