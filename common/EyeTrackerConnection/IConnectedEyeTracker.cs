@@ -2,6 +2,7 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
 {
     using System;
     using Tobii.StreamEngine;
+    using Tobii.StreamEngine.Net;
 
     /// <summary>
     ///     An open eye tracker. Every call throws <see cref="TobiiApiException"/> when the tracker refuses it.
@@ -19,6 +20,15 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
         tobii_track_box_t GetTrackBox();
 
         tobii_geometry_mounting_t GetGeometryMounting();
+
+        /// <summary>The display area the tracker holds, in its own coordinate system.</summary>
+        DisplayArea GetDisplayArea();
+
+        /// <summary>Stores the display area on the tracker.</summary>
+        void SetDisplayArea(DisplayArea displayArea);
+
+        /// <summary>Whether the tracker takes a display area (<see cref="SetDisplayArea"/>).</summary>
+        bool IsXConfigWritable();
 
         void StartTracking();
 

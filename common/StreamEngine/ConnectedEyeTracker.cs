@@ -7,6 +7,8 @@ namespace Tobii.EyeX.Configuration.Common.StreamEngine
     using Tobii.Common.Logging;
     using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
     using Tobii.StreamEngine;
+    using DisplayArea = Tobii.StreamEngine.Net.DisplayArea;
+    using Point3D = Tobii.StreamEngine.Net.Point3D;
 
     /// <summary>
     ///     An eye tracker opened through the raw stream library. Each call that the library refuses throws
@@ -67,6 +69,31 @@ namespace Tobii.EyeX.Configuration.Common.StreamEngine
             tobii_geometry_mounting_t geometryMounting;
             Check(Interop.tobii_get_geometry_mounting(_device, out geometryMounting), "Get geometry mounting");
             return geometryMounting;
+        }
+
+        public DisplayArea GetDisplayArea()
+        {
+            tobii_display_area_t displayArea;
+            Check(Interop.tobii_get_display_area(_device, out displayArea), "Get display area");
+            return new DisplayArea(ToPoint(displayArea.top_left_mm_xyz), ToPoint(displayArea.top_right_mm_xyz), ToPoint(displayArea.bottom_left_mm_xyz));
+        }
+
+        public void SetDisplayArea(DisplayArea displayArea)
+        {
+            var area = new tobii_display_area_t
+            {
+                top_left_mm_xyz = ToVector(displayArea.TopLeft),
+                top_right_mm_xyz = ToVector(displayArea.TopRight),
+                bottom_left_mm_xyz = ToVector(displayArea.BottomLeft)
+            };
+            Check(Interop.tobii_set_display_area(_device, ref area), "Set display area");
+        }
+
+        public bool IsXConfigWritable()
+        {
+            bool supported;
+            Check(Interop.tobii_capability_supported(_device, tobii_capability_t.TOBII_CAPABILITY_DISPLAY_AREA_WRITABLE, out supported), "Read display area capability");
+            return supported;
         }
 
         public void StartTracking()
@@ -153,6 +180,16 @@ namespace Tobii.EyeX.Configuration.Common.StreamEngine
             {
                 throw new TobiiApiException(error, operation);
             }
+        }
+
+        private static Point3D ToPoint(TobiiVector3 vector)
+        {
+            return new Point3D(vector.x, vector.y, vector.z);
+        }
+
+        private static TobiiVector3 ToVector(Point3D point)
+        {
+            return new TobiiVector3 { x = (float)point.X, y = (float)point.Y, z = (float)point.Z };
         }
 
         /// <summary>

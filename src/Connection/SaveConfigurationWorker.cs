@@ -181,7 +181,7 @@ namespace Tobii.EyeX.Configuration.Connection
                 result = true;
                 try
                 {
-                    using (var eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(_eyeTrackerData.EyeTrackerUrl))
+                    using (var eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(_eyeTrackerData.EyeTrackerUrl.OriginalString)))
                     {
                         if (eyeTracker == null)
                         {

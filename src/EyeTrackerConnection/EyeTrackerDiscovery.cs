@@ -83,7 +83,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
 
                 var apiResult = Interop.ListDevices(out urlList);
                 if (apiResult != ApiResult.Success)
-                    throw new TobiiApiException(apiResult);
+                    throw new TobiiApiException(Tobii.StreamEngine.tobii_error_t.TOBII_ERROR_INTERNAL, "List devices: " + apiResult);
 
                 // One failed tracker is logged and skipped so the rest can still be read; only
                 // TobiiApiException is caught, so any other exception ends the scan.
@@ -91,7 +91,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
                 {
                     try
                     {   
-                        using (var eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new Uri(url)))
+                        using (var eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(url)))
                         {
                             if (eyeTracker == null)
                             {
@@ -100,7 +100,8 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
                             }
                             DisplayArea displayArea = eyeTracker.GetDisplayArea();
                             var hasWritablePermissions = eyeTracker.IsXConfigWritable();
-                            DeviceInfo deviceInfo = eyeTracker.GetDeviceInfo();
+                            var trackerInfo = eyeTracker.GetDeviceInfo();
+                            DeviceInfo deviceInfo = new DeviceInfo(trackerInfo.serial_number, trackerInfo.model, trackerInfo.generation, trackerInfo.firmware_version);
 
                             // Geometry stored on the device takes precedence; the static table per
                             // model is used only when the device has none.
@@ -135,20 +136,20 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
                 var geometryMounting = eyeTracker.GetGeometryMounting();
                 
                 // A width near zero means the device has no stored mounting geometry.
-                if (geometryMounting.WidthMm < 0.01)
+                if (geometryMounting.width_mm < 0.01)
                 {
                     return null; // Backwards compability for eye tracker that does not yet implement API function
                 }
 
                 // Total width is derived from the model, the guide count and the device width.
-                double totalWidth = EyeTrackerStaticSpecificationsProvider.GetTotalWidth(modelName, (NumberOfGuides)geometryMounting.NumberOfGuides, geometryMounting.WidthMm);
+                double totalWidth = EyeTrackerStaticSpecificationsProvider.GetTotalWidth(modelName, (NumberOfGuides)geometryMounting.guides, geometryMounting.width_mm);
 
-                return new EyeTrackerSpecifications((NumberOfGuides)geometryMounting.NumberOfGuides, geometryMounting.WidthMm, totalWidth, Angle.FromDegrees(geometryMounting.AngleDeg), 
-                    new Vector3D(geometryMounting.InternalOffset.X, geometryMounting.InternalOffset.Y, geometryMounting.InternalOffset.Z), 
-                    new Vector3D(geometryMounting.ExternalOffset.X, geometryMounting.ExternalOffset.Y, geometryMounting.ExternalOffset.Z));
+                return new EyeTrackerSpecifications((NumberOfGuides)geometryMounting.guides, geometryMounting.width_mm, totalWidth, Angle.FromDegrees(geometryMounting.angle_deg), 
+                    new Vector3D(geometryMounting.internal_offset_mm_xyz.x, geometryMounting.internal_offset_mm_xyz.y, geometryMounting.internal_offset_mm_xyz.z), 
+                    new Vector3D(geometryMounting.external_offset_mm_xyz.x, geometryMounting.external_offset_mm_xyz.y, geometryMounting.external_offset_mm_xyz.z));
                 
             }
-            catch (TobiiApiException ex) when (ex.ResultCode == ApiResult.TrackerError || ex.ResultCode == ApiResult.NotSupported)
+            catch (TobiiApiException ex) when (ex.ResultCode == Tobii.StreamEngine.tobii_error_t.TOBII_ERROR_INTERNAL || ex.ResultCode == Tobii.StreamEngine.tobii_error_t.TOBII_ERROR_NOT_SUPPORTED)
             {
                 // Backwards compability for eye tracker that does not yet implement API function or does not save the dynamic geometry
                 return null; 

@@ -3,7 +3,8 @@
 // EYETRACKER_SETTINGS names (if set). Keys: url (only this address answers; unset: every tet-tcp:// and
 // tet-usb:// address), connected (true/false), model, serial_number, firmware_version, generation,
 // track_box_front_mm, track_box_back_mm, track_box_width_mm, track_box_height_mm, geometry_supported (true/false),
-// guides, width_mm, angle_deg, internal_offset_mm and external_offset_mm (x,y,z); and what the maker's native
+// guides, width_mm, angle_deg, internal_offset_mm and external_offset_mm (x,y,z), display_area_writable
+// (true/false: the tracker takes a display area); and what the maker's native
 // configuration library knows of the tracker's monitors: monitor_instance_id (the monitor with the tracker built in;
 // unset: none) and integrated_monitor (true/false: the maker's monitor with an integrated tracker is connected).
 namespace Tobii.StreamEngine
@@ -35,6 +36,7 @@ namespace Tobii.StreamEngine
         public float AngleDeg { get; set; } = 20;
         public TobiiVector3 InternalOffsetMm { get; set; } = new TobiiVector3 { z = -14.73f };
         public TobiiVector3 ExternalOffsetMm { get; set; } = new TobiiVector3 { y = -13.42f, z = 2 };
+        public bool DisplayAreaWritable { get; set; } = true;
         public string MonitorInstanceId { get; set; }
         public bool IntegratedMonitor { get; set; }
 
@@ -80,6 +82,7 @@ namespace Tobii.StreamEngine
                 case "angle_deg": AngleDeg = Number(value); break;
                 case "internal_offset_mm": InternalOffsetMm = Vector(value); break;
                 case "external_offset_mm": ExternalOffsetMm = Vector(value); break;
+                case "display_area_writable": DisplayAreaWritable = bool.Parse(value); break;
                 case "monitor_instance_id": MonitorInstanceId = value; break;
                 case "integrated_monitor": IntegratedMonitor = bool.Parse(value); break;
                 default: throw new InvalidDataException("Unknown eye tracker setting: " + key);

@@ -92,6 +92,26 @@ namespace Tobii.StreamEngine
             return handle == null ? tobii_error_t.TOBII_ERROR_INVALID_PARAMETER : handle.Device.GetGeometryMounting(out geometry);
         }
 
+        public static tobii_error_t tobii_get_display_area(IntPtr device, out tobii_display_area_t display_area)
+        {
+            display_area = new tobii_display_area_t();
+            var handle = Find<SimulatedEyeTracker.Handle>(device);
+            return handle == null ? tobii_error_t.TOBII_ERROR_INVALID_PARAMETER : handle.Device.GetDisplayArea(out display_area);
+        }
+
+        public static tobii_error_t tobii_set_display_area(IntPtr device, ref tobii_display_area_t display_area)
+        {
+            var handle = Find<SimulatedEyeTracker.Handle>(device);
+            return handle == null ? tobii_error_t.TOBII_ERROR_INVALID_PARAMETER : handle.Device.SetDisplayArea(display_area);
+        }
+
+        public static tobii_error_t tobii_capability_supported(IntPtr device, tobii_capability_t capability, out bool supported)
+        {
+            supported = false;
+            var handle = Find<SimulatedEyeTracker.Handle>(device);
+            return handle == null ? tobii_error_t.TOBII_ERROR_INVALID_PARAMETER : handle.Device.CapabilitySupported(capability, out supported);
+        }
+
         public static tobii_error_t tobii_gaze_data_subscribe(IntPtr device, tobii_gaze_data_callback_t callback)
         {
             var handle = Find<SimulatedEyeTracker.Handle>(device);

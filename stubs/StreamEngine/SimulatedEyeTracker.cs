@@ -1,6 +1,6 @@
 // Stand-in for the device maker's raw stream library (namespace M.StreamEngine): the eye tracker itself, simulated.
 // It answers at a tracker URL (see EyeTrackerSettings), reports what its settings say, keeps the calibration points
-// added and computes calibration data from them, and sends gaze samples only when its caller feeds them.
+// added and computes calibration data from them, keeps the display area it is given, and sends gaze samples only when its caller feeds them.
 namespace Tobii.StreamEngine
 {
     using System;
@@ -19,6 +19,7 @@ namespace Tobii.StreamEngine
         private const uint CalibrationMagic = 0x4C414353; // "SCAL"
 
         private static readonly Dictionary<string, SimulatedEyeTracker> Devices = new Dictionary<string, SimulatedEyeTracker>();
+        private static readonly List<SimulatedEyeTracker> Reached = new List<SimulatedEyeTracker>();
 
         private readonly object _lock = new object();
         private readonly List<Handle> _handles = new List<Handle>();
@@ -26,6 +27,7 @@ namespace Tobii.StreamEngine
         private Handle _calibratingHandle;
         private byte[] _calibration;
         private tobii_gaze_data_t? _lastSample;
+        private tobii_display_area_t _displayArea;
 
         private SimulatedEyeTracker(string url, EyeTrackerSettings settings)
         {
@@ -63,7 +65,30 @@ namespace Tobii.StreamEngine
 
                 device = new SimulatedEyeTracker(url, settings);
                 Devices.Add(url, device);
+                Reached.Add(device);
                 return device;
+            }
+        }
+
+        /// <summary>
+        ///     The addresses at which a tracker answers now: the machine's own tracker (the settings' url, else
+        ///     tet-usb://&lt;serial number&gt;) first, then every other address reached so far. An unplugged tracker is
+        ///     not listed.
+        /// </summary>
+        internal static List<string> ListUrls()
+        {
+            var settings = EyeTrackerSettings.Load();
+            var own = At(settings.Url ?? UsbScheme + settings.SerialNumber);
+            lock (Devices)
+            {
+                var devices = new List<SimulatedEyeTracker>();
+                if (own != null)
+                {
+                    devices.Add(own);
+                }
+
+                devices.AddRange(Reached.Where(d => d != own));
+                return devices.Where(d => d.Settings.Connected).Select(d => d.Url).ToList();
             }
         }
 
@@ -75,6 +100,7 @@ namespace Tobii.StreamEngine
             lock (Devices)
             {
                 Devices.Clear();
+                Reached.Clear();
             }
         }
 
@@ -203,6 +229,43 @@ namespace Tobii.StreamEngine
                 external_offset_mm_xyz = Settings.ExternalOffsetMm
             };
             return tobii_error_t.TOBII_ERROR_NO_ERROR;
+        }
+
+        /// <summary>
+        ///     The display area last given to the tracker (all zero before any was set).
+        /// </summary>
+        internal tobii_error_t GetDisplayArea(out tobii_display_area_t displayArea)
+        {
+            lock (_lock)
+            {
+                displayArea = _displayArea;
+                return State();
+            }
+        }
+
+        internal tobii_error_t SetDisplayArea(tobii_display_area_t displayArea)
+        {
+            lock (_lock)
+            {
+                if (State() != tobii_error_t.TOBII_ERROR_NO_ERROR)
+                {
+                    return State();
+                }
+
+                if (!Settings.DisplayAreaWritable)
+                {
+                    return tobii_error_t.TOBII_ERROR_NOT_SUPPORTED;
+                }
+
+                _displayArea = displayArea;
+                return tobii_error_t.TOBII_ERROR_NO_ERROR;
+            }
+        }
+
+        internal tobii_error_t CapabilitySupported(tobii_capability_t capability, out bool supported)
+        {
+            supported = capability == tobii_capability_t.TOBII_CAPABILITY_DISPLAY_AREA_WRITABLE && Settings.DisplayAreaWritable;
+            return State();
         }
 
         internal tobii_error_t Subscribe(Handle handle, tobii_gaze_data_callback_t callback)

@@ -45,6 +45,14 @@ namespace Tobii.StreamEngine
         TOBII_LOG_LEVEL_DEBUG
     }
 
+    /// <summary>
+    ///     What a tracker may be asked whether it can do.
+    /// </summary>
+    public enum tobii_capability_t
+    {
+        TOBII_CAPABILITY_DISPLAY_AREA_WRITABLE
+    }
+
     public enum tobii_calibration_point_status_t
     {
         TOBII_CALIBRATION_POINT_STATUS_FAILED_OR_INVALID,
@@ -104,6 +112,16 @@ namespace Tobii.StreamEngine
         public float angle_deg;
         public TobiiVector3 external_offset_mm_xyz;
         public TobiiVector3 internal_offset_mm_xyz;
+    }
+
+    /// <summary>
+    ///     The display's corners in millimetres in the tracker's coordinate system.
+    /// </summary>
+    public struct tobii_display_area_t
+    {
+        public TobiiVector3 top_left_mm_xyz;
+        public TobiiVector3 top_right_mm_xyz;
+        public TobiiVector3 bottom_left_mm_xyz;
     }
 
     /// <summary>

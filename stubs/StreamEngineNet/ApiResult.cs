@@ -1,0 +1,11 @@
+// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: the result of its calls.
+namespace Tobii.StreamEngine.Net
+{
+    /// <summary>
+    ///     What a call of the library answers.
+    /// </summary>
+    public enum ApiResult
+    {
+        Success
+    }
+}

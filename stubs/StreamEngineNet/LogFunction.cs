@@ -1,0 +1,10 @@
+// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: the log sink's signature.
+namespace Tobii.StreamEngine.Net
+{
+    using System;
+
+    /// <summary>
+    ///     Receives one message of the library.
+    /// </summary>
+    public delegate void LogFunction(IntPtr logContext, LogLevel level, string text);
+}
