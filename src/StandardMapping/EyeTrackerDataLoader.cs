@@ -48,7 +48,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                 {
                     try
                     {
-                        using (var connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(url))
+                        using (var connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(url.OriginalString)))
                         {
                             if (connectedEyeTracker == null)
                             {
@@ -62,13 +62,13 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                             // Geometry read from the device takes precedence; the static table is
                             // used only when the device gives none. specs can still be null for an
                             // unlisted model.
-                            var specs = TryGetDynamicGeometry(connectedEyeTracker, deviceInfo.Model) ?? _eyeTrackerSpecificationsProvider.GetSpecifications(deviceInfo.Model);
+                            var specs = TryGetDynamicGeometry(connectedEyeTracker, deviceInfo.model) ?? _eyeTrackerSpecificationsProvider.GetSpecifications(deviceInfo.model);
 
                             return new CachedEyeTrackerData
                             {
                                 EyeTrackerUrl = url,
-                                ModelName = deviceInfo.Model,
-                                SerialNumber = deviceInfo.SerialNumber,
+                                ModelName = deviceInfo.model,
+                                SerialNumber = deviceInfo.serial_number,
                                 DisplayArea = displayArea,
                                 EyeTrackerSpecifications = specs
                             };
@@ -116,15 +116,15 @@ namespace Tobii.EyeX.Configuration.StandardMapping
             {
                 var geo = eyeTracker.GetGeometryMounting();
                 // A width near zero is treated as "no geometry" rather than a real measurement.
-                if (geo.WidthMm < 0.01)
+                if (geo.width_mm < 0.01)
                 {
                     return null;
                 }
 
-                var totalWidthMm = EyeTrackerStaticSpecificationsProvider.GetTotalWidth(modelName, (NumberOfGuides)geo.NumberOfGuides, geo.WidthMm);
-                return new EyeTrackerSpecifications((NumberOfGuides)geo.NumberOfGuides, geo.WidthMm, totalWidthMm, Angle.FromDegrees((double)geo.AngleDeg), new System.Windows.Media.Media3D.Vector3D(geo.InternalOffset.X, geo.InternalOffset.Y, geo.InternalOffset.Z), new System.Windows.Media.Media3D.Vector3D(geo.ExternalOffset.X, geo.ExternalOffset.Y, geo.ExternalOffset.Z));
+                var totalWidthMm = EyeTrackerStaticSpecificationsProvider.GetTotalWidth(modelName, (NumberOfGuides)geo.guides, geo.width_mm);
+                return new EyeTrackerSpecifications((NumberOfGuides)geo.guides, geo.width_mm, totalWidthMm, Angle.FromDegrees((double)geo.angle_deg), new System.Windows.Media.Media3D.Vector3D(geo.internal_offset_mm_xyz.x, geo.internal_offset_mm_xyz.y, geo.internal_offset_mm_xyz.z), new System.Windows.Media.Media3D.Vector3D(geo.external_offset_mm_xyz.x, geo.external_offset_mm_xyz.y, geo.external_offset_mm_xyz.z));
             }
-            catch (TobiiApiException ex) when (ex.ResultCode == ApiResult.NotSupported || ex.ResultCode == ApiResult.NotAvailable)
+            catch (TobiiApiException ex) when (ex.ResultCode == Tobii.StreamEngine.tobii_error_t.TOBII_ERROR_NOT_SUPPORTED || ex.ResultCode == Tobii.StreamEngine.tobii_error_t.TOBII_ERROR_NOT_AVAILABLE)
             {
                 return null;
             }

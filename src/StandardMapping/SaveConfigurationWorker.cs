@@ -31,7 +31,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         }
 
         public Task<bool> TrySaveTrackerAndMonitorInfo(CachedEyeTrackerData eyeTrackerData, PhysicalMonitorInstanceId monitorInstanceId,
-            EyeTrackerToMonitorMapping monitorMapping, CancellationToken cancellationToken)
+            DisplayHandling.EyeTrackerToMonitorMapping monitorMapping, CancellationToken cancellationToken)
         {
             // If the token is already cancelled before the task starts, it ends cancelled instead
             // of returning false.
@@ -48,7 +48,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         }
 
         private bool TryStoreDisplayAreaToEyeTracker(CachedEyeTrackerData eyeTrackerData,
-            EyeTrackerToMonitorMapping monitorMapping, CancellationToken cancellationToken)
+            DisplayHandling.EyeTrackerToMonitorMapping monitorMapping, CancellationToken cancellationToken)
         {
             bool result = true;
             // Up to 5 attempts, 1 second apart, so a tracker that is not reachable delays the
@@ -58,7 +58,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                 result = true;
                 try
                 {
-                    using (IConnectedEyeTracker eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(eyeTrackerData.EyeTrackerUrl))
+                    using (IConnectedEyeTracker eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(eyeTrackerData.EyeTrackerUrl.OriginalString)))
                     {
                         // A null tracker counts as a failed attempt and is retried; the log line
                         // below still runs for it.
@@ -109,7 +109,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         /// Order matters: the monitor id and default tracker are stored before the mapping, and an
         /// exception from any step returns false with earlier writes kept.
         /// </summary>
-        private bool TrySaveConfigurationsInRegistry(CachedEyeTrackerData eyeTrackerData, PhysicalMonitorInstanceId monitorInstanceId, EyeTrackerToMonitorMapping monitorMapping)
+        private bool TrySaveConfigurationsInRegistry(CachedEyeTrackerData eyeTrackerData, PhysicalMonitorInstanceId monitorInstanceId, DisplayHandling.EyeTrackerToMonitorMapping monitorMapping)
         {
             try
             {

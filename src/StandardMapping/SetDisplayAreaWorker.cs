@@ -38,7 +38,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                 try
                 {
                     using (var connectedEyeTracker =
-                        _connectedEyeTrackerFactory.CreateConnectedEyeTracker(eyeTrackerUrl))
+                        _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(eyeTrackerUrl.OriginalString)))
                     {
                         if (connectedEyeTracker == null)
                         {
