@@ -1,61 +1,130 @@
-namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
-{
-    using System;
+using System;
 
+namespace Tobii.EyeX.Configuration.EyeTrackerConnection
+{
     /// <summary>
-    ///     The address of an eye tracker as the engine and the command line give it, e.g. "tet-tcp://&lt;id&gt;.local."
-    ///     or "tet-usb://&lt;id&gt;". The live program's form of the address; src's EyeTrackerConnection.EyeTrackerUri,
-    ///     which builds such addresses from a protocol and a product id, stays for the other version's discovery.
-    ///     Two URLs are equal when their text is.
+    /// Immutable address of a tracker. The connection string is stored without its scheme, and the
+    /// USB flag picks the scheme on output.
     /// </summary>
-    public class EyeTrackerUrl : IEquatable<EyeTrackerUrl>
+    public class EyeTrackerUri
     {
-        private readonly string _url;
+        private const string TcpScheme = "tet-tcp://";
+        private const string TrueUsbScheme = "tet-usb://";
+        private const string LocalSuffix = ".local.";
+
+        private readonly string _connectionString;
+        private readonly bool _isTrueUsbEyeTracker;
+
+        public string ConnectionString
+        {
+            get { return _connectionString; }
+        }
+        public bool IsTrueUsbEyeTracker
+        {
+            get { return _isTrueUsbEyeTracker; }
+        }
 
         /// <summary>
-        ///     Takes the address as given; "" (no tracker known) is allowed.
+        /// Every protocol other than Tcp builds a USB address.
         /// </summary>
-        public EyeTrackerUrl(string url)
+        public static EyeTrackerUri CreateUri(Protocol protocol, string productId)
         {
-            if (url == null)
+            switch (protocol)
             {
-                throw new ArgumentNullException("url");
+                case Protocol.TcpIP:
+                    return CreateTcpUri(productId);
+
+                default:
+                    return CreateUsbUri(productId);
+            }
+        }
+
+        private static EyeTrackerUri CreateTcpUri(string productId)
+        {
+            // The TCP form always gets the local suffix appended to the product id.
+            return new EyeTrackerUri(productId + LocalSuffix, false);
+        }
+
+        private static EyeTrackerUri CreateUsbUri(string productId)
+        {
+            return new EyeTrackerUri(productId, true);
+        }
+
+        public static EyeTrackerUri Parse(string eyeTrackerUri)
+        {
+            if (eyeTrackerUri == null)
+            {
+                throw new ArgumentNullException("eyeTrackerUri");
             }
 
-            _url = url;
+            // Scheme matching is ordinal, so a differently cased scheme is rejected.
+            if (eyeTrackerUri.StartsWith(TcpScheme, StringComparison.Ordinal))
+            {
+                return new EyeTrackerUri(eyeTrackerUri.Substring(TcpScheme.Length), false);
+            }
+            if (eyeTrackerUri.StartsWith(TrueUsbScheme, StringComparison.Ordinal))
+            {
+                return new EyeTrackerUri(eyeTrackerUri.Substring(TrueUsbScheme.Length), true);
+            }
+
+            // Anything other than the two schemes throws, including an empty string.
+            throw new UriFormatException("Eye tracker URI format is invalid");
         }
 
-        public static bool operator ==(EyeTrackerUrl left, EyeTrackerUrl right)
+        private EyeTrackerUri(string connectionString, bool isTrueUsbTracker)
         {
-            return ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
+            _connectionString = connectionString;
+            _isTrueUsbEyeTracker = isTrueUsbTracker;
         }
 
-        public static bool operator !=(EyeTrackerUrl left, EyeTrackerUrl right)
+        /// <summary>
+        /// Round-trips with Parse: the scheme stripped there is added back here.
+        /// </summary>
+        public override string ToString()
         {
-            return !(left == right);
-        }
-
-        public bool Equals(EyeTrackerUrl other)
-        {
-            return !ReferenceEquals(other, null) && string.Equals(_url, other._url, StringComparison.Ordinal);
+            if (_isTrueUsbEyeTracker)
+            {
+                return TrueUsbScheme + _connectionString;
+            }
+            return TcpScheme + _connectionString;
         }
 
         public override bool Equals(object obj)
         {
-            return Equals(obj as EyeTrackerUrl);
-        }
+            if (obj == null)
+            {
+                return false;
+            }
+            var other = obj as EyeTrackerUri;
+            if (other == null)
+            {
+                return false;
+            }
 
-        public override int GetHashCode()
-        {
-            return _url.GetHashCode();
+            return ConnectionString == other.ConnectionString && IsTrueUsbEyeTracker == other.IsTrueUsbEyeTracker;
         }
 
         /// <summary>
-        ///     The address as given.
+        /// Hashes the connection string only. This stays consistent with Equals, because equal
+        /// objects share that string; a TCP and a USB address with the same string share a hash but
+        /// are not equal.
         /// </summary>
-        public override string ToString()
+        public override int GetHashCode()
         {
-            return _url;
+            return ConnectionString.GetHashCode();
+        }
+
+        /// <summary>
+        /// Same rule as Equals(object): both the string and the USB flag must match.
+        /// </summary>
+        public bool Equals(EyeTrackerUri eyeTrackerUri)
+        {
+            if (eyeTrackerUri == null)
+            {
+                return false;
+            }
+
+            return ConnectionString == eyeTrackerUri.ConnectionString && IsTrueUsbEyeTracker == eyeTrackerUri.IsTrueUsbEyeTracker;
         }
     }
 }
