@@ -36,6 +36,7 @@ namespace Tobii.EyeX.Configuration.Tests
         [InlineData("Calibrate --samples many")]
         [InlineData("Calibrate --samples -5")]
         [InlineData("Calibrate --profile Alice")]
+        [InlineData("Calibrate --eyetracker IS4-0001.local.")]
         public void A_command_line_that_cannot_be_parsed_is_refused(string commandLine)
         {
             var args = commandLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);

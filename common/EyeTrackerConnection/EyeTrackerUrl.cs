@@ -1,12 +1,18 @@
 using System;
 
-namespace Tobii.EyeX.Configuration.EyeTrackerConnection
+namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
 {
+	public enum Protocol
+	{
+		TcpIP,
+		Usb
+	}
+
     /// <summary>
     /// Immutable address of a tracker. The connection string is stored without its scheme, and the
     /// USB flag picks the scheme on output.
     /// </summary>
-    public class EyeTrackerUri
+    public class EyeTrackerUrl
     {
         private const string TcpScheme = "tet-tcp://";
         private const string TrueUsbScheme = "tet-usb://";
@@ -27,7 +33,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
         /// <summary>
         /// Every protocol other than Tcp builds a USB address.
         /// </summary>
-        public static EyeTrackerUri CreateUri(Protocol protocol, string productId)
+        public static EyeTrackerUrl CreateUri(Protocol protocol, string productId)
         {
             switch (protocol)
             {
@@ -39,18 +45,18 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
             }
         }
 
-        private static EyeTrackerUri CreateTcpUri(string productId)
+        private static EyeTrackerUrl CreateTcpUri(string productId)
         {
             // The TCP form always gets the local suffix appended to the product id.
-            return new EyeTrackerUri(productId + LocalSuffix, false);
+            return new EyeTrackerUrl(productId + LocalSuffix, false);
         }
 
-        private static EyeTrackerUri CreateUsbUri(string productId)
+        private static EyeTrackerUrl CreateUsbUri(string productId)
         {
-            return new EyeTrackerUri(productId, true);
+            return new EyeTrackerUrl(productId, true);
         }
 
-        public static EyeTrackerUri Parse(string eyeTrackerUri)
+        public static EyeTrackerUrl Parse(string eyeTrackerUri)
         {
             if (eyeTrackerUri == null)
             {
@@ -60,18 +66,29 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
             // Scheme matching is ordinal, so a differently cased scheme is rejected.
             if (eyeTrackerUri.StartsWith(TcpScheme, StringComparison.Ordinal))
             {
-                return new EyeTrackerUri(eyeTrackerUri.Substring(TcpScheme.Length), false);
+                return new EyeTrackerUrl(eyeTrackerUri.Substring(TcpScheme.Length), false);
             }
             if (eyeTrackerUri.StartsWith(TrueUsbScheme, StringComparison.Ordinal))
             {
-                return new EyeTrackerUri(eyeTrackerUri.Substring(TrueUsbScheme.Length), true);
+                return new EyeTrackerUrl(eyeTrackerUri.Substring(TrueUsbScheme.Length), true);
             }
 
             // Anything other than the two schemes throws, including an empty string.
             throw new UriFormatException("Eye tracker URI format is invalid");
         }
 
-        private EyeTrackerUri(string connectionString, bool isTrueUsbTracker)
+        /// <summary>
+        /// Takes the address as the engine or the command line gives it. "" (no tracker known) is
+        /// kept as an empty address; any other text is read as Parse reads it.
+        /// </summary>
+        public EyeTrackerUrl(string eyeTrackerUri)
+        {
+            var address = eyeTrackerUri == string.Empty ? new EyeTrackerUrl(string.Empty, false) : Parse(eyeTrackerUri);
+            _connectionString = address._connectionString;
+            _isTrueUsbEyeTracker = address._isTrueUsbEyeTracker;
+        }
+
+        private EyeTrackerUrl(string connectionString, bool isTrueUsbTracker)
         {
             _connectionString = connectionString;
             _isTrueUsbEyeTracker = isTrueUsbTracker;
@@ -95,7 +112,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
             {
                 return false;
             }
-            var other = obj as EyeTrackerUri;
+            var other = obj as EyeTrackerUrl;
             if (other == null)
             {
                 return false;
@@ -117,7 +134,20 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
         /// <summary>
         /// Same rule as Equals(object): both the string and the USB flag must match.
         /// </summary>
-        public bool Equals(EyeTrackerUri eyeTrackerUri)
+        /// <summary>
+        /// Same rule as Equals; two nulls are equal.
+        /// </summary>
+        public static bool operator ==(EyeTrackerUrl left, EyeTrackerUrl right)
+        {
+            return ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
+        }
+
+        public static bool operator !=(EyeTrackerUrl left, EyeTrackerUrl right)
+        {
+            return !(left == right);
+        }
+
+        public bool Equals(EyeTrackerUrl eyeTrackerUri)
         {
             if (eyeTrackerUri == null)
             {

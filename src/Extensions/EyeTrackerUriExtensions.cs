@@ -1,5 +1,5 @@
 using System;
-using Tobii.EyeX.Configuration.EyeTrackerConnection;
+using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
 
 namespace Tobii.EyeX.Configuration.Extensions
 {
@@ -9,7 +9,7 @@ namespace Tobii.EyeX.Configuration.Extensions
         /// Converts through the string form, so a null input gives null and a string that does not
         /// parse as a Uri throws.
         /// </summary>
-        public static Uri ToUri(this EyeTrackerUri uri)
+        public static Uri ToUri(this EyeTrackerUrl uri)
         {
             return uri == null ? null : new Uri(uri.ToString());
         }

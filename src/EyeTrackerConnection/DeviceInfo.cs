@@ -1,4 +1,5 @@
 using System;
+using Tobii.EyeX.Configuration.Common.EyeTrackerConnection;
 using Tobii.EyeX.Configuration.Extensions;
 using Tobii.StreamEngine.Net;
 
@@ -22,7 +23,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
         {
             _deviceInfo = deviceInfo;
             _xConfigWritable = xConfigWritable;
-            _eyeTrackerUrl = EyeTrackerUri.CreateUri(protocol, deviceInfo.SerialNumber).ToUri();
+            _eyeTrackerUrl = Common.EyeTrackerConnection.EyeTrackerUrl.CreateUri(protocol, deviceInfo.SerialNumber).ToUri();
             _eyeTrackerSpecifications = eyeTrackerSpecifications;
         }
 

@@ -2,12 +2,6 @@ using Tobii.EyeX.Configuration.Common.DisplayHandling;
 
 namespace Tobii.EyeX.Configuration.EyeTrackerConnection
 {
-	public enum Protocol
-	{
-		TcpIP,
-		Usb
-	}
-
 	/// <summary>
 	/// Numeric values equal the guide count, so casting to int gives the number.
 	/// </summary>

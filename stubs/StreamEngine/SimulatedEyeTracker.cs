@@ -50,7 +50,7 @@ namespace Tobii.StreamEngine
                     return device;
                 }
 
-                if (url == null || !(url.StartsWith(TcpScheme, StringComparison.Ordinal) || url.StartsWith(UsbScheme, StringComparison.Ordinal)))
+                if (url == null || url == TcpScheme || url == UsbScheme || !(url.StartsWith(TcpScheme, StringComparison.Ordinal) || url.StartsWith(UsbScheme, StringComparison.Ordinal)))
                 {
                     return null;
                 }
