@@ -129,19 +129,6 @@ namespace Tobii.EyeX.Configuration.Tests.ConfigurationFlows
             return results;
         }
 
-        private sealed class SynchronousInvoker : IInvoker
-        {
-            public void BeginInvoke(Action action)
-            {
-                action();
-            }
-
-            public void Invoke(Action action)
-            {
-                action();
-            }
-        }
-
         /// <summary>A child flow that reports its result as soon as it runs.</summary>
         private sealed class ChildFlow : IConfigurationFlow
         {

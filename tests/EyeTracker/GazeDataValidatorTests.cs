@@ -19,7 +19,7 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
             int[] samplesPerSecond, bool bothEyes, bool expectedPassed, int expectedDecidingTick)
         {
             var timer = new ManualTimer();
-            var validator = new GazeDataValidator(new ManualTimerFactory(timer));
+            var validator = new GazeDataValidator(new TestTimerFactory(timer));
             ValidationResultEventArgs result = null;
             int ticks = 0;
             validator.ValidationDone += (sender, e) => result = e;
@@ -48,21 +48,6 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
             Assert.NotNull(result);
             Assert.Equal(expectedPassed, result.Passed);
             Assert.Equal(expectedDecidingTick, ticks);
-        }
-
-        private sealed class ManualTimerFactory : ITimerFactory
-        {
-            private readonly ITimer _timer;
-
-            public ManualTimerFactory(ITimer timer)
-            {
-                _timer = timer;
-            }
-
-            public ITimer CreateTimer()
-            {
-                return _timer;
-            }
         }
 
         /// <summary>

@@ -111,21 +111,6 @@ namespace Tobii.EyeX.Configuration.Tests.FirmwareUpgrade
             }
         }
 
-        private sealed class TestTimerFactory : ITimerFactory
-        {
-            private readonly ITimer _timer;
-
-            public TestTimerFactory(ITimer timer)
-            {
-                _timer = timer;
-            }
-
-            public ITimer CreateTimer()
-            {
-                return _timer;
-            }
-        }
-
         /// <summary>The wait for the restarted tracker never ends by itself here.</summary>
         private sealed class IdleWorkerFactory : IBackgroundWorkerFactory
         {

@@ -131,7 +131,7 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
                 _storage = (IDisplaySetupStorage)Activator.CreateInstance(storageType, Engine.Context, tetConfig);
                 Loader = new TrackerDataLoader();
                 ViewModel = new MonitorMappingViewModel(_virtualScreen, Loader, _storage, new MovingLinesScreenPlaneSetupFactory(tetConfig), new ScreenPlaneSetupViewModel());
-                Model = new MonitorMappingModel(_virtualScreen, tetConfig, new Invoker(), new StatisticRecorder(), ViewModel);
+                Model = new MonitorMappingModel(_virtualScreen, tetConfig, new SynchronousInvoker(), new StatisticRecorder(), ViewModel);
                 Flow = new SetupDisplayFlow(_virtualScreen, Model, new FlowConfigurationResolver(new InteractionStateProvider(Engine.Context)));
                 Flow.Done += (sender, e) => Results.Add(e.ConfigurationResult);
             }
@@ -193,14 +193,6 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
             public void Dispose()
             {
             }
-        }
-
-        /// <summary>Runs the action at once on the caller's thread.</summary>
-        private sealed class Invoker : IInvoker
-        {
-            public void BeginInvoke(Action action) => action();
-
-            public void Invoke(Action action) => action();
         }
     }
 }
