@@ -1,6 +1,7 @@
 namespace Tobii.EyeX.Configuration.Tests
 {
     using System;
+    using Xunit;
     using Tobii.EyeX.Configuration.Common;
     using Tobii.EyeX.Configuration.Common.Timers;
 
@@ -31,6 +32,35 @@ namespace Tobii.EyeX.Configuration.Tests
         public ITimer CreateTimer()
         {
             return _timer;
+        }
+    }
+
+    /// <summary>
+    ///     A timer whose ticks the test raises.
+    /// </summary>
+    internal sealed class ManualTimer : ITimer
+    {
+        public event EventHandler Tick;
+
+        public TimeSpan Interval { get; set; }
+
+        public bool IsEnabled { get; private set; }
+
+        public void StartTimer()
+        {
+            IsEnabled = true;
+        }
+
+        public void StopTimer()
+        {
+            IsEnabled = false;
+        }
+
+        public void RaiseTick()
+        {
+            Assert.True(IsEnabled);
+            IsEnabled = false;
+            Tick?.Invoke(this, EventArgs.Empty);
         }
     }
 }

@@ -49,34 +49,5 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
             Assert.Equal(expectedPassed, result.Passed);
             Assert.Equal(expectedDecidingTick, ticks);
         }
-
-        /// <summary>
-        ///     A timer whose ticks the test raises.
-        /// </summary>
-        private sealed class ManualTimer : ITimer
-        {
-            public event EventHandler Tick;
-
-            public TimeSpan Interval { get; set; }
-
-            public bool IsEnabled { get; private set; }
-
-            public void StartTimer()
-            {
-                IsEnabled = true;
-            }
-
-            public void StopTimer()
-            {
-                IsEnabled = false;
-            }
-
-            public void RaiseTick()
-            {
-                Assert.True(IsEnabled);
-                IsEnabled = false;
-                Tick?.Invoke(this, EventArgs.Empty);
-            }
-        }
     }
 }

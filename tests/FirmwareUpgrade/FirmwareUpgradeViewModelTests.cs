@@ -26,7 +26,7 @@ namespace Tobii.EyeX.Configuration.Tests.FirmwareUpgrade
         public void The_result_is_shown_and_a_restarting_tracker_is_waited_for(FirmwareUpgradeResultType toolResult, FirmwareUpgradeResultType shown, string message, bool waitsForRestart)
         {
             var upgrade = new TestFirmwareUpgrade();
-            var timer = new TestTimer();
+            var timer = new ManualTimer();
             using (var viewModel = new FirmwareUpgradeViewModel(upgrade, new Uri("tet-tcp://IS4-0001.local."), "package.tobiipkg", Machine(timer)))
             {
                 viewModel.Upgrade();
@@ -47,12 +47,12 @@ namespace Tobii.EyeX.Configuration.Tests.FirmwareUpgrade
         public void A_tracker_that_does_not_restart_in_time_turns_only_a_success_into_an_error(FirmwareUpgradeResultType toolResult, string message)
         {
             var upgrade = new TestFirmwareUpgrade();
-            var timer = new TestTimer();
+            var timer = new ManualTimer();
             using (var viewModel = new FirmwareUpgradeViewModel(upgrade, new Uri("tet-tcp://IS4-0001.local."), "package.tobiipkg", Machine(timer)))
             {
                 viewModel.Upgrade();
                 upgrade.Complete(toolResult);
-                timer.Fire();
+                timer.RaiseTick();
 
                 Assert.Equal(FirmwareUpgradeResultType.Error, viewModel.UpgradeResult.ResultType);
                 Assert.Equal(Resources.ResourceManager.GetString(message), viewModel.UpgradeResult.Message);
@@ -84,30 +84,6 @@ namespace Tobii.EyeX.Configuration.Tests.FirmwareUpgrade
             public void Complete(FirmwareUpgradeResultType resultType)
             {
                 FirmwareUpgradeCompleted?.Invoke(this, new FirmwareUpgradeEventArgs(resultType));
-            }
-        }
-
-        private sealed class TestTimer : ITimer
-        {
-            public event EventHandler Tick;
-
-            public TimeSpan Interval { get; set; }
-
-            public bool IsEnabled { get; private set; }
-
-            public void StartTimer()
-            {
-                IsEnabled = true;
-            }
-
-            public void StopTimer()
-            {
-                IsEnabled = false;
-            }
-
-            public void Fire()
-            {
-                Tick?.Invoke(this, EventArgs.Empty);
             }
         }
 
