@@ -4,7 +4,9 @@
 // tet-usb:// address), connected (true/false), model, serial_number, firmware_version, generation,
 // track_box_front_mm, track_box_back_mm, track_box_width_mm, track_box_height_mm, geometry_supported (true/false),
 // guides, width_mm, angle_deg, internal_offset_mm and external_offset_mm (x,y,z), display_area_writable
-// (true/false: the tracker takes a display area); and what the maker's native
+// (true/false: the tracker takes a display area), gaze_frequency_hz (the gaze samples a tracking connection gets
+// each second; 0: none but those fed), eye_distance_mm (how far the person's eyes are from the tracker; unset: the
+// middle of the track box); and what the maker's native
 // configuration library knows of the tracker's monitors: monitor_instance_id (the monitor with the tracker built in;
 // unset: none) and integrated_monitor (true/false: the maker's monitor with an integrated tracker is connected).
 namespace Tobii.StreamEngine
@@ -37,6 +39,8 @@ namespace Tobii.StreamEngine
         public TobiiVector3 InternalOffsetMm { get; set; } = new TobiiVector3 { z = -14.73f };
         public TobiiVector3 ExternalOffsetMm { get; set; } = new TobiiVector3 { y = -13.42f, z = 2 };
         public bool DisplayAreaWritable { get; set; } = true;
+        public int GazeFrequencyHz { get; set; } = 30;
+        public float? EyeDistanceMm { get; set; }
         public string MonitorInstanceId { get; set; }
         public bool IntegratedMonitor { get; set; }
 
@@ -83,6 +87,8 @@ namespace Tobii.StreamEngine
                 case "internal_offset_mm": InternalOffsetMm = Vector(value); break;
                 case "external_offset_mm": ExternalOffsetMm = Vector(value); break;
                 case "display_area_writable": DisplayAreaWritable = bool.Parse(value); break;
+                case "gaze_frequency_hz": GazeFrequencyHz = int.Parse(value, CultureInfo.InvariantCulture); break;
+                case "eye_distance_mm": EyeDistanceMm = Number(value); break;
                 case "monitor_instance_id": MonitorInstanceId = value; break;
                 case "integrated_monitor": IntegratedMonitor = bool.Parse(value); break;
                 default: throw new InvalidDataException("Unknown eye tracker setting: " + key);

@@ -1,6 +1,7 @@
 // Stand-in for the device maker's raw stream library (namespace M.StreamEngine): the eye tracker itself, simulated.
 // It answers at a tracker URL (see EyeTrackerSettings), reports what its settings say, keeps the calibration points
-// added and computes calibration data from them, keeps the display area it is given, and sends gaze samples only when its caller feeds them.
+// added and computes calibration data from them, keeps the display area it is given, and, as if a person sat before it,
+// sends each tracking connection gaze samples at its settings' rate (see Person); its caller may feed samples too.
 namespace Tobii.StreamEngine
 {
     using System;
@@ -283,6 +284,7 @@ namespace Tobii.StreamEngine
                 }
 
                 handle.Callback = callback;
+                handle.NextSampleUs = Person.NowUs();
                 return tobii_error_t.TOBII_ERROR_NO_ERROR;
             }
         }
@@ -308,7 +310,8 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Blocks until samples are waiting for the connection, the device goes away, or the time runs out.
+        ///     Blocks until samples are waiting for the connection, the device goes away, or the time runs out. While the
+        ///     connection tracks, the tracker makes its next own sample when that sample's time has come.
         /// </summary>
         internal tobii_error_t WaitForCallbacks(Handle handle, int timeoutMs)
         {
@@ -316,15 +319,62 @@ namespace Tobii.StreamEngine
             {
                 if (handle.Pending.Count == 0 && !handle.Closed && Settings.Connected && handle.Callback != null)
                 {
-                    Monitor.Wait(handle, timeoutMs);
+                    Monitor.Wait(handle, MsUntilNextSample(handle, timeoutMs));
                 }
+            }
 
+            if (MsUntilNextSample(handle, timeoutMs) == 0)
+            {
+                SendNextSample(handle);
+            }
+
+            lock (handle)
+            {
                 if (!Settings.Connected)
                 {
                     return tobii_error_t.TOBII_ERROR_CONNECTION_FAILED;
                 }
 
                 return handle.Pending.Count > 0 ? tobii_error_t.TOBII_ERROR_NO_ERROR : tobii_error_t.TOBII_ERROR_TIMED_OUT;
+            }
+        }
+
+        /// <summary>
+        /// The milliseconds until the connection's next own sample is due, at most the time given (which is also the
+        /// answer while the connection does not track or the tracker makes no samples).
+        /// </summary>
+        private int MsUntilNextSample(Handle handle, int timeoutMs)
+        {
+            lock (handle)
+            {
+                if (handle.Callback == null || Settings.GazeFrequencyHz <= 0)
+                {
+                    return timeoutMs;
+                }
+
+                return (int)Math.Max(0, Math.Min(timeoutMs, (handle.NextSampleUs - Person.NowUs()) / 1000));
+            }
+        }
+
+        /// <summary>
+        /// Takes a sample of the person before the tracker and queues it for the connection, if it still tracks.
+        /// </summary>
+        private void SendNextSample(Handle handle)
+        {
+            var sample = Person.Sample(Settings);
+            lock (_lock)
+            {
+                lock (handle)
+                {
+                    if (handle.Callback == null || Settings.GazeFrequencyHz <= 0)
+                    {
+                        return;
+                    }
+
+                    _lastSample = sample;
+                    handle.Pending.Enqueue(sample);
+                    handle.NextSampleUs = Math.Max(handle.NextSampleUs + 1000000 / Settings.GazeFrequencyHz, sample.timestamp_system_us);
+                }
             }
         }
 
@@ -357,6 +407,9 @@ namespace Tobii.StreamEngine
             }
         }
 
+        /// <summary>
+        /// Starts a calibration on the connection; one that has it started already goes on with it, with no error.
+        /// </summary>
         internal tobii_error_t StartCalibration(Handle handle)
         {
             lock (_lock)
@@ -366,7 +419,7 @@ namespace Tobii.StreamEngine
                     return State();
                 }
 
-                if (_calibratingHandle != null)
+                if (_calibratingHandle != null && _calibratingHandle != handle)
                 {
                     return tobii_error_t.TOBII_ERROR_CALIBRATION_ALREADY_STARTED;
                 }
@@ -376,11 +429,14 @@ namespace Tobii.StreamEngine
             }
         }
 
+        /// <summary>
+        /// Stops the connection's calibration; a connection that has none started stops nothing, with no error.
+        /// </summary>
         internal tobii_error_t StopCalibration(Handle handle)
         {
             lock (_lock)
             {
-                var error = Calibrating(handle);
+                var error = _calibratingHandle == null ? State() : Calibrating(handle);
                 if (error == tobii_error_t.TOBII_ERROR_NO_ERROR)
                 {
                     _calibratingHandle = null;
@@ -595,6 +651,7 @@ namespace Tobii.StreamEngine
             public tobii_gaze_data_callback_t Callback { get; set; }
             public Queue<tobii_gaze_data_t> Pending { get; } = new Queue<tobii_gaze_data_t>();
             public bool Closed { get; set; }
+            public long NextSampleUs { get; set; }
         }
     }
 }

@@ -42,6 +42,7 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
         {
             var url = Samples.NewUrl();
             var device = SimulatedEyeTracker.At(url);
+            device.Settings.GazeFrequencyHz = 0;
             var received = new SemaphoreSlim(0);
             float lastDistance = 0;
             using (var tracker = Samples.Factory().CreateConnectedEyeTracker(new EyeTrackerUrl(url)))

@@ -49,6 +49,14 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
             Assert.Contains("Serial number=" + device.Settings.SerialNumber + ", Firmware version=3.1.4-test", line);
         }
 
+        [Fact]
+        public void The_test_passes_on_the_gaze_the_tracker_sends_by_itself()
+        {
+            var device = SimulatedEyeTracker.At(Samples.NewUrl());
+
+            Assert.True(CountGaze(Samples.Factory(), device, null));
+        }
+
         [Theory]
         [InlineData("HardwareTest --samples 30 --sampletime 2 --timeout 5", 30, 2, 5, false)]
         [InlineData("HardwareTestWithMonitorVerification", 0, 0, 0, true)]
@@ -111,9 +119,9 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
         /// <summary>
         ///     Runs GazeDataValidator with the program's timers on a dispatcher thread (the program's UI thread) and
         ///     feeds it the tracker's samples there, as EyesPositioningViewModel passes them on through its GazeData
-        ///     event; the result is the flow's Pass or Fail.
+        ///     event; the result is the flow's Pass or Fail. With no number of samples to feed, the tracker sends its own.
         /// </summary>
-        private static bool CountGaze(IConnectedEyeTrackerFactory factory, SimulatedEyeTracker device, int samplesFed)
+        private static bool CountGaze(IConnectedEyeTrackerFactory factory, SimulatedEyeTracker device, int? samplesFed)
         {
             ValidationResultEventArgs result = null;
             Dispatcher uiDispatcher = null;
@@ -134,6 +142,11 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
             });
             uiThread.Start();
             Assert.True(validating.Wait(5000));
+
+            if (samplesFed.HasValue)
+            {
+                device.Settings.GazeFrequencyHz = 0;
+            }
 
             using (var tracker = factory.CreateConnectedEyeTracker(new EyeTrackerUrl(device.Url)))
             {
