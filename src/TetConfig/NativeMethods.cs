@@ -8,7 +8,7 @@ namespace Tobii.EyeX.Configuration.TetConfig
     using Common.EyeTrackerConnection;
     using DisplayHandling;
     using Tobii.EyeX.Config;
-    using Tobii.StreamEngine;
+    using Tobii.TetConfig;
 
     /// <summary>
     ///     The system's display configuration: the display devices and monitors of Windows by
@@ -59,7 +59,7 @@ namespace Tobii.EyeX.Configuration.TetConfig
         public bool MonitorIsRemovable(string monitorInstanceId)
         {
             // Only a monitor with the tracker built in cannot be taken away from it.
-            return monitorInstanceId != EyeTrackerSettings.Load().MonitorInstanceId;
+            return TetConfigLibrary.MonitorIsRemovable(monitorInstanceId);
         }
 
         public EyeX.Common.Mathematics.Size? TryGetMonitorSizeHint(string monitorInstanceId)
@@ -106,38 +106,41 @@ namespace Tobii.EyeX.Configuration.TetConfig
 
         public string GetMonitorThatContainsTracker(EyeTrackerUrl eyeTrackerUri)
         {
-            var tracker = SimulatedEyeTracker.At(eyeTrackerUri?.ToString());
-            return string.IsNullOrEmpty(tracker?.Settings.MonitorInstanceId) ? null : tracker.Settings.MonitorInstanceId;
+            return TetConfigLibrary.GetMonitorThatContainsTracker(eyeTrackerUri?.ToString());
         }
 
         public bool IsHawkMonitorConnected()
         {
-            return EyeTrackerSettings.Load().IntegratedMonitor;
+            return TetConfigLibrary.IsIntegratedMonitorConnected();
         }
 
         public void SetStandardMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, double leftLineRelativePosition, double rightLineRelativePosition, Tobii.StreamEngine.Net.DisplayArea displayArea)
         {
-            throw MappingStoreMissing(eyeTrackerUrl, monitorInstanceId);
+            StoreMapping(eyeTrackerUrl, monitorInstanceId);
         }
 
         public void SetStaticMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, uint monitorResolutionWidth, uint monitorResolutionHeight, AspectRatio aspectRatio, Tobii.StreamEngine.Net.DisplayArea displayArea)
         {
-            throw MappingStoreMissing(eyeTrackerUrl, monitorInstanceId);
+            StoreMapping(eyeTrackerUrl, monitorInstanceId);
         }
 
         public void SetAdvancedMapping(Uri eyeTrackerUrl, PhysicalMonitorInstanceId monitorInstanceId, MonitorOrientation orientation, AdvancedMappingParameters parameters, Tobii.StreamEngine.Net.DisplayArea displayArea)
         {
-            throw MappingStoreMissing(eyeTrackerUrl, monitorInstanceId);
+            StoreMapping(eyeTrackerUrl, monitorInstanceId);
         }
 
         /// <summary>
         ///     The mappings of the other versions are kept by the configuration library's own service
-        ///     alone, which this machine does not have; the live program stores its display setup in
-        ///     the interaction engine instead.
+        ///     alone; the live program stores its display setup in the interaction engine instead.
         /// </summary>
-        private static ConfigurationException MappingStoreMissing(Uri eyeTrackerUrl, string monitorInstanceId)
+        private static void StoreMapping(Uri eyeTrackerUrl, string monitorInstanceId)
         {
-            return new ConfigurationException(string.Format(CultureInfo.InvariantCulture, "The mapping of {0} to the monitor {1} cannot be stored: the configuration library's service is not installed", eyeTrackerUrl, monitorInstanceId));
+            if (TetConfigLibrary.TryStoreMapping(eyeTrackerUrl?.ToString(), monitorInstanceId))
+            {
+                return;
+            }
+
+            throw new ConfigurationException(string.Format(CultureInfo.InvariantCulture, "The mapping of {0} to the monitor {1} cannot be stored: the configuration library's service is not installed", eyeTrackerUrl, monitorInstanceId));
         }
 
         private static string FindDisplayDeviceName(string monitorInstanceId)

@@ -1,7 +1,9 @@
-// Stand-in for SharpDX.XInput (namespace SharpDX.XInput), which the package registry does not serve; no controller is ever connected.
+// Stand-in for SharpDX.XInput (namespace SharpDX.XInput), which the package registry does not serve: a controller slot
+// asks Windows' XInput (xinput1_4.dll) for its state; where that DLL is missing (not Windows), no controller is connected.
 namespace SharpDX.XInput
 {
     using System;
+    using System.Runtime.InteropServices;
 
     /// <summary>The four controller slots of XInput.</summary>
     public enum UserIndex
@@ -9,29 +11,13 @@ namespace SharpDX.XInput
         One = 0,
         Two = 1,
         Three = 2,
-        Four = 3,
-        Any = 255
+        Four = 3
     }
 
-    /// <summary>The buttons of a gamepad, as bits.</summary>
+    /// <summary>The buttons of a gamepad, as the bits XInput reports (the program reads only whether any is held).</summary>
     [Flags]
     public enum GamepadButtonFlags : short
     {
-        None = 0,
-        DPadUp = 1,
-        DPadDown = 2,
-        DPadLeft = 4,
-        DPadRight = 8,
-        Start = 16,
-        Back = 32,
-        LeftThumb = 64,
-        RightThumb = 128,
-        LeftShoulder = 256,
-        RightShoulder = 512,
-        A = 4096,
-        B = 8192,
-        X = 16384,
-        Y = -32768
     }
 
     /// <summary>The buttons held on a gamepad.</summary>
@@ -48,11 +34,12 @@ namespace SharpDX.XInput
     }
 
     /// <summary>
-    ///     A controller slot. Here no controller is ever connected, so reading its state fails as it does
-    ///     for an empty slot.
+    /// A controller slot. Reading the state of an empty slot fails.
     /// </summary>
     public class Controller
     {
+        private const int Success = 0;
+
         private readonly UserIndex _userIndex;
 
         public Controller(UserIndex userIndex)
@@ -60,11 +47,49 @@ namespace SharpDX.XInput
             _userIndex = userIndex;
         }
 
-        public bool IsConnected => false;
+        public bool IsConnected
+        {
+            get
+            {
+                try
+                {
+                    NativeState state;
+                    return XInputGetState((int)_userIndex, out state) == Success;
+                }
+                catch (DllNotFoundException)
+                {
+                    return false;
+                }
+            }
+        }
 
         public State GetState()
         {
-            throw new InvalidOperationException("No controller is connected at user index " + _userIndex + ".");
+            NativeState state;
+            var error = XInputGetState((int)_userIndex, out state);
+            if (error != Success)
+            {
+                throw new InvalidOperationException("No controller is connected at user index " + _userIndex + " (XInput error " + error + ").");
+            }
+
+            return new State { PacketNumber = state.PacketNumber, Gamepad = new Gamepad { Buttons = (GamepadButtonFlags)state.Buttons } };
+        }
+
+        [DllImport("xinput1_4.dll")]
+        private static extern int XInputGetState(int userIndex, out NativeState state);
+
+        /// <summary>The state as XInput writes it: the packet number, the buttons, the triggers and the thumb sticks.</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct NativeState
+        {
+            public int PacketNumber;
+            public short Buttons;
+            public byte LeftTrigger;
+            public byte RightTrigger;
+            public short LeftThumbX;
+            public short LeftThumbY;
+            public short RightThumbX;
+            public short RightThumbY;
         }
     }
 }

@@ -53,13 +53,8 @@ namespace Tobii.StreamEngine
                     return device;
                 }
 
-                if (url == null || url == TcpScheme || url == UsbScheme || !(url.StartsWith(TcpScheme, StringComparison.Ordinal) || url.StartsWith(UsbScheme, StringComparison.Ordinal)))
-                {
-                    return null;
-                }
-
-                var settings = EyeTrackerSettings.Load();
-                if (settings.Url != null && settings.Url != url)
+                var settings = NewSettingsAt(url);
+                if (settings == null)
                 {
                     return null;
                 }
@@ -69,6 +64,30 @@ namespace Tobii.StreamEngine
                 Reached.Add(device);
                 return device;
             }
+        }
+
+        /// <summary>
+        /// The settings of the tracker at the URL, without reaching it: those of the device if one was reached there,
+        /// else those a device there would start from; null when no tracker answers there.
+        /// </summary>
+        internal static EyeTrackerSettings SettingsAt(string url)
+        {
+            lock (Devices)
+            {
+                SimulatedEyeTracker device;
+                return url != null && Devices.TryGetValue(url, out device) ? device.Settings : NewSettingsAt(url);
+            }
+        }
+
+        private static EyeTrackerSettings NewSettingsAt(string url)
+        {
+            if (url == null || url == TcpScheme || url == UsbScheme || !(url.StartsWith(TcpScheme, StringComparison.Ordinal) || url.StartsWith(UsbScheme, StringComparison.Ordinal)))
+            {
+                return null;
+            }
+
+            var settings = EyeTrackerSettings.Load();
+            return settings.Url != null && settings.Url != url ? null : settings;
         }
 
         /// <summary>
