@@ -27,6 +27,7 @@ namespace Tobii.Interaction
         private const string CurrentProfileTrackedEyesPath = "eyeTracking.currentprofile.trackedeyes";
         private const string ConfigurationStatusPath = "eyeTracking.configurationStatus";
         private const string RevalidateSignal = "signal.configflow.revalidate";
+        private const string MappingsSignal = "signal.tracker.trackingSpaces.mappings.set";
 
         /// <summary>
         ///     The tracking space signals: each property of the bag written to the signal is stored under
@@ -34,7 +35,7 @@ namespace Tobii.Interaction
         /// </summary>
         private static readonly Dictionary<string, string> TrackingSpaceSignals = new Dictionary<string, string>
         {
-            { "signal.tracker.trackingSpaces.mappings.set", "component.tracker.trackingSpaces.mappings" },
+            { MappingsSignal, "component.tracker.trackingSpaces.mappings" },
             { "signal.tracker.trackingSpaces.spaces.set", "component.trackingSpaces.spaces" },
             { "signal.tracker.trackingSpaces.geometries.set", "component.trackingSpaces.geometries" }
         };
@@ -80,6 +81,7 @@ namespace Tobii.Interaction
             lock (_lock)
             {
                 _states = ReadStates(_statesFile);
+                KeepCurrentTrackedEyes();
             }
 
             ChangeConnectionState(ConnectionState.Connected);
@@ -103,6 +105,12 @@ namespace Tobii.Interaction
                 }
 
                 var values = _states.Where(s => IsAtOrBelow(s.Key, statePath)).ToDictionary(s => s.Key, s => s.Value);
+                if (IsAtOrBelow(ProfilesPath, statePath))
+                {
+                    // The engine always holds the profile list: with none stored, an empty one.
+                    values[ProfilesPath] = string.Empty;
+                }
+
                 return new StateBag(statePath, values);
             }
         }
@@ -182,6 +190,7 @@ namespace Tobii.Interaction
                 _states[CurrentProfileNamePath] = profileName;
                 _states[CurrentProfileTrackedEyesPath] =
                     _states.TryGetValue(ProfilePath(profileName, "trackedeyes"), out trackedEyes) ? trackedEyes : TrackedEyes.Both.ToString();
+                Revalidate();
                 return ResultCode.Ok;
             }));
         }
@@ -204,6 +213,7 @@ namespace Tobii.Interaction
                 _states[ProfilePath(profileName, "calibration.timestamp")] = timestamp;
                 _states[ProfilePath(profileName, "calibration.points")] = numberOfCalibrationPoints.ToString(CultureInfo.InvariantCulture);
                 _states[ProfilePath(profileName, "calibration.data")] = Convert.ToBase64String(calibrationData);
+                Revalidate();
                 return ResultCode.Ok;
             }));
         }
@@ -254,16 +264,40 @@ namespace Tobii.Interaction
                     Store("{" + property.Name + "}." + componentPath, property.Value);
                 }
 
+                if (statePath == MappingsSignal)
+                {
+                    Revalidate();
+                }
+
                 return ResultCode.Ok;
             }
 
             Store(statePath, value);
             if (statePath == RevalidateSignal && true.Equals(value))
             {
-                _states[ConfigurationStatusPath] = Validate().ToString();
+                Revalidate();
             }
 
             return ResultCode.Ok;
+        }
+
+        /// <summary>The tracked eyes seeded as the current profile's are that profile's own.</summary>
+        private void KeepCurrentTrackedEyes()
+        {
+            string profileName;
+            string trackedEyes;
+            if (_states.TryGetValue(CurrentProfileNamePath, out profileName)
+                && _states.TryGetValue(CurrentProfileTrackedEyesPath, out trackedEyes)
+                && !_states.ContainsKey(ProfilePath(profileName, "trackedeyes")))
+            {
+                _states[ProfilePath(profileName, "trackedeyes")] = trackedEyes;
+            }
+        }
+
+        /// <summary>Works the configuration status out again from the states.</summary>
+        private void Revalidate()
+        {
+            _states[ConfigurationStatusPath] = Validate().ToString();
         }
 
         /// <summary>Replaces the state at the path and below it with the value, a bag spread over its children.</summary>

@@ -59,12 +59,22 @@ namespace Tobii.EyeX.Configuration.Tests.InteractionEngine
             }
         }
 
+        [Fact]
+        public void A_first_user_with_no_profiles_gets_a_new_profile_configuration_with_an_empty_profile_list()
+        {
+            using (var engine = EngineStatesFile.SeededWithout("eyeTracking.profiles", "eyeTracking.currentprofile"))
+            {
+                var calibration = Resolver(engine).GetCalibrationConfiguration(CalibrationType.NewProfile);
+
+                Assert.Empty(calibration.Profiles);
+            }
+        }
+
         [Theory]
         [InlineData("calibration", "eyeTracking.screenBounds")]
         [InlineData("calibration", "eyeTracking.displaySize")]
         [InlineData("calibration", "eyeTracking.info.generation")]
         [InlineData("calibration", "eyeTracking.info.integrationtype")]
-        [InlineData("calibration", "eyeTracking.profiles")]
         [InlineData("calibration", "eyeTracking.currentprofile.name")]
         [InlineData("positioning", "eyeTracking.screenBounds")]
         [InlineData("positioning", "eyeTracking.currentprofile.name")]
