@@ -44,7 +44,8 @@ namespace Tobii.EyeX.Configuration
             }
 
             FlowType flowType;
-            if (!char.IsLetter(args[0], 0) || !Enum.TryParse(args[0], true, out flowType) || !Enum.IsDefined(typeof(FlowType), flowType))
+            // One name only: Enum.TryParse would join "Calibrate,SetupDisplay" into another flow type.
+            if (!char.IsLetter(args[0], 0) || args[0].Contains(",") || !Enum.TryParse(args[0], true, out flowType) || !Enum.IsDefined(typeof(FlowType), flowType))
             {
                 throw new ArgumentException("Unknown flow type: " + args[0]);
             }
@@ -58,22 +59,38 @@ namespace Tobii.EyeX.Configuration
                 }
 
                 var value = args[i + 1];
-                switch (args[i].ToLowerInvariant())
+                try
                 {
-                    case "--eyetracker":
-                        configuration.EyeTrackerUrl = new EyeTrackerUrl(value);
-                        break;
-                    case "--samples":
-                        configuration.HardwareTestRequiredSamples = ParseCount(value);
-                        break;
-                    case "--sampletime":
-                        configuration.HardwareTestSampleTimeSeconds = ParseCount(value);
-                        break;
-                    case "--timeout":
-                        configuration.HardwareTestTimeoutSeconds = ParseCount(value);
-                        break;
-                    default:
-                        throw new ArgumentException("Unknown option: " + args[i]);
+                    switch (args[i].ToLowerInvariant())
+                    {
+                        case "--eyetracker":
+                            if (value.Length == 0)
+                            {
+                                throw new ArgumentException("The option " + args[i] + " has an empty address.");
+                            }
+
+                            configuration.EyeTrackerUrl = new EyeTrackerUrl(value);
+                            break;
+                        case "--samples":
+                            configuration.HardwareTestRequiredSamples = ParseCount(value);
+                            break;
+                        case "--sampletime":
+                            configuration.HardwareTestSampleTimeSeconds = ParseCount(value);
+                            break;
+                        case "--timeout":
+                            configuration.HardwareTestTimeoutSeconds = ParseCount(value);
+                            break;
+                        default:
+                            throw new ArgumentException("Unknown option: " + args[i]);
+                    }
+                }
+                catch (FormatException exception)
+                {
+                    throw new ArgumentException("The option " + args[i] + " has an invalid value: " + value, exception);
+                }
+                catch (OverflowException exception)
+                {
+                    throw new ArgumentException("The option " + args[i] + " has an invalid value: " + value, exception);
                 }
             }
 

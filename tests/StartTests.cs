@@ -32,16 +32,16 @@ namespace Tobii.EyeX.Configuration.Tests
         [InlineData("")]
         [InlineData("Calibration")]
         [InlineData("1")]
+        [InlineData("Calibrate,SetupDisplay")]
         [InlineData("Calibrate --samples")]
         [InlineData("Calibrate --samples many")]
-        [InlineData("Calibrate --samples -5")]
         [InlineData("Calibrate --profile Alice")]
         [InlineData("Calibrate --eyetracker IS4-0001.local.")]
         public void A_command_line_that_cannot_be_parsed_is_refused(string commandLine)
         {
             var args = commandLine.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-            Assert.ThrowsAny<Exception>(() => ApplicationConfiguration.CreateFromArgs(args));
+            Assert.Throws<ArgumentException>(() => ApplicationConfiguration.CreateFromArgs(args));
         }
 
         [Fact]

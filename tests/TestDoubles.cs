@@ -1,3 +1,7 @@
+// The tests share process-wide state (the tracker settings file's variable, the local application data folder, the
+// exit code) that some of them set and others read, so no two tests run at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tobii.EyeX.Configuration.Tests
 {
     using System;

@@ -113,26 +113,6 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Forgets every device, so the next <see cref="At"/> starts from the settings again.
-        /// </summary>
-        public static void Reset()
-        {
-            lock (Devices)
-            {
-                Devices.Clear();
-                Reached.Clear();
-            }
-        }
-
-        /// <summary>
-        ///     The calibration data the tracker uses now (null before any was computed or applied).
-        /// </summary>
-        public byte[] Calibration
-        {
-            get { lock (_lock) { return _calibration; } }
-        }
-
-        /// <summary>
         ///     The tracker takes one gaze sample: it goes to every open connection that tracks.
         /// </summary>
         public void Feed(tobii_gaze_data_t sample)

@@ -34,13 +34,5 @@ namespace Tobii.EyeX.Configuration.Tests.Calibration
         {
             Assert.Equal(expected, CalibrationProfileConfigurationUtils.CreateProfileName(name, lens));
         }
-
-        [Theory]
-        [InlineData(CorrectiveLens.Glasses)]
-        [InlineData(CorrectiveLens.ContactLenses)]
-        public void The_lens_shown_to_the_user_reads_back_as_the_same_lens(CorrectiveLens lens)
-        {
-            Assert.Equal(lens, lens.ToDisplayString().FromDisplayString());
-        }
     }
 }

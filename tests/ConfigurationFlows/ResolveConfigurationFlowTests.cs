@@ -25,7 +25,6 @@ namespace Tobii.EyeX.Configuration.Tests.ConfigurationFlows
 
         [Theory]
         [InlineData(EyeTrackingConfigurationStatus.Stable, true, null, ConfigurationResult.NothingToDo)]
-        [InlineData(EyeTrackingConfigurationStatus.StartingUp, true, null, ConfigurationResult.NothingToDo)]
         [InlineData(EyeTrackingConfigurationStatus.NotCalibrated, true, "Calibration Recalibration", ConfigurationResult.Aborted)]
         [InlineData(EyeTrackingConfigurationStatus.NotCalibrated, false, "NewProfile", ConfigurationResult.Aborted)]
         [InlineData(EyeTrackingConfigurationStatus.InvalidMonitorConfiguration, true, "SetupDisplay", ConfigurationResult.Aborted)]

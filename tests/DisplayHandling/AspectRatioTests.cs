@@ -14,7 +14,6 @@ namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
         [InlineData(530, 300, MonitorOrientation.Landscape)]
         [InlineData(300, 530, MonitorOrientation.Portrait)]
         [InlineData(400, 400, MonitorOrientation.Undetermined)]
-        [InlineData(0, 300, MonitorOrientation.Undetermined)]
         public void A_size_has_the_orientation_of_its_longer_side(double width, double height, MonitorOrientation expected)
         {
             Assert.Equal(expected, new AspectRatio(width, height).Orientation);

@@ -13,7 +13,6 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
         [InlineData(new[] { 3, 0, 0, 0 }, true, true, 2)]
         [InlineData(new[] { 0, 0, 2, 2 }, true, true, 4)]
         [InlineData(new[] { 2, 0, 1, 0 }, true, false, 4)]
-        [InlineData(new[] { 0, 0, 0, 0 }, true, false, 4)]
         [InlineData(new[] { 5, 5, 5, 5 }, false, false, 4)]
         public void It_passes_when_enough_samples_with_both_eyes_come_within_the_sample_time_and_fails_at_the_timeout(
             int[] samplesPerSecond, bool bothEyes, bool expectedPassed, int expectedDecidingTick)

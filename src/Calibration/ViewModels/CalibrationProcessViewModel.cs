@@ -630,7 +630,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         {
             get
             {
-                // Improving an existing calibration only applies to ContinueWithGuest and is
+                // Improving an existing calibration only applies to Recalibration and is
                 // skipped for the G5 and IS3 generations.
                 return CalibrationType == CalibrationType.Recalibration
                        && _deviceInfo.generation != "G5"

@@ -384,8 +384,8 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 
         private void UpdateCanMoveForward(EyesPositionStatus eyePositionStatus)
         {
-            // AlwaysClosable allows moving on in any state. ClosedIfValidEyePosition allows it
-            // only while the accepted status is Valid. ClosableByUser never sets it.
+            // ClosableByUser allows moving on in any state. ClosedIfValidEyePosition allows it
+            // only while the accepted status is Valid.
             CanMoveForward = EyePositioningCloseStrategy == EyePositioningCloseStrategy.ClosableByUser ||
                 (EyePositioningCloseStrategy == EyePositioningCloseStrategy.ClosedIfValidEyePosition && eyePositionStatus == EyesPositionStatus.Valid);
         }
