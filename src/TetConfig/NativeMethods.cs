@@ -20,6 +20,7 @@ namespace Tobii.EyeX.Configuration.TetConfig
         private const int EnumCurrentSettings = -1;
         private const int HorizontalSizeMillimeters = 4;
         private const int VerticalSizeMillimeters = 6;
+        private const int DisplayDeviceAttachedToDesktop = 0x1;
 
         public PixelRect GetDisplayDeviceBounds(string monitorInstanceId)
         {
@@ -29,8 +30,18 @@ namespace Tobii.EyeX.Configuration.TetConfig
 
         public string GetDisplayDeviceName(int index)
         {
+            // The index counts only the display devices attached to the desktop; an output that is
+            // not would become a display device with no monitor.
             var device = NewDisplayDevice();
-            return EnumDisplayDevices(null, (uint)index, ref device, 0) ? device.DeviceName : null;
+            for (uint i = 0; EnumDisplayDevices(null, i, ref device, 0); i++)
+            {
+                if ((device.StateFlags & DisplayDeviceAttachedToDesktop) != 0 && index-- == 0)
+                {
+                    return device.DeviceName;
+                }
+            }
+
+            return null;
         }
 
         public string GetMonitorDeviceName(string displayDeviceName, int index)

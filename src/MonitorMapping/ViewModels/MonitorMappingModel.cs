@@ -141,7 +141,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.ViewModels
             MonitorMappingViewModel.PersistedMonitorInstanceId = _persistedPhysicalMonitorInstanceId;
             MonitorMappingViewModel.EyeTrackerUri = _eyeTrackerUri;
             // The intro is shown only when no monitor was mapped before.
-            MonitorMappingViewModel.ScreenPlaneSetupViewModel.ShowIntro = _persistedPhysicalMonitorInstanceId == null;
+            MonitorMappingViewModel.ScreenPlaneSetupViewModel.ShowIntro = string.IsNullOrEmpty(_persistedPhysicalMonitorInstanceId);
         }
 
         private void RaiseCloseWindow()

@@ -308,14 +308,54 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
                 return;
             }
 
+            // The tracker's picture gives it its height; from here on the lines and the tracker
+            // follow the view model's positions and the control's width.
+            EyeTrackerRectangle.Children.Add(CreateTrackerPicture(false));
+            Model.PropertyChanged += PositionHorizontally;
+            Unloaded += (o, args) => Model.PropertyChanged -= PositionHorizontally;
+            SizeChanged += PositionHorizontally;
+            PositionHorizontally(this, EventArgs.Empty);
+
             if (Model.ShowIntro)
             {
+                FlatEyeTrackerOnScreen.Children.Add(CreateTrackerPicture(true));
                 RunPageLoadAnimations();
             }
             else
             {
+                // Without the intro the tracker stands in its place from the start.
+                EyeTrackerRectangle.Opacity = 1;
                 PositionTrackerAndRunPageLoadAnimations();
             }
+        }
+
+        /// <summary>
+        /// The picture of the tracker model that the view model chooses; on the intro's screen the
+        /// model's on-screen picture where there is one.
+        /// </summary>
+        private UIElement CreateTrackerPicture(bool onScreen)
+        {
+            switch (Model.DisplayedEyeTrackerModel)
+            {
+                case EyeTrackerModel.G6Large:
+                    return new G6LargeController();
+                case EyeTrackerModel.EyeMobilePlus:
+                    return onScreen ? (UIElement) new EyeMobilePlusOnScreen() : new EyeMobilePlus();
+                default:
+                    return new EyeXController();
+            }
+        }
+
+        /// <summary>
+        /// Centres each line handle on its line's x and places the tracker at the view model's left
+        /// and width, in pixels of the current width.
+        /// </summary>
+        private void PositionHorizontally(object sender, EventArgs e)
+        {
+            LeftLine.SetValue(Canvas.LeftProperty, LeftLineX - LeftLine.ActualWidth/2);
+            RightLine.SetValue(Canvas.LeftProperty, RightLineX - RightLine.ActualWidth/2);
+            EyeTrackerRectangle.SetValue(Canvas.LeftProperty, XToPixels(Model.TrackerLeft));
+            EyeTrackerRectangle.SetValue(WidthProperty, XToPixels(Model.TrackerWidth));
         }
 
         private void PositionTrackerAndRunPageLoadAnimations()
