@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System.Globalization;
 
     /// <summary>
-    ///     The units an angle is shown in.
+    /// The units an angle is shown in.
     /// </summary>
     public enum AngleUnit
     {
@@ -13,7 +13,7 @@ namespace Tobii.EyeX.Configuration.Common
     }
 
     /// <summary>
-    ///     An angle; compared by value.
+    /// An angle; compared by value.
     /// </summary>
     public sealed class Angle : IEquatable<Angle>
     {

@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System.Windows;
 
     /// <summary>
-    ///     Runs actions on the application's dispatcher, the thread that owns the windows.
+    /// Runs actions on the application's dispatcher, the thread that owns the windows.
     /// </summary>
     public class ApplicationDispatcherInvoker : IInvoker
     {

@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common
 {
     /// <summary>
-    ///     Creates <see cref="LocalizableBackgroundWorker"/>s.
+    /// Creates <see cref="LocalizableBackgroundWorker"/>s.
     /// </summary>
     public class BackgroundWorkerFactory : IBackgroundWorkerFactory
     {

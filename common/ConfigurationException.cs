@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System;
 
     /// <summary>
-    ///     A configuration call of the system (display queries, stored mappings) failed.
+    /// A configuration call of the system (display queries, stored mappings) failed.
     /// </summary>
     public class ConfigurationException : Exception
     {

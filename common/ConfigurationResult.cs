@@ -1,8 +1,8 @@
 namespace Tobii.EyeX.Configuration.Common
 {
     /// <summary>
-    ///     The result of a configuration flow, which is also the program's exit code.
-    ///     1 is kept for arguments that cannot be parsed (App.Main).
+    /// The result of a configuration flow, which is also the program's exit code.
+    /// 1 is kept for arguments that cannot be parsed (App.Main).
     /// </summary>
     public enum ConfigurationResult
     {

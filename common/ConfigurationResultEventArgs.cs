@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System;
 
     /// <summary>
-    ///     Carries the result of a finished configuration flow.
+    /// Carries the result of a finished configuration flow.
     /// </summary>
     public class ConfigurationResultEventArgs : EventArgs
     {

@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Configuration.Common
     using Microsoft.Win32;
 
     /// <summary>
-    ///     What the open and save dialogs share: they start in the folder of the default file, with
-    ///     its name filled in.
+    /// What the open and save dialogs share: they start in the folder of the default file, with
+    /// its name filled in.
     /// </summary>
     internal static class FileDialogs
     {

@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System;
 
     /// <summary>
-    ///     Event arguments that carry one value.
+    /// Event arguments that carry one value.
     /// </summary>
     public class GenericEventArgs<T> : EventArgs
     {

@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Configuration.Common
     using System.ComponentModel;
 
     /// <summary>
-    ///     Runs work on a background thread and reports its end, like
-    ///     <see cref="System.ComponentModel.BackgroundWorker"/>.
+    /// Runs work on a background thread and reports its end, like
+    /// <see cref="System.ComponentModel.BackgroundWorker"/>.
     /// </summary>
     public interface IBackgroundWorker : IDisposable
     {

@@ -1,12 +1,12 @@
 namespace Tobii.EyeX.Configuration.Common
 {
     /// <summary>
-    ///     Asks the user for a file.
+    /// Asks the user for a file.
     /// </summary>
     public interface IFileDialog
     {
         /// <summary>
-        ///     Shows the dialog, starting at <paramref name="defaultFile"/> (may be empty).
+        /// Shows the dialog, starting at <paramref name="defaultFile"/> (may be empty).
         /// </summary>
         /// <param name="defaultExtension">The extension added to a name typed without one, e.g. ".xml".</param>
         /// <param name="filter">The file types offered, e.g. "XML Files (*.xml)|*.xml".</param>

@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System;
 
     /// <summary>
-    ///     Runs actions on the user interface's thread.
+    /// Runs actions on the user interface's thread.
     /// </summary>
     public interface IInvoker
     {

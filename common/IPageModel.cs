@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System;
 
     /// <summary>
-    ///     The model of one page of a <see cref="PageFlow"/>.
+    /// The model of one page of a <see cref="PageFlow"/>.
     /// </summary>
     public interface IPageModel
     {

@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common
     using System.Globalization;
 
     /// <summary>
-    ///     The units a length is shown in.
+    /// The units a length is shown in.
     /// </summary>
     public enum LengthUnit
     {
@@ -14,7 +14,7 @@ namespace Tobii.EyeX.Configuration.Common
     }
 
     /// <summary>
-    ///     A length; compared by value.
+    /// A length; compared by value.
     /// </summary>
     public sealed class Length : IEquatable<Length>
     {

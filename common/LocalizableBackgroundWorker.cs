@@ -5,9 +5,9 @@ namespace Tobii.EyeX.Configuration.Common
     using System.Threading;
 
     /// <summary>
-    ///     A <see cref="BackgroundWorker"/> whose work runs with the culture and UI culture of the
-    ///     thread that called <see cref="RunWorkerAsync"/>. The end is reported as the framework's
-    ///     worker reports it: on the starting thread's synchronization context, if it has one.
+    /// A <see cref="BackgroundWorker"/> whose work runs with the culture and UI culture of the
+    /// thread that called <see cref="RunWorkerAsync"/>. The end is reported as the framework's
+    /// worker reports it: on the starting thread's synchronization context, if it has one.
     /// </summary>
     public class LocalizableBackgroundWorker : IBackgroundWorker
     {

@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common
 {
     /// <summary>
-    ///     Asks for an existing file to read, with the system's open dialog.
+    /// Asks for an existing file to read, with the system's open dialog.
     /// </summary>
     public class OpenFileDialog : IFileDialog
     {

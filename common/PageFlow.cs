@@ -4,11 +4,11 @@ namespace Tobii.EyeX.Configuration.Common
     using Tobii.EyeX.Common;
 
     /// <summary>
-    ///     A wizard: an ordered set of page models, one of them current. Entering a page runs the
-    ///     flow's initialization actions for it and then the page's <see cref="IPageModel.Run"/>;
-    ///     leaving a page asks the page to <see cref="IPageModel.Close"/> and then runs the flow's
-    ///     closing actions for it. Pages are found by their <see cref="PageType"/>, so the set of
-    ///     pages may change while the flow runs.
+    /// A wizard: an ordered set of page models, one of them current. Entering a page runs the
+    /// flow's initialization actions for it and then the page's <see cref="IPageModel.Run"/>;
+    /// leaving a page asks the page to <see cref="IPageModel.Close"/> and then runs the flow's
+    /// closing actions for it. Pages are found by their <see cref="PageType"/>, so the set of
+    /// pages may change while the flow runs.
     /// </summary>
     public abstract class PageFlow : DisposableBase
     {
@@ -71,7 +71,7 @@ namespace Tobii.EyeX.Configuration.Common
         }
 
         /// <summary>
-        ///     Leaves the current page and enters the one after it.
+        /// Leaves the current page and enters the one after it.
         /// </summary>
         /// <returns>False when the current page stays open or there is no page after it.</returns>
         protected bool GoToNextPage()
@@ -93,7 +93,7 @@ namespace Tobii.EyeX.Configuration.Common
         }
 
         /// <summary>
-        ///     Leaves the current page without entering another.
+        /// Leaves the current page without entering another.
         /// </summary>
         /// <returns>False when the page stays open.</returns>
         protected bool CloseCurrentPage()

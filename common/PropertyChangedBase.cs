@@ -8,15 +8,15 @@ namespace Tobii.EyeX.Configuration.Common
     using Tobii.EyeX.Common;
 
     /// <summary>
-    ///     Base of the view models: raises <see cref="PropertyChanged"/> for a property named by an
-    ///     expression or by the caller, and follows the dispose pattern.
+    /// Base of the view models: raises <see cref="PropertyChanged"/> for a property named by an
+    /// expression or by the caller, and follows the dispose pattern.
     /// </summary>
     public abstract class PropertyChangedBase : DisposableBase, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
-        ///     Gets the name of the member that the expression reads, e.g. "Name" for <c>() => Name</c>.
+        /// Gets the name of the member that the expression reads, e.g. "Name" for <c>() => Name</c>.
         /// </summary>
         protected static string GetPropertyName<T>(Expression<Func<T>> property)
         {
@@ -31,7 +31,7 @@ namespace Tobii.EyeX.Configuration.Common
         }
 
         /// <summary>
-        ///     Raises <see cref="PropertyChanged"/> for the property that the expression reads.
+        /// Raises <see cref="PropertyChanged"/> for the property that the expression reads.
         /// </summary>
         protected void NotifyPropertyChanged<T>(Expression<Func<T>> property)
         {
@@ -39,7 +39,7 @@ namespace Tobii.EyeX.Configuration.Common
         }
 
         /// <summary>
-        ///     Raises <see cref="PropertyChanged"/> for the named property.
+        /// Raises <see cref="PropertyChanged"/> for the named property.
         /// </summary>
         protected void NotifyPropertyChanged(string propertyName)
         {
@@ -47,7 +47,7 @@ namespace Tobii.EyeX.Configuration.Common
         }
 
         /// <summary>
-        ///     Sets the field and raises <see cref="PropertyChanged"/> when the value changed.
+        /// Sets the field and raises <see cref="PropertyChanged"/> when the value changed.
         /// </summary>
         /// <returns>True when the value changed.</returns>
         protected bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)

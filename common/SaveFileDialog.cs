@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common
 {
     /// <summary>
-    ///     Asks for a file to write, with the system's save dialog; it asks before replacing a file.
+    /// Asks for a file to write, with the system's save dialog; it asks before replacing a file.
     /// </summary>
     public class SaveFileDialog : IFileDialog
     {

@@ -5,10 +5,10 @@ namespace Tobii.EyeX.Configuration.Common
     using Tobii.Common.Logging;
 
     /// <summary>
-    ///     Lets one process of a kind run at a time. The first process that registers under a name
-    ///     owns a named mutex and waits on a named event; a later process with the same name finds
-    ///     the mutex taken, sets the event and is told not to run. The first process then raises
-    ///     <see cref="ExistingInstanceWasSignaledFromAnotherProcess"/> on its waiting thread.
+    /// Lets one process of a kind run at a time. The first process that registers under a name
+    /// owns a named mutex and waits on a named event; a later process with the same name finds
+    /// the mutex taken, sets the event and is told not to run. The first process then raises
+    /// <see cref="ExistingInstanceWasSignaledFromAnotherProcess"/> on its waiting thread.
     /// </summary>
     public sealed class SingleInstanceGuard : IDisposable
     {
@@ -27,8 +27,8 @@ namespace Tobii.EyeX.Configuration.Common
         private bool _isDisposed;
 
         /// <summary>
-        ///     Creates a guard for the given name; nothing is registered until
-        ///     <see cref="TryRegisterNewInstance"/> is called.
+        /// Creates a guard for the given name; nothing is registered until
+        /// <see cref="TryRegisterNewInstance"/> is called.
         /// </summary>
         /// <param name="name">The name shared by every process of the kind, e.g. a GUID string.</param>
         public SingleInstanceGuard(string name)
@@ -43,17 +43,17 @@ namespace Tobii.EyeX.Configuration.Common
         }
 
         /// <summary>
-        ///     Raised in the first process, on a thread of its own, each time another process with
-        ///     the same name tried to register.
+        /// Raised in the first process, on a thread of its own, each time another process with
+        /// the same name tried to register.
         /// </summary>
         public event EventHandler ExistingInstanceWasSignaledFromAnotherProcess;
 
         /// <summary>
-        ///     Registers this process as the one instance of its kind.
+        /// Registers this process as the one instance of its kind.
         /// </summary>
         /// <returns>
-        ///     True when no other instance was registered; false when one was, in which case that
-        ///     instance has been signalled.
+        /// True when no other instance was registered; false when one was, in which case that
+        /// instance has been signalled.
         /// </returns>
         public bool TryRegisterNewInstance()
         {

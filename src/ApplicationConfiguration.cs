@@ -6,9 +6,9 @@ namespace Tobii.EyeX.Configuration
     using ConfigurationFlows;
 
     /// <summary>
-    ///     What the command line asks for: the flow to run, the eye tracker it must run on and the
-    ///     hardware test's numbers.
-    ///     Form: <c>FLOWTYPE [--eyetracker URL] [--samples N] [--sampletime SECONDS] [--timeout SECONDS]</c>.
+    /// What the command line asks for: the flow to run, the eye tracker it must run on and the
+    /// hardware test's numbers.
+    /// Form: <c>FLOWTYPE [--eyetracker URL] [--samples N] [--sampletime SECONDS] [--timeout SECONDS]</c>.
     /// </summary>
     public class ApplicationConfiguration
     {
@@ -33,7 +33,7 @@ namespace Tobii.EyeX.Configuration
         public int HardwareTestTimeoutSeconds { get; private set; }
 
         /// <summary>
-        ///     Parses the command line.
+        /// Parses the command line.
         /// </summary>
         /// <exception cref="ArgumentException">The arguments do not have the form above.</exception>
         public static ApplicationConfiguration CreateFromArgs(string[] args)

@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration
     using EyeTrackerConnection;
 
     /// <summary>
-    ///     Hands the program's licence key (<see cref="PayPerUseKeyProvider.OemSoftwareKey"/>) to the trackers it opens.
+    /// Hands the program's licence key (<see cref="PayPerUseKeyProvider.OemSoftwareKey"/>) to the trackers it opens.
     /// </summary>
     public class ConfigurationLicenseKeyProvider : ILicenseKeyProvider
     {

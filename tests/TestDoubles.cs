@@ -40,7 +40,7 @@ namespace Tobii.EyeX.Configuration.Tests
     }
 
     /// <summary>
-    ///     A timer whose ticks the test raises.
+    /// A timer whose ticks the test raises.
     /// </summary>
     internal sealed class ManualTimer : ITimer
     {

@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
     using System.Globalization;
 
     /// <summary>
-    ///     The aspect ratio (width / height) of a monitor or a size, with its orientation.
+    /// The aspect ratio (width / height) of a monitor or a size, with its orientation.
     /// </summary>
     public sealed class AspectRatio
     {
@@ -33,8 +33,8 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
         public MonitorOrientation Orientation { get; }
 
         /// <summary>
-        ///     Whether both have the same ratio within the tolerance; a portrait and a landscape
-        ///     ratio differ (16:9 is not 9:16).
+        /// Whether both have the same ratio within the tolerance; a portrait and a landscape
+        /// ratio differ (16:9 is not 9:16).
         /// </summary>
         public bool IsSameAspectRatio(AspectRatio other, double tolerance)
         {
@@ -42,8 +42,8 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
         }
 
         /// <summary>
-        ///     Whether both have the same ratio within <see cref="DefaultTolerance"/> once turned the
-        ///     same way round, so a rotated monitor matches its native resolution.
+        /// Whether both have the same ratio within <see cref="DefaultTolerance"/> once turned the
+        /// same way round, so a rotated monitor matches its native resolution.
         /// </summary>
         public bool IsSameIgnoreOrientation(AspectRatio other)
         {
@@ -51,8 +51,8 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
         }
 
         /// <summary>
-        ///     Whether both have the same ratio within the tolerance once turned the same way round
-        ///     (long side over short side), so 16:9 matches 9:16.
+        /// Whether both have the same ratio within the tolerance once turned the same way round
+        /// (long side over short side), so 16:9 matches 9:16.
         /// </summary>
         public bool IsSameIgnoreOrientation(AspectRatio other, double tolerance)
         {

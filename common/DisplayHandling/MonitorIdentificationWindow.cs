@@ -7,8 +7,8 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
     using System.Windows.Threading;
 
     /// <summary>
-    ///     A borderless window that shows a display's name in large letters over that display, so the
-    ///     user can tell which display is which. It closes by itself after a few seconds, or on a click.
+    /// A borderless window that shows a display's name in large letters over that display, so the
+    /// user can tell which display is which. It closes by itself after a few seconds, or on a click.
     /// </summary>
     public class MonitorIdentificationWindow : Window
     {
@@ -50,7 +50,7 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
         }
 
         /// <summary>
-        ///     Shows the display's name over the display with the given bounds, in device-independent units.
+        /// Shows the display's name over the display with the given bounds, in device-independent units.
         /// </summary>
         public static void Display(string presentationName, Rect diuBounds)
         {

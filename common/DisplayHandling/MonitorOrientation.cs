@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common.DisplayHandling
 {
     /// <summary>
-    ///     Which way round a monitor (or a size) is.
+    /// Which way round a monitor (or a size) is.
     /// </summary>
     public enum MonitorOrientation
     {

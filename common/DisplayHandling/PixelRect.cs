@@ -6,7 +6,7 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
     using Tobii.EyeX.Common.Mathematics;
 
     /// <summary>
-    ///     A rectangle in physical screen pixels, such as a monitor's bounds on the virtual screen.
+    /// A rectangle in physical screen pixels, such as a monitor's bounds on the virtual screen.
     /// </summary>
     public struct PixelRect
     {
@@ -47,7 +47,7 @@ namespace Tobii.EyeX.Configuration.Common.DisplayHandling
         }
 
         /// <summary>
-        ///     The rectangle in the device-independent units of the visual's display (1/96 inch).
+        /// The rectangle in the device-independent units of the visual's display (1/96 inch).
         /// </summary>
         public Rect ToDiuRect(Visual visual)
         {

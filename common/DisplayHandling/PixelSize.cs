@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common.DisplayHandling
 {
     /// <summary>
-    ///     A size in physical screen pixels, such as a monitor's native resolution.
+    /// A size in physical screen pixels, such as a monitor's native resolution.
     /// </summary>
     public struct PixelSize
     {

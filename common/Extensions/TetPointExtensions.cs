@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Configuration.Common.Extensions
     using WindowsPoint3D = System.Windows.Media.Media3D.Point3D;
 
     /// <summary>
-    ///     Conversions between the tracker library's points and WPF's 3-D points, so display-area
-    ///     corners can be moved with WPF's vector maths. Both are in millimetres.
+    /// Conversions between the tracker library's points and WPF's 3-D points, so display-area
+    /// corners can be moved with WPF's vector maths. Both are in millimetres.
     /// </summary>
     public static class TetPointExtensions
     {

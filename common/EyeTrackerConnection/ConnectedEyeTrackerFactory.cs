@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
     using Tobii.StreamEngine;
 
     /// <summary>
-    ///     Opens the tracker at a URL through the stream library's API context, handing on the licence keys.
+    /// Opens the tracker at a URL through the stream library's API context, handing on the licence keys.
     /// </summary>
     public class ConnectedEyeTrackerFactory : IConnectedEyeTrackerFactory
     {

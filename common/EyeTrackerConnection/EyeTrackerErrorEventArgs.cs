@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
     using Tobii.StreamEngine;
 
     /// <summary>
-    ///     A connected eye tracker failed while it was sending data.
+    /// A connected eye tracker failed while it was sending data.
     /// </summary>
     public class EyeTrackerErrorEventArgs : EventArgs
     {

@@ -132,9 +132,6 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
         }
 
         /// <summary>
-        /// Same rule as Equals(object): both the string and the USB flag must match.
-        /// </summary>
-        /// <summary>
         /// Same rule as Equals; two nulls are equal.
         /// </summary>
         public static bool operator ==(EyeTrackerUrl left, EyeTrackerUrl right)
@@ -147,6 +144,9 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
             return !(left == right);
         }
 
+        /// <summary>
+        /// Same rule as Equals(object): both the string and the USB flag must match.
+        /// </summary>
         public bool Equals(EyeTrackerUrl eyeTrackerUri)
         {
             if (eyeTrackerUri == null)

@@ -5,7 +5,7 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
     using Tobii.StreamEngine.Net;
 
     /// <summary>
-    ///     An open eye tracker. Every call throws <see cref="TobiiApiException"/> when the tracker refuses it.
+    /// An open eye tracker. Every call throws <see cref="TobiiApiException"/> when the tracker refuses it.
     /// </summary>
     public interface IConnectedEyeTracker : IDisposable
     {

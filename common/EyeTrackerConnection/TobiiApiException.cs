@@ -5,7 +5,7 @@ namespace Tobii.EyeX.Configuration.Common.EyeTrackerConnection
     using Tobii.StreamEngine;
 
     /// <summary>
-    ///     A call of the eye tracker failed; <see cref="ResultCode"/> is the stream library's error.
+    /// A call of the eye tracker failed; <see cref="ResultCode"/> is the stream library's error.
     /// </summary>
     public class TobiiApiException : Exception
     {

@@ -3,8 +3,8 @@ namespace Tobii.EyeX.Configuration.Common.Logging
     using Tobii.Common.Logging;
 
     /// <summary>
-    ///     Crash reporting. The reporting service is not part of this program, so nothing is sent:
-    ///     crashes are only logged (see <see cref="LoggingHelper"/>).
+    /// Crash reporting. The reporting service is not part of this program, so nothing is sent:
+    /// crashes are only logged (see <see cref="LoggingHelper"/>).
     /// </summary>
     public static class HockeyAppHelper
     {

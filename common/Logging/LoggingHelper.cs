@@ -6,15 +6,15 @@ namespace Tobii.EyeX.Configuration.Common.Logging
     using Tobii.Common.Logging;
 
     /// <summary>
-    ///     Sets up the program's logging: unhandled exceptions are logged and handed to the handler
-    ///     given to <see cref="Init"/>.
+    /// Sets up the program's logging: unhandled exceptions are logged and handed to the handler
+    /// given to <see cref="Init"/>.
     /// </summary>
     public static class LoggingHelper
     {
         private static Action<Exception> _unhandledExceptionHandler;
 
         /// <summary>
-        ///     Logs the unhandled exceptions of the application domain and hands them to the handler.
+        /// Logs the unhandled exceptions of the application domain and hands them to the handler.
         /// </summary>
         public static void Init(Action<Exception> unhandledExceptionHandler)
         {
@@ -23,7 +23,7 @@ namespace Tobii.EyeX.Configuration.Common.Logging
         }
 
         /// <summary>
-        ///     Does the same for the exceptions that the application's dispatcher does not handle.
+        /// Does the same for the exceptions that the application's dispatcher does not handle.
         /// </summary>
         public static void AddWpfHandler(Application application)
         {

@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Configuration.Common.MessageBox
     using System.Windows;
 
     /// <summary>
-    ///     A model's request for a message box: what it says, its buttons and image, and what to do
-    ///     with the user's answer. The view shows it through <see cref="MessageBoxPresenter"/>.
+    /// A model's request for a message box: what it says, its buttons and image, and what to do
+    /// with the user's answer. The view shows it through <see cref="MessageBoxPresenter"/>.
     /// </summary>
     public class MessageBoxEventArgs : EventArgs
     {

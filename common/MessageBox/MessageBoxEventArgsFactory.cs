@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common.MessageBox
     using System.Windows;
 
     /// <summary>
-    ///     Makes the message box requests that the models raise.
+    /// Makes the message box requests that the models raise.
     /// </summary>
     public static class MessageBoxEventArgsFactory
     {

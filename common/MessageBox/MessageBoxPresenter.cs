@@ -4,14 +4,14 @@ namespace Tobii.EyeX.Configuration.Common.MessageBox
     using Tobii.EyeX.Configuration.Common.Presentation;
 
     /// <summary>
-    ///     Shows a model's message box request over the window of the element that handles it and
-    ///     hands the user's answer to the request's callback.
+    /// Shows a model's message box request over the window of the element that handles it and
+    /// hands the user's answer to the request's callback.
     /// </summary>
     public static class MessageBoxPresenter
     {
         /// <summary>
-        ///     Shows the message box over the window that holds <paramref name="owner"/>; with no owner,
-        ///     over the program's active window.
+        /// Shows the message box over the window that holds <paramref name="owner"/>; with no owner,
+        /// over the program's active window.
         /// </summary>
         public static void ShowMessageBox(DependencyObject owner, MessageBoxEventArgs args)
         {

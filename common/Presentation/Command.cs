@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.Common.Presentation
     using System.Windows.Input;
 
     /// <summary>
-    ///     A command made of an action and the test that says whether it may run.
+    /// A command made of an action and the test that says whether it may run.
     /// </summary>
     public class Command : ICommand
     {

@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Configuration.Common.Presentation
     using System.Windows;
 
     /// <summary>
-    ///     The program's message box: it is shown over a window of the program, so that it stays in
-    ///     front of the full-screen windows instead of opening behind them.
+    /// The program's message box: it is shown over a window of the program, so that it stays in
+    /// front of the full-screen windows instead of opening behind them.
     /// </summary>
     public static class CustomMessageBox
     {
@@ -22,7 +22,7 @@ namespace Tobii.EyeX.Configuration.Common.Presentation
         }
 
         /// <summary>
-        ///     Shows the message over the given window; with none, over the program's active window.
+        /// Shows the message over the given window; with none, over the program's active window.
         /// </summary>
         public static MessageBoxResult Show(Window owner, string message, string caption, MessageBoxButton buttons, MessageBoxImage image)
         {

@@ -7,9 +7,9 @@ namespace Tobii.EyeX.Configuration.Common.Presentation
     using Tobii.EyeX.Configuration.Common.DisplayHandling;
 
     /// <summary>
-    ///     Shows a window modally over a monitor's bounds. A window that the user closes (its close
-    ///     button or Alt+F4) counts as cancelled; a window that closes itself because its model asked
-    ///     it to does not.
+    /// Shows a window modally over a monitor's bounds. A window that the user closes (its close
+    /// button or Alt+F4) counts as cancelled; a window that closes itself because its model asked
+    /// it to does not.
     /// </summary>
     public class DefWindowPresenter : IWindowPresenter
     {

@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common.Presentation
 {
     /// <summary>
-    ///     Asks the user through a message box; lets the page models ask without knowing the views.
+    /// Asks the user through a message box; lets the page models ask without knowing the views.
     /// </summary>
     public interface IDialog
     {

@@ -5,8 +5,8 @@ namespace Tobii.EyeX.Configuration.Common.Presentation
     using Tobii.EyeX.Configuration.Common.DisplayHandling;
 
     /// <summary>
-    ///     The one place the flows and models open their windows through; the presenter that does the
-    ///     work is set once at start-up by <see cref="Initialize"/>.
+    /// The one place the flows and models open their windows through; the presenter that does the
+    /// work is set once at start-up by <see cref="Initialize"/>.
     /// </summary>
     public static class WindowPresenter
     {
@@ -19,8 +19,8 @@ namespace Tobii.EyeX.Configuration.Common.Presentation
         }
 
         /// <summary>
-        ///     Shows a new <typeparamref name="TWindow"/> with the given data context on the monitor with
-        ///     the given pixel bounds; <paramref name="onCancelledCallback"/> runs when the user closes it.
+        /// Shows a new <typeparamref name="TWindow"/> with the given data context on the monitor with
+        /// the given pixel bounds; <paramref name="onCancelledCallback"/> runs when the user closes it.
         /// </summary>
         public static void ShowWindowDialog<TWindow>(PixelRect screenBounds, object dataContext, Action onCancelledCallback)
             where TWindow : Window, new()

@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common.Settings
     using System;
 
     /// <summary>
-    ///     Settings kept as states of the interaction engine, and whether the engine is connected.
+    /// Settings kept as states of the interaction engine, and whether the engine is connected.
     /// </summary>
     public interface IEngineStateStore
     {

@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common.Statistics
 {
     /// <summary>
-    ///     Records usage events of the program.
+    /// Records usage events of the program.
     /// </summary>
     public interface IStatisticsRecorder
     {

@@ -5,8 +5,8 @@ namespace Tobii.EyeX.Configuration.Common.Statistics
     using Tobii.Common.Logging;
 
     /// <summary>
-    ///     Records each usage event to the log, under the application name that
-    ///     <see cref="StatisticsHelper.Init"/> set. Nothing is sent anywhere.
+    /// Records each usage event to the log, under the application name that
+    /// <see cref="StatisticsHelper.Init"/> set. Nothing is sent anywhere.
     /// </summary>
     public class StatisticRecorder : IStatisticsRecorder
     {

@@ -4,17 +4,17 @@ namespace Tobii.EyeX.Configuration.Common.Statistics
     using Tobii.Common.Logging;
 
     /// <summary>
-    ///     Sets up the recording of usage statistics for the application.
+    /// Sets up the recording of usage statistics for the application.
     /// </summary>
     public static class StatisticsHelper
     {
         /// <summary>
-        ///     The name that recorded events are filed under; empty until <see cref="Init"/> ran.
+        /// The name that recorded events are filed under; empty until <see cref="Init"/> ran.
         /// </summary>
         internal static string ApplicationName { get; private set; } = string.Empty;
 
         /// <summary>
-        ///     Files the events of the recorder under the application's name.
+        /// Files the events of the recorder under the application's name.
         /// </summary>
         public static void Init(IStatisticsRecorder recorder, string applicationName)
         {

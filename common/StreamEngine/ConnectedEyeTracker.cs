@@ -11,10 +11,10 @@ namespace Tobii.EyeX.Configuration.Common.StreamEngine
     using Point3D = Tobii.StreamEngine.Net.Point3D;
 
     /// <summary>
-    ///     An eye tracker opened through the raw stream library. Each call that the library refuses throws
-    ///     <see cref="TobiiApiException"/> with the library's error. While tracking, a thread of its own waits for the
-    ///     tracker's callbacks and raises <see cref="GazeData"/>; an error there stops tracking and raises
-    ///     <see cref="ConnectedEyeTrackerError"/>.
+    /// An eye tracker opened through the raw stream library. Each call that the library refuses throws
+    /// <see cref="TobiiApiException"/> with the library's error. While tracking, a thread of its own waits for the
+    /// tracker's callbacks and raises <see cref="GazeData"/>; an error there stops tracking and raises
+    /// <see cref="ConnectedEyeTrackerError"/>.
     /// </summary>
     public sealed class ConnectedEyeTracker : IConnectedEyeTracker
     {
@@ -159,7 +159,7 @@ namespace Tobii.EyeX.Configuration.Common.StreamEngine
         }
 
         /// <summary>
-        ///     Closes the tracker; a running callback thread ends.
+        /// Closes the tracker; a running callback thread ends.
         /// </summary>
         public void Dispose()
         {
@@ -193,7 +193,7 @@ namespace Tobii.EyeX.Configuration.Common.StreamEngine
         }
 
         /// <summary>
-        ///     Runs on the callback thread of one tracking run, until tracking stops or the tracker fails.
+        /// Runs on the callback thread of one tracking run, until tracking stops or the tracker fails.
         /// </summary>
         private void ProcessCallbacks(IntPtr device, int run)
         {

@@ -3,8 +3,8 @@ namespace Tobii.EyeX.Configuration.Common.Timers
     using System;
 
     /// <summary>
-    ///     An <see cref="ITimer"/> on the WPF dispatcher of the thread that creates it: the ticks
-    ///     run on that thread, so handlers may touch its user interface.
+    /// An <see cref="ITimer"/> on the WPF dispatcher of the thread that creates it: the ticks
+    /// run on that thread, so handlers may touch its user interface.
     /// </summary>
     public class DispatcherTimer : ITimer
     {

@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common.Timers
     using System;
 
     /// <summary>
-    ///     A timer that raises <see cref="Tick"/> every <see cref="Interval"/> while it runs.
+    /// A timer that raises <see cref="Tick"/> every <see cref="Interval"/> while it runs.
     /// </summary>
     public interface ITimer
     {

@@ -1,7 +1,7 @@
 namespace Tobii.EyeX.Configuration.Common.Timers
 {
     /// <summary>
-    ///     Creates timers.
+    /// Creates timers.
     /// </summary>
     public interface ITimerFactory
     {

@@ -33,10 +33,6 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         public event EventHandler<ConfigurationResultEventArgs> Done;
 
         /// <summary>
-        /// The lock and the flag make a second Run while the flow is active a no-op that only logs.
-        /// The flag is cleared only when the view model reports completion.
-        /// </summary>
-        /// <summary>
         /// The form the live flows are started in; this flow works on the tracker its loading page
         /// finds, so the URL is not used.
         /// </summary>
@@ -45,6 +41,10 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
             Run();
         }
 
+        /// <summary>
+        /// The lock and the flag make a second Run while the flow is active a no-op that only logs.
+        /// The flag is cleared only when the view model reports completion.
+        /// </summary>
         public void Run()
         {
             lock (_lock)

@@ -38,11 +38,6 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         }
 
         /// <summary>
-        /// If the engine is not connected, waits for either the timer or a connection change. On
-        /// connection, Run is called again through the invoker, and this time it continues past
-        /// this check.
-        /// </summary>
-        /// <summary>
         /// The form the live flows are started in; this flow upgrades the default eye tracker of the
         /// configuration, so the URL is not used.
         /// </summary>
@@ -51,6 +46,11 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
             Run();
         }
 
+        /// <summary>
+        /// If the engine is not connected, waits for either the timer or a connection change. On
+        /// connection, Run is called again through the invoker, and this time it continues past
+        /// this check.
+        /// </summary>
         public void Run()
         {
             if (!_engineStateStore.Connected)

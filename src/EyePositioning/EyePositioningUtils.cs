@@ -5,13 +5,13 @@ namespace Tobii.EyeX.Configuration.EyePositioning
     using System.Windows.Media;
 
     /// <summary>
-    ///     Helpers for drawing the eyes on the eye-positioning screen.
+    /// Helpers for drawing the eyes on the eye-positioning screen.
     /// </summary>
     public static class EyePositioningUtils
     {
         /// <summary>
-        ///     The colour of an eye: transparent when the eye is not seen; white at the default eye size, turning red as
-        ///     the size moves towards the small size (too far) or the big size (too close).
+        /// The colour of an eye: transparent when the eye is not seen; white at the default eye size, turning red as
+        /// the size moves towards the small size (too far) or the big size (too close).
         /// </summary>
         public static Color EyeSizeToEyeColor(Point? eyePosition, int eyeSize)
         {

@@ -5,8 +5,8 @@ namespace Tobii.EyeX.Configuration.EyePositioning
     using ConfigurationFlows;
 
     /// <summary>
-    ///     The window of the eye-positioning flow: its DataContext is the flow, which closes it
-    ///     through CloseWindow.
+    /// The window of the eye-positioning flow: its DataContext is the flow, which closes it
+    /// through CloseWindow.
     /// </summary>
     public partial class EyePositioningWindow : Window
     {

@@ -3,8 +3,8 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
     using Common.EyeTrackerConnection;
 
     /// <summary>
-    ///     What was read from a tracker for the display setup: its address, model, serial number and mounting
-    ///     specifications (the live form of StandardMapping's CachedEyeTrackerData, with the live URL type).
+    /// What was read from a tracker for the display setup: its address, model, serial number and mounting
+    /// specifications (the live form of StandardMapping's CachedEyeTrackerData, with the live URL type).
     /// </summary>
     public class CachedEyeTrackerData
     {

@@ -11,9 +11,9 @@ namespace Tobii.EyeX.Configuration.TetConfig
     using Tobii.TetConfig;
 
     /// <summary>
-    ///     The system's display configuration: the display devices and monitors of Windows by
-    ///     P/Invoke, and what the eye tracker's configuration library knows of the monitors (which
-    ///     one holds the tracker, whether the integrated monitor is present).
+    /// The system's display configuration: the display devices and monitors of Windows by
+    /// P/Invoke, and what the eye tracker's configuration library knows of the monitors (which
+    /// one holds the tracker, whether the integrated monitor is present).
     /// </summary>
     public class NativeMethods : ITetConfigNativeMethods
     {
@@ -141,8 +141,8 @@ namespace Tobii.EyeX.Configuration.TetConfig
         }
 
         /// <summary>
-        ///     The mappings of the other versions are kept by the configuration library's own service
-        ///     alone; the live program stores its display setup in the interaction engine instead.
+        /// The mappings of the other versions are kept by the configuration library's own service
+        /// alone; the live program stores its display setup in the interaction engine instead.
         /// </summary>
         private static void StoreMapping(Uri eyeTrackerUrl, string monitorInstanceId)
         {

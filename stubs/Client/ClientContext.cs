@@ -11,8 +11,8 @@ namespace Tobii.EyeX.Client
     using InteractionStateChangedEventArgs = Tobii.Interaction.Client.ConnectionStateChangedEventArgs;
 
     /// <summary>
-    ///     The older client's view of the engine: every call goes to the engine behind the interaction engine
-    ///     client; connection changes are passed on in the older client's terms.
+    /// The older client's view of the engine: every call goes to the engine behind the interaction engine
+    /// client; connection changes are passed on in the older client's terms.
     /// </summary>
     internal class ClientContext : IContext
     {

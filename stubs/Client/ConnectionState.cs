@@ -2,7 +2,7 @@
 namespace Tobii.EyeX.Client
 {
     /// <summary>
-    ///     The state of the connection between the client and the engine.
+    /// The state of the connection between the client and the engine.
     /// </summary>
     public enum ConnectionState
     {

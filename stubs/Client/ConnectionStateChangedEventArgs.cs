@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Client
     using System;
 
     /// <summary>
-    ///     Raised when the connection state changes.
+    /// Raised when the connection state changes.
     /// </summary>
     public class ConnectionStateChangedEventArgs : EventArgs
     {

@@ -5,7 +5,7 @@ namespace Tobii.EyeX.Client
     using Tobii.EyeX.Model;
 
     /// <summary>
-    ///     Writes engine states through the host's context.
+    /// Writes engine states through the host's context.
     /// </summary>
     public class EngineStates
     {

@@ -6,7 +6,7 @@ namespace Tobii.EyeX.Client
     using Tobii.EyeX.Model;
 
     /// <summary>
-    ///     The older client's connection to the interaction engine: its context and its state writer.
+    /// The older client's connection to the interaction engine: its context and its state writer.
     /// </summary>
     public class Host : IDisposable
     {

@@ -6,7 +6,7 @@ namespace Tobii.EyeX.Common.Extensions
     using Tobii.Common.Logging;
 
     /// <summary>
-    ///     Tolerant comparisons of floating-point values.
+    /// Tolerant comparisons of floating-point values.
     /// </summary>
     public static class DoubleExtensions
     {
@@ -25,8 +25,8 @@ namespace Tobii.EyeX.Common.Extensions
     }
 
     /// <summary>
-    ///     The logging extension methods of this library; generic so that they do not clash with
-    ///     the logging library's for files that import both.
+    /// The logging extension methods of this library; generic so that they do not clash with
+    /// the logging library's for files that import both.
     /// </summary>
     public static class LoggingExtensions
     {
@@ -63,7 +63,7 @@ namespace Tobii.EyeX.Common.Extensions
     using System.Collections.Generic;
 
     /// <summary>
-    ///     Runs an action on each item of a sequence, in order.
+    /// Runs an action on each item of a sequence, in order.
     /// </summary>
     public static class EnumerableExtensions
     {
@@ -77,8 +77,8 @@ namespace Tobii.EyeX.Common.Extensions
     }
 
     /// <summary>
-    ///     The native handle of a WPF window (kept apart so that the classes above load where WPF
-    ///     cannot).
+    /// The native handle of a WPF window (kept apart so that the classes above load where WPF
+    /// cannot).
     /// </summary>
     public static class WindowExtensions
     {

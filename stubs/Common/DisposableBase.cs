@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Common
     using System;
 
     /// <summary>
-    ///     The dispose pattern: <see cref="Dispose()"/> runs <see cref="Dispose(bool)"/> once.
+    /// The dispose pattern: <see cref="Dispose()"/> runs <see cref="Dispose(bool)"/> once.
     /// </summary>
     public abstract class DisposableBase : IDisposable
     {

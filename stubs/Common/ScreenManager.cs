@@ -5,13 +5,13 @@ namespace Tobii.EyeX.Common
     using System.Windows.Media;
 
     /// <summary>
-    ///     Converts between device pixels and device-independent units of the screen a window is on.
+    /// Converts between device pixels and device-independent units of the screen a window is on.
     /// </summary>
     public static class ScreenManager
     {
         /// <summary>
-        ///     The point in device-independent units; without a window (or before it is shown) pixels and units
-        ///     are taken as equal (96 DPI).
+        /// The point in device-independent units; without a window (or before it is shown) pixels and units
+        /// are taken as equal (96 DPI).
         /// </summary>
         public static Point PixelsToDiu(Visual visual, Point pixels)
         {

@@ -3,7 +3,7 @@
 namespace Tobii.EyeX.Common.WindowsRegistry
 {
     /// <summary>
-    ///     The support link that the maker's installation registers.
+    /// The support link that the maker's installation registers.
     /// </summary>
     public static class SupportLinkHelper
     {

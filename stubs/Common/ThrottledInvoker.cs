@@ -5,8 +5,8 @@ namespace Tobii.EyeX.Common.Utils
     using System.Threading;
 
     /// <summary>
-    ///     Runs the action of the last <see cref="Trigger"/> once the given time has passed without
-    ///     another trigger; <see cref="Reset"/> drops the pending action.
+    /// Runs the action of the last <see cref="Trigger"/> once the given time has passed without
+    /// another trigger; <see cref="Reset"/> drops the pending action.
     /// </summary>
     public class ThrottledInvoker
     {

@@ -2,7 +2,7 @@
 namespace Tobii.EyeX.Config
 {
     /// <summary>
-    ///     What validating the stored configuration found.
+    /// What validating the stored configuration found.
     /// </summary>
     public enum ConfigurationStatus
     {

@@ -2,7 +2,7 @@
 namespace Tobii.EyeX.Config
 {
     /// <summary>
-    ///     How the tracker is integrated with the computer.
+    /// How the tracker is integrated with the computer.
     /// </summary>
     public enum EyeTrackerIntegrationType
     {

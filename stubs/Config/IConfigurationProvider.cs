@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Config
     using System;
 
     /// <summary>
-    ///     The stored configuration: default tracker, the monitor each tracker is bound to. Partial: each caller's
-    ///     members may be declared in a file of their own.
+    /// The stored configuration: default tracker, the monitor each tracker is bound to. Partial: each caller's
+    /// members may be declared in a file of their own.
     /// </summary>
     public partial interface IConfigurationProvider
     {

@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Config
     using System;
 
     /// <summary>
-    ///     The instance id of a physical monitor. It converts to and from its string form, as the program's other
-    ///     generation passes both; two ids are equal when their strings are (ignoring case, as Windows does).
+    /// The instance id of a physical monitor. It converts to and from its string form, as the program's other
+    /// generation passes both; two ids are equal when their strings are (ignoring case, as Windows does).
     /// </summary>
     public class PhysicalMonitorInstanceId : IEquatable<PhysicalMonitorInstanceId>
     {

@@ -4,7 +4,7 @@ namespace Tobii.Interaction.Client
     using System;
 
     /// <summary>
-    ///     The state of the connection between the client and the engine.
+    /// The state of the connection between the client and the engine.
     /// </summary>
     public enum ConnectionState
     {
@@ -14,7 +14,7 @@ namespace Tobii.Interaction.Client
     }
 
     /// <summary>
-    ///     Raised when the connection state changes.
+    /// Raised when the connection state changes.
     /// </summary>
     public class ConnectionStateChangedEventArgs : EventArgs
     {

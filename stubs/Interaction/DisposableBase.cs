@@ -4,7 +4,7 @@
 namespace Tobii
 {
     /// <summary>
-    ///     The dispose pattern, the same as the shared helper library's.
+    /// The dispose pattern, the same as the shared helper library's.
     /// </summary>
     public abstract class DisposableBase : EyeX.Common.DisposableBase
     {

@@ -16,8 +16,8 @@ namespace Tobii.Interaction
     using Tobii.Interaction.Model;
 
     /// <summary>
-    ///     The engine and the client's connection to it. It connects only while its states file exists;
-    ///     every write the client makes is applied to the states and saved to the file.
+    /// The engine and the client's connection to it. It connects only while its states file exists;
+    /// every write the client makes is applied to the states and saved to the file.
     /// </summary>
     internal sealed class EngineContext : IContext
     {
@@ -30,8 +30,8 @@ namespace Tobii.Interaction
         private const string MappingsSignal = "signal.tracker.trackingSpaces.mappings.set";
 
         /// <summary>
-        ///     The tracking space signals: each property of the bag written to the signal is stored under
-        ///     "{property name}." + the component path.
+        /// The tracking space signals: each property of the bag written to the signal is stored under
+        /// "{property name}." + the component path.
         /// </summary>
         private static readonly Dictionary<string, string> TrackingSpaceSignals = new Dictionary<string, string>
         {
@@ -356,8 +356,8 @@ namespace Tobii.Interaction
         }
 
         /// <summary>
-        ///     The engine's check of the setup: a tracker, a primary monitor mapped to it, and a current
-        ///     profile calibrated on that tracker.
+        /// The engine's check of the setup: a tracker, a primary monitor mapped to it, and a current
+        /// profile calibrated on that tracker.
         /// </summary>
         private EyeTrackingConfigurationStatus Validate()
         {

@@ -6,7 +6,7 @@ namespace Tobii.Interaction
     using Tobii.Interaction.Model;
 
     /// <summary>
-    ///     A state value as observed: invalid when the engine is not connected or has no such state.
+    /// A state value as observed: invalid when the engine is not connected or has no such state.
     /// </summary>
     public class EngineStateValue<T>
     {
@@ -22,7 +22,7 @@ namespace Tobii.Interaction
     }
 
     /// <summary>
-    ///     Observes one engine state.
+    /// Observes one engine state.
     /// </summary>
     public interface IEngineStateObserver<T>
     {
@@ -30,8 +30,8 @@ namespace Tobii.Interaction
     }
 
     /// <summary>
-    ///     Observes the engine state at a path; <see cref="CurrentValue"/> is the engine's value at the time
-    ///     it is read.
+    /// Observes the engine state at a path; <see cref="CurrentValue"/> is the engine's value at the time
+    /// it is read.
     /// </summary>
     public class EngineStateObserver<T> : IEngineStateObserver<T>
     {

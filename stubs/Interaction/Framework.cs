@@ -2,7 +2,7 @@
 namespace Tobii.Interaction.Framework
 {
     /// <summary>
-    ///     The engine's verdict on the eye tracking setup; Undefined when the state is absent.
+    /// The engine's verdict on the eye tracking setup; Undefined when the state is absent.
     /// </summary>
     public enum EyeTrackingConfigurationStatus
     {
@@ -15,7 +15,7 @@ namespace Tobii.Interaction.Framework
     }
 
     /// <summary>
-    ///     The eyes a profile is calibrated for; None when the state is absent.
+    /// The eyes a profile is calibrated for; None when the state is absent.
     /// </summary>
     public enum TrackedEyes
     {
@@ -27,7 +27,7 @@ namespace Tobii.Interaction.Framework
     }
 
     /// <summary>
-    ///     The outcome of an engine request.
+    /// The outcome of an engine request.
     /// </summary>
     public enum ResultCode
     {
@@ -39,12 +39,12 @@ namespace Tobii.Interaction.Framework
     }
 
     /// <summary>
-    ///     The completion callback of an engine request.
+    /// The completion callback of an engine request.
     /// </summary>
     public delegate void AsyncDataHandler(IAsyncData data);
 
     /// <summary>
-    ///     What an engine request hands its completion callback.
+    /// What an engine request hands its completion callback.
     /// </summary>
     public interface IAsyncData
     {
@@ -52,7 +52,7 @@ namespace Tobii.Interaction.Framework
     }
 
     /// <summary>
-    ///     The completion data of a request: always carries its result code.
+    /// The completion data of a request: always carries its result code.
     /// </summary>
     internal sealed class AsyncData : IAsyncData
     {

@@ -8,7 +8,7 @@ namespace Tobii.Interaction
     using Tobii.Interaction.Model;
 
     /// <summary>
-    ///     The client's connection to the interaction engine.
+    /// The client's connection to the interaction engine.
     /// </summary>
     public class Host : IDisposable
     {
@@ -52,7 +52,7 @@ namespace Tobii.Interaction
     }
 
     /// <summary>
-    ///     A rectangle in the engine's states, e.g. the screen bounds in pixels.
+    /// A rectangle in the engine's states, e.g. the screen bounds in pixels.
     /// </summary>
     public struct Rectangle
     {

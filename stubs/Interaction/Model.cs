@@ -8,7 +8,7 @@ namespace Tobii.Interaction.Model
     using Tobii.Interaction.Framework;
 
     /// <summary>
-    ///     The client's view of the engine: its connection, its states by path, its profiles.
+    /// The client's view of the engine: its connection, its states by path, its profiles.
     /// </summary>
     public interface IContext
     {
@@ -39,7 +39,7 @@ namespace Tobii.Interaction.Model
     }
 
     /// <summary>
-    ///     The kind of a property bag.
+    /// The kind of a property bag.
     /// </summary>
     public enum PropertyBagType
     {
@@ -47,7 +47,7 @@ namespace Tobii.Interaction.Model
     }
 
     /// <summary>
-    ///     A payload for a state write: named properties whose values are plain values or further bags.
+    /// A payload for a state write: named properties whose values are plain values or further bags.
     /// </summary>
     public class PropertyBag
     {
@@ -71,7 +71,7 @@ namespace Tobii.Interaction.Model
     }
 
     /// <summary>
-    ///     One named value of a <see cref="PropertyBag"/>.
+    /// One named value of a <see cref="PropertyBag"/>.
     /// </summary>
     public class Property
     {

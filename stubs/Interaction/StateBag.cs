@@ -8,9 +8,9 @@ namespace Tobii.Interaction.Model
     using System.Linq;
 
     /// <summary>
-    ///     A snapshot of one engine state: the value at its path and the values below it. A compound value
-    ///     (a rectangle, a size, a vector) is read from the children named like its constructor's parameters,
-    ///     a list from the children 0, 1, 2, ...
+    /// A snapshot of one engine state: the value at its path and the values below it. A compound value
+    /// (a rectangle, a size, a vector) is read from the children named like its constructor's parameters,
+    /// a list from the children 0, 1, 2, ...
     /// </summary>
     public class StateBag
     {

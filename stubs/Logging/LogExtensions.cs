@@ -6,7 +6,7 @@ namespace Tobii.Common.Logging
     using System.Diagnostics;
 
     /// <summary>
-    ///     Logging extension methods: each line names its level and the type of the object that logs it.
+    /// Logging extension methods: each line names its level and the type of the object that logs it.
     /// </summary>
     public static class LogExtensions
     {

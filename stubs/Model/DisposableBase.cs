@@ -2,7 +2,7 @@
 namespace Tobii.EyeX.Model
 {
     /// <summary>
-    ///     The dispose pattern, as the interaction engine client stand-in has it.
+    /// The dispose pattern, as the interaction engine client stand-in has it.
     /// </summary>
     public abstract class DisposableBase : Tobii.DisposableBase
     {

@@ -5,8 +5,8 @@ namespace Tobii.EyeX.Model
     using Tobii.EyeX.Client;
 
     /// <summary>
-    ///     The older client's view of the engine. It is the interaction engine client's context (the same engine:
-    ///     states are read and written there), with connection changes and property bags in the older client's terms.
+    /// The older client's view of the engine. It is the interaction engine client's context (the same engine:
+    /// states are read and written there), with connection changes and property bags in the older client's terms.
     /// </summary>
     public interface IContext : Tobii.Interaction.Model.IContext
     {

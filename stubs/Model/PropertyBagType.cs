@@ -2,7 +2,7 @@
 namespace Tobii.EyeX.Model
 {
     /// <summary>
-    ///     The kind of a property bag.
+    /// The kind of a property bag.
     /// </summary>
     public enum PropertyBagType
     {

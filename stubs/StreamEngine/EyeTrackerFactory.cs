@@ -4,7 +4,7 @@ namespace Tobii.StreamEngine
     using System;
 
     /// <summary>
-    ///     Holds the one API context of the process, created by <see cref="Init"/> with the program's log sink.
+    /// Holds the one API context of the process, created by <see cref="Init"/> with the program's log sink.
     /// </summary>
     public static class EyeTrackerFactory
     {
@@ -12,7 +12,7 @@ namespace Tobii.StreamEngine
         private static IntPtr _apiContext;
 
         /// <summary>
-        ///     The API context (zero before <see cref="Init"/>).
+        /// The API context (zero before <see cref="Init"/>).
         /// </summary>
         public static IntPtr ApiContext
         {
@@ -20,7 +20,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Creates the API context; a second call replaces it, with the new log sink.
+        /// Creates the API context; a second call replaces it, with the new log sink.
         /// </summary>
         public static void Init(tobii_custom_log_t customLog)
         {

@@ -16,7 +16,7 @@ namespace Tobii.StreamEngine
     using System.IO;
 
     /// <summary>
-    ///     What the simulated tracker reports about itself. Tests may change a device's settings before the program opens it.
+    /// What the simulated tracker reports about itself. Tests may change a device's settings before the program opens it.
     /// </summary>
     public class EyeTrackerSettings
     {
@@ -45,7 +45,7 @@ namespace Tobii.StreamEngine
         public bool IntegratedMonitor { get; set; }
 
         /// <summary>
-        ///     The defaults, overridden by the settings file if the environment names one.
+        /// The defaults, overridden by the settings file if the environment names one.
         /// </summary>
         public static EyeTrackerSettings Load()
         {

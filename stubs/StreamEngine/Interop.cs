@@ -7,7 +7,7 @@ namespace Tobii.StreamEngine
     using System.Threading;
 
     /// <summary>
-    ///     The library's calls. Each returns a <see cref="tobii_error_t"/>; handles are opaque pointers.
+    /// The library's calls. Each returns a <see cref="tobii_error_t"/>; handles are opaque pointers.
     /// </summary>
     public static class Interop
     {
@@ -15,7 +15,7 @@ namespace Tobii.StreamEngine
         private static long _lastHandle;
 
         /// <summary>
-        ///     Creates an API context whose messages go to the log sink given.
+        /// Creates an API context whose messages go to the log sink given.
         /// </summary>
         public static tobii_error_t tobii_api_create(out IntPtr api, tobii_custom_log_t custom_log)
         {
@@ -29,7 +29,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Opens the tracker at the URL. One result per licence key is added to the list given (none is valid).
+        /// Opens the tracker at the URL. One result per licence key is added to the list given (none is valid).
         /// </summary>
         public static tobii_error_t tobii_device_create_ex(IntPtr api, string url, string[] license_keys,
             List<tobii_license_validation_result_t> license_results, out IntPtr device)
@@ -125,7 +125,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Waits (at most the time given) until the device has something for <see cref="tobii_device_process_callbacks"/>.
+        /// Waits (at most the time given) until the device has something for <see cref="tobii_device_process_callbacks"/>.
         /// </summary>
         public static tobii_error_t tobii_wait_for_callbacks(IntPtr device, int timeout_ms)
         {
@@ -134,7 +134,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Calls the subscribed callbacks for what the device has sent, on the calling thread.
+        /// Calls the subscribed callbacks for what the device has sent, on the calling thread.
         /// </summary>
         public static tobii_error_t tobii_device_process_callbacks(IntPtr device)
         {
@@ -192,7 +192,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Reads the points held in calibration data.
+        /// Reads the points held in calibration data.
         /// </summary>
         public static tobii_error_t tobii_calibration_parse(IntPtr api, byte[] data, out List<tobii_calibration_point_data_t> points)
         {

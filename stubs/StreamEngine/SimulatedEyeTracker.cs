@@ -11,7 +11,7 @@ namespace Tobii.StreamEngine
     using System.Threading;
 
     /// <summary>
-    ///     A simulated eye tracker. One exists per URL; the program reaches it through <see cref="Interop"/>.
+    /// A simulated eye tracker. One exists per URL; the program reaches it through <see cref="Interop"/>.
     /// </summary>
     public class SimulatedEyeTracker
     {
@@ -41,7 +41,7 @@ namespace Tobii.StreamEngine
         public EyeTrackerSettings Settings { get; }
 
         /// <summary>
-        ///     The device at the URL, or null when no tracker answers there.
+        /// The device at the URL, or null when no tracker answers there.
         /// </summary>
         public static SimulatedEyeTracker At(string url)
         {
@@ -91,9 +91,9 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     The addresses at which a tracker answers now: the machine's own tracker (the settings' url, else
-        ///     tet-usb://&lt;serial number&gt;) first, then every other address reached so far. An unplugged tracker is
-        ///     not listed.
+        /// The addresses at which a tracker answers now: the machine's own tracker (the settings' url, else
+        /// tet-usb://&lt;serial number&gt;) first, then every other address reached so far. An unplugged tracker is
+        /// not listed.
         /// </summary>
         internal static List<string> ListUrls()
         {
@@ -113,7 +113,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     The tracker takes one gaze sample: it goes to every open connection that tracks.
+        /// The tracker takes one gaze sample: it goes to every open connection that tracks.
         /// </summary>
         public void Feed(tobii_gaze_data_t sample)
         {
@@ -132,7 +132,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     The tracker is unplugged: every call on it fails from now on, and waiting connections wake up.
+        /// The tracker is unplugged: every call on it fails from now on, and waiting connections wake up.
         /// </summary>
         public void Unplug()
         {
@@ -232,7 +232,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     The display area last given to the tracker (all zero before any was set).
+        /// The display area last given to the tracker (all zero before any was set).
         /// </summary>
         internal tobii_error_t GetDisplayArea(out tobii_display_area_t displayArea)
         {
@@ -309,8 +309,8 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Blocks until samples are waiting for the connection, the device goes away, or the time runs out. While the
-        ///     connection tracks, the tracker makes its next own sample when that sample's time has come.
+        /// Blocks until samples are waiting for the connection, the device goes away, or the time runs out. While the
+        /// connection tracks, the tracker makes its next own sample when that sample's time has come.
         /// </summary>
         internal tobii_error_t WaitForCallbacks(Handle handle, int timeoutMs)
         {
@@ -378,7 +378,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Hands the samples waiting for the connection to its gaze callback, on the calling thread.
+        /// Hands the samples waiting for the connection to its gaze callback, on the calling thread.
         /// </summary>
         internal tobii_error_t ProcessCallbacks(Handle handle)
         {
@@ -461,7 +461,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Collects data at a point: each eye counts as seen there if the last gaze sample had a valid gaze origin for it.
+        /// Collects data at a point: each eye counts as seen there if the last gaze sample had a valid gaze origin for it.
         /// </summary>
         internal tobii_error_t CollectPoint(Handle handle, float x, float y)
         {
@@ -504,7 +504,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Computes calibration data from the points collected and applies it; it needs one point where an eye was seen.
+        /// Computes calibration data from the points collected and applies it; it needs one point where an eye was seen.
         /// </summary>
         internal tobii_error_t ComputeAndApply(Handle handle)
         {
@@ -557,8 +557,8 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     Reads calibration data in this tracker's format: a magic number, the point count, then x, y and both
-        ///     statuses per point.
+        /// Reads calibration data in this tracker's format: a magic number, the point count, then x, y and both
+        /// statuses per point.
         /// </summary>
         internal static bool TryRead(byte[] data, out List<tobii_calibration_point_data_t> points)
         {
@@ -637,7 +637,7 @@ namespace Tobii.StreamEngine
         }
 
         /// <summary>
-        ///     One open connection to the device.
+        /// One open connection to the device.
         /// </summary>
         internal sealed class Handle
         {

@@ -4,7 +4,7 @@ namespace Tobii.StreamEngine
     using System;
 
     /// <summary>
-    ///     The result of every call of the library.
+    /// The result of every call of the library.
     /// </summary>
     public enum tobii_error_t
     {
@@ -23,7 +23,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     The answer to each licence key handed to the library when a device is opened.
+    /// The answer to each licence key handed to the library when a device is opened.
     /// </summary>
     public enum tobii_license_validation_result_t
     {
@@ -46,7 +46,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     What a tracker may be asked whether it can do.
+    /// What a tracker may be asked whether it can do.
     /// </summary>
     public enum tobii_capability_t
     {
@@ -64,7 +64,7 @@ namespace Tobii.StreamEngine
     public delegate void tobii_gaze_data_callback_t(ref tobii_gaze_data_t gaze_data, IntPtr user_data);
 
     /// <summary>
-    ///     The log sink the library writes its messages to.
+    /// The log sink the library writes its messages to.
     /// </summary>
     public struct tobii_custom_log_t
     {
@@ -94,7 +94,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     Two corners of the volume in which the tracker sees eyes, in millimetres from the tracker (z is the distance).
+    /// Two corners of the volume in which the tracker sees eyes, in millimetres from the tracker (z is the distance).
     /// </summary>
     public struct tobii_track_box_t
     {
@@ -103,7 +103,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     How the tracker is mounted: guides, width and angle, and its offsets, in millimetres and degrees.
+    /// How the tracker is mounted: guides, width and angle, and its offsets, in millimetres and degrees.
     /// </summary>
     public struct tobii_geometry_mounting_t
     {
@@ -115,7 +115,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     The display's corners in millimetres in the tracker's coordinate system.
+    /// The display's corners in millimetres in the tracker's coordinate system.
     /// </summary>
     public struct tobii_display_area_t
     {
@@ -125,7 +125,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     One eye of a gaze sample.
+    /// One eye of a gaze sample.
     /// </summary>
     public struct tobii_gaze_data_eye_t
     {
@@ -137,7 +137,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     One gaze sample: when it was taken and what each eye did.
+    /// One gaze sample: when it was taken and what each eye did.
     /// </summary>
     public struct tobii_gaze_data_t
     {
@@ -147,7 +147,7 @@ namespace Tobii.StreamEngine
     }
 
     /// <summary>
-    ///     One point held in calibration data, with how well each eye was seen there.
+    /// One point held in calibration data, with how well each eye was seen there.
     /// </summary>
     public struct tobii_calibration_point_data_t
     {

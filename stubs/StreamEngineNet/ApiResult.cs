@@ -2,7 +2,7 @@
 namespace Tobii.StreamEngine.Net
 {
     /// <summary>
-    ///     What a call of the library answers.
+    /// What a call of the library answers.
     /// </summary>
     public enum ApiResult
     {

@@ -4,7 +4,7 @@ namespace Tobii.StreamEngine.Net
     using System;
 
     /// <summary>
-    ///     Where the library writes its messages.
+    /// Where the library writes its messages.
     /// </summary>
     public class CustomLog
     {

@@ -4,7 +4,7 @@ namespace Tobii.StreamEngine.Net
     using System;
 
     /// <summary>
-    ///     A tracker's identity. Two infos are equal when all their fields are.
+    /// A tracker's identity. Two infos are equal when all their fields are.
     /// </summary>
     public class DeviceInfo : IEquatable<DeviceInfo>
     {

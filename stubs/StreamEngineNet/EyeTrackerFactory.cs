@@ -2,7 +2,7 @@
 namespace Tobii.StreamEngine.Net
 {
     /// <summary>
-    ///     Starts the library with the program's log sink.
+    /// Starts the library with the program's log sink.
     /// </summary>
     public static class EyeTrackerFactory
     {
@@ -10,7 +10,7 @@ namespace Tobii.StreamEngine.Net
         private static CustomLog _customLog;
 
         /// <summary>
-        ///     Sets the log sink the library writes to; a second call replaces it.
+        /// Sets the log sink the library writes to; a second call replaces it.
         /// </summary>
         public static void Init(CustomLog customLog)
         {

@@ -4,12 +4,12 @@ namespace Tobii.StreamEngine.Net
     using System.Collections.Generic;
 
     /// <summary>
-    ///     The library's calls that are not made on an open tracker.
+    /// The library's calls that are not made on an open tracker.
     /// </summary>
     public static class Interop
     {
         /// <summary>
-        ///     The addresses of the trackers that answer now (see <see cref="SimulatedEyeTracker"/>).
+        /// The addresses of the trackers that answer now (see <see cref="SimulatedEyeTracker"/>).
         /// </summary>
         public static ApiResult ListDevices(out List<string> urls)
         {

@@ -4,7 +4,7 @@ namespace Tobii.StreamEngine.Net
     using System;
 
     /// <summary>
-    ///     Receives one message of the library.
+    /// Receives one message of the library.
     /// </summary>
     public delegate void LogFunction(IntPtr logContext, LogLevel level, string text);
 }

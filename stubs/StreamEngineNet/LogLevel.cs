@@ -2,7 +2,7 @@
 namespace Tobii.StreamEngine.Net
 {
     /// <summary>
-    ///     How much a message of the library matters.
+    /// How much a message of the library matters.
     /// </summary>
     public enum LogLevel
     {

@@ -4,7 +4,7 @@ namespace Tobii.StreamEngine.Net
     using System.Globalization;
 
     /// <summary>
-    ///     A point in millimetres in the tracker's coordinate system.
+    /// A point in millimetres in the tracker's coordinate system.
     /// </summary>
     public struct Point3D
     {

@@ -5,8 +5,8 @@ namespace Tobii.EyeX.Configuration.Tests.Calibration
     using Xunit;
 
     /// <summary>
-    ///     The profile name that the new-profile screen accepts, and the name the profile is created
-    ///     under.
+    /// The profile name that the new-profile screen accepts, and the name the profile is created
+    /// under.
     /// </summary>
     public class ProfileNameTests
     {

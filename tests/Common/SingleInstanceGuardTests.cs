@@ -6,7 +6,7 @@ namespace Tobii.EyeX.Configuration.Tests.Common
     using Xunit;
 
     /// <summary>
-    ///     The start: a second copy of the program signals the first one and does not run.
+    /// The start: a second copy of the program signals the first one and does not run.
     /// </summary>
     public class SingleInstanceGuardTests
     {

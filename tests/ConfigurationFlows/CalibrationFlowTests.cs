@@ -16,11 +16,11 @@ namespace Tobii.EyeX.Configuration.Tests.ConfigurationFlows
     using Xunit;
 
     /// <summary>
-    ///     The calibration flows built as Context builds them, over the engine stand-in. Under Mono
-    ///     CalibrationViewModel.Init cannot run (its navigator sets up EyesPositioningViewModel, whose
-    ///     Color fields need PresentationCore), so the view model is built without its eye positioning
-    ///     step and the flows are driven up to the calibration window. (Its StopCalibration cannot run
-    ///     either: it calls the eye positioning step's Stop.)
+    /// The calibration flows built as Context builds them, over the engine stand-in. Under Mono
+    /// CalibrationViewModel.Init cannot run (its navigator sets up EyesPositioningViewModel, whose
+    /// Color fields need PresentationCore), so the view model is built without its eye positioning
+    /// step and the flows are driven up to the calibration window. (Its StopCalibration cannot run
+    /// either: it calls the eye positioning step's Stop.)
     /// </summary>
     public class CalibrationFlowTests
     {
@@ -67,7 +67,7 @@ namespace Tobii.EyeX.Configuration.Tests.ConfigurationFlows
         }
 
         /// <summary>
-        ///     Keeps what the flow hands to the user interface's thread (opening its window), unrun.
+        /// Keeps what the flow hands to the user interface's thread (opening its window), unrun.
         /// </summary>
         private sealed class QueueingInvoker : IInvoker
         {

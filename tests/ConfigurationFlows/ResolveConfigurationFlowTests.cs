@@ -13,10 +13,10 @@ namespace Tobii.EyeX.Configuration.Tests.ConfigurationFlows
     using Xunit;
 
     /// <summary>
-    ///     The resolve flow over the engine stand-in, with the resolver, state provider and revalidation
-    ///     notifier that Context joins to it. Its child flows (display setup, new profile, calibration)
-    ///     open windows and cannot run under Mono, so the flow factory, the seam the program itself uses,
-    ///     hands out test child flows that report a chosen result.
+    /// The resolve flow over the engine stand-in, with the resolver, state provider and revalidation
+    /// notifier that Context joins to it. Its child flows (display setup, new profile, calibration)
+    /// open windows and cannot run under Mono, so the flow factory, the seam the program itself uses,
+    /// hands out test child flows that report a chosen result.
     /// </summary>
     public class ResolveConfigurationFlowTests
     {

@@ -4,9 +4,9 @@ namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
     using Xunit;
 
     /// <summary>
-    ///     The aspect-ratio rules the display setup's size estimate rests on: a saved monitor size
-    ///     without an orientation is dropped, and a size hint is kept only when it has the screen's
-    ///     ratio within 0.1. (The native-ratio rule is tested through VirtualScreen.)
+    /// The aspect-ratio rules the display setup's size estimate rests on: a saved monitor size
+    /// without an orientation is dropped, and a size hint is kept only when it has the screen's
+    /// ratio within 0.1. (The native-ratio rule is tested through VirtualScreen.)
     /// </summary>
     public class AspectRatioTests
     {

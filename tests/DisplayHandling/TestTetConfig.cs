@@ -29,9 +29,9 @@ namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
     }
 
     /// <summary>
-    ///     The system's display configuration: display devices in order, each showing its
-    ///     monitors. Failing queries throw <see cref="ConfigurationException"/> as the native
-    ///     wrapper does.
+    /// The system's display configuration: display devices in order, each showing its
+    /// monitors. Failing queries throw <see cref="ConfigurationException"/> as the native
+    /// wrapper does.
     /// </summary>
     internal sealed class TestTetConfig : ITetConfigNativeMethods
     {

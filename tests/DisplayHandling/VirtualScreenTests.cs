@@ -6,8 +6,8 @@ namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
     using Xunit;
 
     /// <summary>
-    ///     What the display setup asks of the virtual screen: whether a monitor runs at a
-    ///     recommended resolution (else the user is warned), and which display is next or previous.
+    /// What the display setup asks of the virtual screen: whether a monitor runs at a
+    /// recommended resolution (else the user is warned), and which display is next or previous.
     /// </summary>
     public class VirtualScreenTests
     {

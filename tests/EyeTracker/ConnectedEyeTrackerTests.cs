@@ -9,9 +9,9 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
     public class ConnectedEyeTrackerTests
     {
         /// <summary>
-        ///     The callers tell errors apart by the code (e.g. the display setup's data loader falls back to the model's
-        ///     specifications on NOT_SUPPORTED). The loader itself cannot run under Mono: its specifications hold WPF
-        ///     Vector3D values.
+        /// The callers tell errors apart by the code (e.g. the display setup's data loader falls back to the model's
+        /// specifications on NOT_SUPPORTED). The loader itself cannot run under Mono: its specifications hold WPF
+        /// Vector3D values.
         /// </summary>
         [Theory]
         [InlineData("unplugged", tobii_error_t.TOBII_ERROR_CONNECTION_FAILED)]

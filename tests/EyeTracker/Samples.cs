@@ -5,12 +5,12 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
     using Tobii.StreamEngine;
 
     /// <summary>
-    ///     Gaze samples as the tracker sends them, and trackers opened as the program opens them.
+    /// Gaze samples as the tracker sends them, and trackers opened as the program opens them.
     /// </summary>
     internal static class Samples
     {
         /// <summary>
-        ///     A sample with both eyes at the same place: normalized track-box position x, y and distance in mm.
+        /// A sample with both eyes at the same place: normalized track-box position x, y and distance in mm.
         /// </summary>
         public static tobii_gaze_data_t BothEyes(float x, float y, float distanceMm, bool seen = true)
         {
@@ -32,7 +32,7 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
         }
 
         /// <summary>
-        ///     A tracker URL of its own for each test, so tests running side by side do not share a simulated device.
+        /// A tracker URL of its own for each test, so tests running side by side do not share a simulated device.
         /// </summary>
         public static string NewUrl()
         {
@@ -40,7 +40,7 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
         }
 
         /// <summary>
-        ///     The factory the program registers, after the library start-up the program does.
+        /// The factory the program registers, after the library start-up the program does.
         /// </summary>
         public static IConnectedEyeTrackerFactory Factory()
         {

@@ -17,11 +17,11 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
     using Xunit;
 
     /// <summary>
-    ///     The jobs HardwareTest and HardwareTestWithMonitorVerification. HardwareTestFlow cannot be built under Mono:
-    ///     its constructor takes and configures the EyesPositioningViewModel, whose Color/SolidColorBrush fields need
-    ///     PresentationCore. So these tests drive the classes on either side of it, as Context registers them: the
-    ///     command line and MainModel before it, and the tracker, GazeDataValidator (with the program's timers),
-    ///     TestResultManager and the monitor validator after it.
+    /// The jobs HardwareTest and HardwareTestWithMonitorVerification. HardwareTestFlow cannot be built under Mono:
+    /// its constructor takes and configures the EyesPositioningViewModel, whose Color/SolidColorBrush fields need
+    /// PresentationCore. So these tests drive the classes on either side of it, as Context registers them: the
+    /// command line and MainModel before it, and the tracker, GazeDataValidator (with the program's timers),
+    /// TestResultManager and the monitor validator after it.
     /// </summary>
     public class HardwareTestTests
     {
@@ -84,9 +84,9 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
         }
 
         /// <summary>
-        ///     The check runs before any gaze is counted: HardwareTestFlow fails the test with the validator's text when
-        ///     it answers false. It fails only when the maker's monitor with an integrated tracker is connected and the
-        ///     tracker in use is not the one built into a monitor.
+        /// The check runs before any gaze is counted: HardwareTestFlow fails the test with the validator's text when
+        /// it answers false. It fails only when the maker's monitor with an integrated tracker is connected and the
+        /// tracker in use is not the one built into a monitor.
         /// </summary>
         [Theory]
         [InlineData(true, null, false)]
@@ -117,9 +117,9 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
         }
 
         /// <summary>
-        ///     Runs GazeDataValidator with the program's timers on a dispatcher thread (the program's UI thread) and
-        ///     feeds it the tracker's samples there, as EyesPositioningViewModel passes them on through its GazeData
-        ///     event; the result is the flow's Pass or Fail. With no number of samples to feed, the tracker sends its own.
+        /// Runs GazeDataValidator with the program's timers on a dispatcher thread (the program's UI thread) and
+        /// feeds it the tracker's samples there, as EyesPositioningViewModel passes them on through its GazeData
+        /// event; the result is the flow's Pass or Fail. With no number of samples to feed, the tracker sends its own.
         /// </summary>
         private static bool CountGaze(IConnectedEyeTrackerFactory factory, SimulatedEyeTracker device, int? samplesFed)
         {
@@ -168,10 +168,10 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
         }
 
         /// <summary>
-        ///     Writes the result as HardwareTestFlow does and returns the one line the result file gained. The file lies
-        ///     in the program's "Tobii" folder in the local application data folder, which Mono takes from
-        ///     XDG_DATA_HOME: a fresh temporary name here. The program expects the folder to exist; it joins it with a
-        ///     backslash, which on this machine is part of the folder's name.
+        /// Writes the result as HardwareTestFlow does and returns the one line the result file gained. The file lies
+        /// in the program's "Tobii" folder in the local application data folder, which Mono takes from
+        /// XDG_DATA_HOME: a fresh temporary name here. The program expects the folder to exist; it joins it with a
+        /// backslash, which on this machine is part of the folder's name.
         /// </summary>
         private static string WriteResultAndReadIt(IConnectedEyeTrackerFactory factory, bool passed, EyeTrackerUrl url)
         {
@@ -194,7 +194,7 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
         }
 
         /// <summary>
-        ///     Records what MainModel asks of the flow factory; the flow it hands out ends at once.
+        /// Records what MainModel asks of the flow factory; the flow it hands out ends at once.
         /// </summary>
         private sealed class RecordingFlowFactory : IConfigurationFlowFactory
         {

@@ -8,7 +8,7 @@ namespace Tobii.EyeX.Configuration.Tests.InteractionEngine
     using Tobii.Interaction.Model;
 
     /// <summary>
-    ///     A temporary engine states file and an engine host connected to it.
+    /// A temporary engine states file and an engine host connected to it.
     /// </summary>
     internal sealed class EngineStatesFile : IDisposable
     {

@@ -19,13 +19,13 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
     using Xunit;
 
     /// <summary>
-    ///     The SetupDisplay job, through the classes Context joins for it: the flow, the mapping model,
-    ///     its view model and the line view model, the virtual screen over a test description of the
-    ///     monitors, the display setup storage over the engine stand-in.
-    ///     Under Mono the tracker's specifications (WPF Vector3D), the model's StartMapping (it names
-    ///     the setup window) and the aspect warning (WPF message box types) cannot run, so the tracker
-    ///     data loader is a test one that never delivers data, and the test plays what StartMapping
-    ///     and the window do: it hands the view model its monitor and tracker and starts it.
+    /// The SetupDisplay job, through the classes Context joins for it: the flow, the mapping model,
+    /// its view model and the line view model, the virtual screen over a test description of the
+    /// monitors, the display setup storage over the engine stand-in.
+    /// Under Mono the tracker's specifications (WPF Vector3D), the model's StartMapping (it names
+    /// the setup window) and the aspect warning (WPF message box types) cannot run, so the tracker
+    /// data loader is a test one that never delivers data, and the test plays what StartMapping
+    /// and the window do: it hands the view model its monitor and tracker and starts it.
     /// </summary>
     public class SetupDisplayTests
     {
@@ -149,8 +149,8 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
             public List<ConfigurationResult?> Results { get; } = new List<ConfigurationResult?>();
 
             /// <summary>
-            ///     What StartMapping hands the view model for the only monitor, then the setup view's
-            ///     Loaded, which starts it.
+            /// What StartMapping hands the view model for the only monitor, then the setup view's
+            /// Loaded, which starts it.
             /// </summary>
             public MonitorMappingViewModel ShowSetupWindow()
             {

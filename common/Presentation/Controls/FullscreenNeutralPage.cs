@@ -3,7 +3,7 @@ namespace Tobii.EyeX.Configuration.Common.Presentation.Controls
     using System.Windows;
 
     /// <summary>
-    ///     The full-screen page in neutral colours (display setup).
+    /// The full-screen page in neutral colours (display setup).
     /// </summary>
     public class FullscreenNeutralPage : FullscreenPatternBackgroundPage
     {

@@ -4,8 +4,8 @@ namespace Tobii.EyeX.Configuration.Common.Presentation.Controls
     using System.Windows.Controls;
 
     /// <summary>
-    ///     A page that fills its window: its content over a background with a dotted pattern, whose
-    ///     opacity the views animate. Its template is in Themes/Generic.xaml.
+    /// A page that fills its window: its content over a background with a dotted pattern, whose
+    /// opacity the views animate. Its template is in Themes/Generic.xaml.
     /// </summary>
     public class FullscreenPatternBackgroundPage : ContentControl
     {

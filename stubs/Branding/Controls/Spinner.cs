@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Branding.Controls
     using System.Windows.Controls;
 
     /// <summary>
-    ///     The busy indicator of the branding; here a plain control with no look of its own.
+    /// The busy indicator of the branding; here a plain control with no look of its own.
     /// </summary>
     public class Spinner : Control
     {

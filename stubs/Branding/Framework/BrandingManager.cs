@@ -2,7 +2,7 @@
 namespace Tobii.EyeX.Branding.Framework
 {
     /// <summary>
-    ///     Finds the branding installed with the program; here there is none besides the plain theme.
+    /// Finds the branding installed with the program; here there is none besides the plain theme.
     /// </summary>
     public class BrandingManager
     {

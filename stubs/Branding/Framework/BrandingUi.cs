@@ -6,7 +6,7 @@ namespace Tobii.EyeX.Branding.Framework
     using System.Windows;
 
     /// <summary>
-    ///     The branding's skins; with no branding installed there are none.
+    /// The branding's skins; with no branding installed there are none.
     /// </summary>
     public class BrandingUi
     {

@@ -5,7 +5,7 @@ namespace Tobii.EyeX.Common.Interop
     using System.Runtime.InteropServices;
 
     /// <summary>
-    ///     The window functions of user32.dll that the program calls (Windows only).
+    /// The window functions of user32.dll that the program calls (Windows only).
     /// </summary>
     public class User32
     {
