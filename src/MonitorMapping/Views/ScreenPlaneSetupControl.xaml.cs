@@ -319,14 +319,13 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
             if (Model.ShowIntro)
             {
                 FlatEyeTrackerOnScreen.Children.Add(CreateTrackerPicture(true));
-                RunPageLoadAnimations();
             }
             else
             {
                 // Without the intro the tracker stands in its place from the start.
                 EyeTrackerRectangle.Opacity = 1;
-                PositionTrackerAndRunPageLoadAnimations();
             }
+            PositionTrackerAndRunPageLoadAnimations();
         }
 
         /// <summary>
@@ -365,6 +364,14 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
             if (EyeTrackerRectangle.ActualHeight.IsCloseToZero())
             {
                 EyeTrackerRectangle.SizeChanged += EyeTrackerRectangleOnSizeChanged;
+            }
+            else if (Model.ShowIntro)
+            {
+                // The intro's flat tracker stands low on the screen, over the flat part of the
+                // tracker's own place, so "This display" brings the tracker down to that place.
+                FlatEyeTrackerOnScreen.SetValue(Canvas.TopProperty,
+                    MaxCanvasTopPositionOfEyeTracker + OffsetFromEyeTrackerTopToFlatPartOfEyeTracker);
+                RunPageLoadAnimations();
             }
             else
             {
