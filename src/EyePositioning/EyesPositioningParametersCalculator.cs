@@ -114,14 +114,14 @@ namespace Tobii.EyeX.Configuration.EyePositioning
 
         /// <summary>
         /// Same line setup as Init, but on fixed normalized distances of 0.5 to 1.3 instead of
-        /// millimetres. ComputeEyeSize still compares against the millimetre fields, which this
-        /// method leaves unchanged.
+        /// millimetres. ComputeEyeSize compares against the millimetre fields, so they take the
+        /// normalized range too.
         /// </summary>
         public void InitNormalized(double farEdgeInPercent, double closeEdgeInPercent, double validTrackBoxXYPlaneInPercent)
         {
             _validTrackBoxXYPlaneInPercent = validTrackBoxXYPlaneInPercent;
-            _minDistance = 0.5;
-            _maxDistance = 1.3;
+            _minDistance = _minDistanceInMM = 0.5;
+            _maxDistance = _maxDistanceInMM = 1.3;
             _farEdgeInPercent = farEdgeInPercent;
             _closeEdgeInPercent = closeEdgeInPercent;
 

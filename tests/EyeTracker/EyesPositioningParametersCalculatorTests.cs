@@ -31,6 +31,17 @@ namespace Tobii.EyeX.Configuration.Tests.EyeTracker
             Assert.Equal(expected, calculator.Status);
         }
 
+        [Fact]
+        public void After_the_normalized_setup_a_sample_in_the_middle_of_its_range_is_in_place()
+        {
+            var calculator = new EyesPositioningParametersCalculator();
+            calculator.InitNormalized(FarEdgeInPercent, CloseEdgeInPercent, ValidTrackBoxXYPlaneInPercent);
+
+            calculator.ReceiveGazeData(Samples.BothEyes(0.5f, 0.5f, 0.9f));
+
+            Assert.Equal(EyesPositionStatus.Valid, calculator.Status);
+        }
+
         [Theory]
         [InlineData(450f, EyesPositioningParametersCalculator.BigEyeSize)]
         [InlineData(540f, 77)]
