@@ -75,6 +75,15 @@ namespace SharpDX.XInput
             return new State { PacketNumber = state.PacketNumber, Gamepad = new Gamepad { Buttons = (GamepadButtonFlags)state.Buttons } };
         }
 
+        /// <summary>Reads the state; false when the slot is empty.</summary>
+        public bool GetState(out State state)
+        {
+            NativeState nativeState;
+            var connected = XInputGetState((int)_userIndex, out nativeState) == Success;
+            state = new State { PacketNumber = nativeState.PacketNumber, Gamepad = new Gamepad { Buttons = (GamepadButtonFlags)nativeState.Buttons } };
+            return connected;
+        }
+
         [DllImport("xinput1_4.dll")]
         private static extern int XInputGetState(int userIndex, out NativeState state);
 

@@ -345,26 +345,30 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 // therefore never leaves two trackers feeding gaze data.
                 Stop();
 
-                try
+                // The lock makes a Stop during setup wait for it and then dispose the new tracker.
+                lock (_lock)
                 {
-                    _errorHandled = false;
-                    _connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(_eyeTrackerUrl);
-                    // Reading the track box here needs a live tracker. The calculator's Init
-                    // itself is queued onto the UI thread.
-                    InitEyesPositioningParametersCalculator();
-                    _connectedEyeTracker.GazeData += ConnectedEyeTrackerOnGazeData;
-                    _connectedEyeTracker.ConnectedEyeTrackerError += ConnectedEyeTrackerOnConnectedEyeTrackerError;
-                    _connectedEyeTracker.StartTracking();
+                    try
+                    {
+                        _errorHandled = false;
+                        _connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(_eyeTrackerUrl);
+                        // Reading the track box here needs a live tracker. The calculator's Init
+                        // itself is queued onto the UI thread.
+                        InitEyesPositioningParametersCalculator();
+                        _connectedEyeTracker.GazeData += ConnectedEyeTrackerOnGazeData;
+                        _connectedEyeTracker.ConnectedEyeTrackerError += ConnectedEyeTrackerOnConnectedEyeTrackerError;
+                        _connectedEyeTracker.StartTracking();
 
-                    // This is set only after StartTracking succeeds, so DisposeEyeTracker calls
-                    // StopTracking only on a tracker that was started.
-                    _started = true;
-                    this.LogInfo("EyesPositioningViewModel: Eye tracker is connected");
-                }
-                catch (TobiiApiException ex)
-                {
-                    this.LogError("EyesPositioningViewModel: failed to start.", ex);
-                    HandleError();
+                        // This is set only after StartTracking succeeds, so DisposeEyeTracker calls
+                        // StopTracking only on a tracker that was started.
+                        _started = true;
+                        this.LogInfo("EyesPositioningViewModel: Eye tracker is connected");
+                    }
+                    catch (TobiiApiException ex)
+                    {
+                        this.LogError("EyesPositioningViewModel: failed to start.", ex);
+                        HandleError();
+                    }
                 }
             });
         }
@@ -694,9 +698,9 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                             {
                                 return;
                             }
-                            // This continuation is not marshalled through the invoker, unlike the
-                            // delayed hints in EyesPositionStatusToString.
-                            MessageHint = EyesPositionStatusToString(eyesPositionStatus);
+                            // Marshalled through the invoker, like the delayed hints in
+                            // EyesPositionStatusToString.
+                            _invoker.BeginInvoke(() => MessageHint = EyesPositionStatusToString(eyesPositionStatus));
                         });
                     }
 
@@ -721,9 +725,8 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 _countOfInvalidGazeData++;
                 if (_countOfInvalidGazeData >= maxCountOfInvalidGazeData)
                 {
-                    // The counter is not reset once the threshold is reached. Further frames with
-                    // the same status set the same hint again, and MessageHint ignores repeated
-                    // values.
+                    // The counter is reset, so a later threshold counts from zero.
+                    _countOfInvalidGazeData = 0;
                     _prevEyesPositionStatus = eyesPositionStatus;
                     UpdateCanMoveForward(eyesPositionStatus);
                     MessageHint = EyesPositionStatusToString(eyesPositionStatus);

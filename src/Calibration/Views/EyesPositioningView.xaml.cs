@@ -40,12 +40,14 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             InitializeComponent();
 
             DataContextChanged += EyesPositioningView_DataContextChanged;
-            SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
             Loaded += OnLoaded;
+            // The static event would keep the view alive, so it is held only while loaded.
+            Unloaded += (s, e) => { SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch; };
         }
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
         {
+            SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
             SetTrackBoxToGoldenRatio();
 
             var window = Window.GetWindow(this);
@@ -100,7 +102,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             var sessionSwitchReason = e.Reason;
             if(sessionSwitchReason == SessionSwitchReason.SessionLock)
             {
-                _model.Cancel();
+                _model?.Cancel();
             }
         }
 
@@ -209,6 +211,12 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
         {
             // Activate returns early while the model is null, so calling it here covers a view
             // that became visible before its model was set.
+            var oldModel = e.OldValue as EyesPositioningViewModel;
+            if(oldModel != null)
+            {
+                oldModel.PropertyChanged -= _model_PropertyChanged;
+                oldModel.MoveForwardEvent -= MoveForward;
+            }
             _model = e.NewValue as EyesPositioningViewModel;
             if(_model != null)
             {
@@ -254,7 +262,12 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
 
         private void OnGamepadButtonDown(object sender, EventArgs e)
         {
-            State state = _gamepad.GetState();
+            State state;
+            // A controller unplugged since the last tick has no state to read.
+            if (!_gamepad.GetState(out state))
+            {
+                return;
+            }
 
             // An unchanged packet number means the controller state has not changed since the last
             // sample.
