@@ -42,8 +42,8 @@ namespace Tobii.EyeX.Configuration.Calibration
         private volatile bool _calibrating = false;
         private IConnectedEyeTracker _eyeTracker;
         /// <summary>
-        /// Set by a tracker error or a not-connected result; when set, StopCalibration is skipped
-        /// on teardown.
+        /// Set by a tracker error or a not-connected result and cleared on each new connection;
+        /// when set, StopCalibration is skipped on teardown.
         /// </summary>
         private volatile bool _disconnected;
         private int _numPoints = 0;
@@ -107,6 +107,9 @@ namespace Tobii.EyeX.Configuration.Calibration
             {
                 throw new ArgumentNullException("calibrationPoints");
             }
+            // The earlier loop is joined before the lock is taken: while connecting or tearing
+            // down it waits for this same lock.
+            StopCalibrationProcessLoop();
             lock (_calibrationLockObject)
             {
                 if (_calibrating)
@@ -128,6 +131,7 @@ namespace Tobii.EyeX.Configuration.Calibration
             {
                 throw new ArgumentNullException("calibrationPoints");
             }
+            StopCalibrationProcessLoop();
             lock (_calibrationLockObject)
             {
                 if (!_calibrating)
@@ -276,6 +280,7 @@ namespace Tobii.EyeX.Configuration.Calibration
             lock (_calibrationLockObject)
             {
                 _eyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(eyeTrackerUrl);
+                _disconnected = false;
                 // Marks the tracker as gone so teardown skips StopCalibration on a lost
                 // connection.
                 _eyeTracker.ConnectedEyeTrackerError += (sender, args) => _disconnected = true;

@@ -340,7 +340,7 @@ namespace Tobii.EyeX.Configuration.Calibration.PopCalibration
                     return Enumerable.Range(4, 3).Select(n => _calibrationPoints[n]).ToArray();
                 // There are no points to show once calibration is Completed.
                 case CalibrationState.Completed:
-                    throw new ArgumentOutOfRangeException("state");
+                    return new CalibrationPoint[] { };
                 default:
                     throw new ArgumentOutOfRangeException("state");
             }

@@ -126,8 +126,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     _statisticsRecorder.Record("calibration.info.eyetracker.model", info.model);
                 });
 
-                // Not awaited; errors inside StartCalibrationAsync are not caught by the catch
-                // below.
+                // Not awaited; StartCalibrationAsync handles its own tracker errors.
                 StartCalibrationAsync().Forget();
 
                 // Quick calibration arms the user-left timer at once, so a user who never looks is
@@ -253,7 +252,6 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     {
                         return;
                     }
-                    _tracker.StartCalibration();
 
                     var calibration = _tracker.GetCalibration();
 
@@ -641,22 +639,29 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         private async Task StartCalibrationAsync()
         {
             _statisticsData.CalibrationStarted = DateTime.UtcNow;
-            if (!TryStartCalibration())
+            try
             {
-                return;
+                if (!TryStartCalibration())
+                {
+                    return;
+                }
+
+                var hash = _calibrationStateManager.GetHashCode();
+                var tcs = new TaskCompletionSource<object>();
+                _dispatcher.BeginInvoke(() => ConnectionCompleted(this, new CompletionEventArgs<object>(tcs)));
+                await tcs.Task;
+
+                if (!_calibrationStateManager.VerifyHashCode(hash))
+                {
+                    return;
+                }
+
+                FirstPointVisible();
             }
-
-            var hash = _calibrationStateManager.GetHashCode();
-            var tcs = new TaskCompletionSource<object>();
-            _dispatcher.BeginInvoke(() => ConnectionCompleted(this, new CompletionEventArgs<object>(tcs)));
-            await tcs.Task;
-
-            if (!_calibrationStateManager.VerifyHashCode(hash))
+            catch (TobiiApiException exception)
             {
-                return;
+                HandledError(exception.ResultCode);
             }
-
-            FirstPointVisible();
         }
 
         private async Task CalibratePointAsync()
@@ -802,7 +807,11 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 
                 // Each await on the UI is followed by a hash check so a reset during the animation
                 // ends this flow.
-                if (!_calibrationStateManager.VerifyHashCode(hash)) return;
+                if (!_calibrationStateManager.VerifyHashCode(hash))
+                {
+                    _computing = false;
+                    return;
+                }
 
                 if (_calibrationParameter.CalibrationType == CalibrationType.GuestCalibration
                     || _calibrationParameter.CalibrationType == CalibrationType.Recalibration)
@@ -811,7 +820,11 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     _dispatcher.BeginInvoke(() => ShowCalibrationCompleted(this, new CompletionEventArgs<object>(tcs)));
                     await tcs.Task;
 
-                    if (!_calibrationStateManager.VerifyHashCode(hash)) return;
+                    if (!_calibrationStateManager.VerifyHashCode(hash))
+                    {
+                        _computing = false;
+                        return;
+                    }
                 }
 
                 switch (_calibrationParameter.CalibrationType)
@@ -944,7 +957,8 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 {
                     await Task.Delay(700);
                 }
-                _tracker.Dispose();
+                // Stop and Deactivate may both have waited here: only the first disposes.
+                _tracker?.Dispose();
                 _tracker = null;
             }
         }

@@ -150,8 +150,8 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     _statisticsRecorder.Record("calibration.info.eyetracker.model", deviceInfo.Model);
                 });
 
-                // StartCalibrationAsync runs without being awaited, so any exception it throws
-                // after its first await is not caught here.
+                // StartCalibrationAsync runs without being awaited; it handles its own tracker
+                // errors.
                 StartCalibrationAsync().Forget();
 
                 if (CalibrationType == CalibrationType.QuickCalibration)
@@ -283,7 +283,6 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                         return;
                     }
 
-                    _tracker.StartCalibration();
                     var calibration = _tracker.GetCalibration();
 
                     _dispatcher.BeginInvoke(() => CalibrationCompleted.Invoke(this, new CalibrationProcessEventArgs(calibration, CalibrationResult.Success)));
@@ -689,25 +688,32 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         {
             _statisticsData.CalibrationStarted = DateTime.UtcNow;
 
-            if (!TryStartCalibration())
+            try
             {
-                return;
+                if (!TryStartCalibration())
+                {
+                    return;
+                }
+
+                // The state hash is taken before awaiting the UI so that a reset or abort during the
+                // connection animation stops this older flow from showing the first point.
+                int currentHashCode = _calibrationStateManager.GetHashCode();
+
+                var tcs = new TaskCompletionSource<object>();
+                _dispatcher.BeginInvoke(() => ConnectionCompleted.Invoke(this, new CompletionEventArgs<object>(tcs)));
+                await tcs.Task;
+
+                if (!_calibrationStateManager.VerifyHashCode(currentHashCode))
+                {
+                    return;
+                }
+
+                FirstPointVisible();
             }
-
-            // The state hash is taken before awaiting the UI so that a reset or abort during the
-            // connection animation stops this older flow from showing the first point.
-            int currentHashCode = _calibrationStateManager.GetHashCode();
-
-            var tcs = new TaskCompletionSource<object>();
-            _dispatcher.BeginInvoke(() => ConnectionCompleted.Invoke(this, new CompletionEventArgs<object>(tcs)));
-            await tcs.Task;
-
-            if (!_calibrationStateManager.VerifyHashCode(currentHashCode))
+            catch (TobiiApiException ex)
             {
-                return;
+                HandledError(ex.ResultCode);
             }
-
-            FirstPointVisible();
         }
 
         private async Task CalibratePointAsync()
@@ -805,7 +811,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         private async Task ComputeAndSetCalibrationAsync()
         {
             // _computing keeps SafeDisposeOfTracker from disposing the tracker in the middle of a
-            // compute. It is not cleared when a hash check below returns early.
+            // compute. It is cleared on every exit path, the early returns included.
             _computing = true;
 
             this.LogInfo("Compute and set calibration: starting");
@@ -865,6 +871,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 await tcs.Task;
                 if (!_calibrationStateManager.VerifyHashCode(hash))
                 {
+                    _computing = false;
                     return;
                 }
 
@@ -877,6 +884,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     await tcs.Task;
                     if (!_calibrationStateManager.VerifyHashCode(hash))
                     {
+                        _computing = false;
                         return;
                     }
                 }
@@ -1020,7 +1028,8 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     await Task.Delay(700);
                 }
 
-                _tracker.Dispose();
+                // Stop and Deactivate may both have waited here: only the first disposes.
+                _tracker?.Dispose();
                 _tracker = null;
             }
         }

@@ -30,6 +30,16 @@ namespace Tobii.EyeX.Configuration.Tests.Calibration.PopCalibration
             Assert.Equal(expected, string.Join("|", stages));
         }
 
+        [Fact]
+        public void A_completed_run_shows_no_points()
+        {
+            var manager = InFirstStage();
+
+            manager.SetCalibrationCompleted();
+
+            Assert.Empty(manager.GetCalibrationPoints());
+        }
+
         [Theory]
         [InlineData(true, 1, false)]
         [InlineData(true, 2, true)]
