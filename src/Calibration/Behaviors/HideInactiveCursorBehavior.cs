@@ -209,9 +209,9 @@ namespace Tobii.EyeX.Configuration.Calibration.Behaviors
 
         private static void OnDetaching(FrameworkElement element)
         {
-            // Assumes the behavior was enabled first; otherwise the timer is null. It also clears
-            // the timer for any other enabled element.
-            _activityTimer.Stop();
+            // The timer is null when another element's detach has already cleared it. It also
+            // clears the timer for any other enabled element.
+            _activityTimer?.Stop();
             _activityTimer = null;
 
             element.MouseMove -= ElementMouseMove;
@@ -225,8 +225,8 @@ namespace Tobii.EyeX.Configuration.Calibration.Behaviors
             ShowCursor((FrameworkElement)sender);
 
             // when it stops moving the counter will start a countdown until it is inactive.
-            _activityTimer.Stop();
-            _activityTimer.Start();
+            _activityTimer?.Stop();
+            _activityTimer?.Start();
         }
 
         private static void ShowCursor(FrameworkElement element)

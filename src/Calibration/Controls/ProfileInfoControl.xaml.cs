@@ -27,6 +27,8 @@ namespace Tobii.EyeX.Configuration.Calibration.Controls
             DataObject.AddPastingHandler(this.ProfileName, this.PasteHandler);
 
             this.Loaded += this.OnLoaded;
+            this.Unloaded += (sender, args) => DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock))
+                .RemoveValueChanged(this.ErrorMessage, this.OnErrorMessageChanged);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
@@ -47,7 +49,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Controls
             // if a new error message exists then focus the profile name so user can correct it straight away
             DependencyPropertyDescriptor dependencyPropertyDescriptor = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
             // TextBlock raises no Text change event, so a descriptor watches the bound Text. It is
-            // registered on every Loaded, which may attach the handler more than once.
+            // registered on every Loaded and removed on Unloaded.
             dependencyPropertyDescriptor.AddValueChanged(this.ErrorMessage, this.OnErrorMessageChanged);
         }
 

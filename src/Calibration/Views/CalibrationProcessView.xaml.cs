@@ -10,6 +10,12 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
 {
     public partial class CalibrationProcessView : UserControl
     {
+        /// <summary>
+        /// Counts visibility changes, so an intro that ends after the view was hidden or shown
+        /// again starts nothing.
+        /// </summary>
+        private int _visibilityChanges;
+
         public CalibrationProcessView()
         {
             InitializeComponent();
@@ -33,6 +39,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
         {
             // A direct cast: the view assumes its data context is always this view model.
             var viewModel = (CalibrationProcessViewModel) DataContext;
+            _visibilityChanges++;
             if ((bool)e.NewValue)
             {
                 ResetContentVisibility();
@@ -84,6 +91,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             {
                 return;
             }
+            var visibilityChanges = _visibilityChanges;
 
             InstructionsText1.Opacity = 0;
             InstructionsText2.Opacity = 0;
@@ -121,6 +129,11 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             // calibration starts.
             await signInAnimator.StartAsync();
 
+            if (visibilityChanges != _visibilityChanges)
+            {
+                return;
+            }
+
             viewModel.Activate();
         }
 
@@ -131,6 +144,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             {
                 return;
             }
+            var visibilityChanges = _visibilityChanges;
 
             // Clears the stimuli left over from the previous run before points are shown again.
             StimuliControl.Reset();
@@ -160,6 +174,11 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             animators.Add(txt2Animations[1]);
             var signInAnimator = new SerialAnimator(animators);
             await signInAnimator.StartAsync();
+
+            if (visibilityChanges != _visibilityChanges)
+            {
+                return;
+            }
 
             viewModel.Activate();
         }

@@ -31,6 +31,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
                                        };
 
             SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            Closed += (sender, args) => SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
         }
 
         private void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)

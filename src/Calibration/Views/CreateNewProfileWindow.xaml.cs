@@ -10,6 +10,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
         {
             InitializeComponent();
             SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            Closed += (sender, args) => SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
         }
 
         /// <summary>

@@ -40,7 +40,8 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             InitializeComponent();
 
             DataContextChanged += EyesPositioningView_DataContextChanged;
-            SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            Loaded += (sender, args) => SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            Unloaded += (sender, args) => SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
             Loaded += OnLoaded;
         }
 

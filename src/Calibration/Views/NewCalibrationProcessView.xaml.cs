@@ -293,9 +293,9 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
                 Canvas.SetLeft(calibrationTarget.Container, _spawnPosition.X);
             }
 
-            // This continuation may run off the UI thread; it only completes the source when every
-            // target reports its transition done.
-            Task.WhenAll(allEllipseAnimations).ContinueWith(_ => this.OnEllipseEnterAnimationFinished(calibrationPoints.Source));
+            // This continuation runs on the UI thread, which also changes the targets; it only
+            // completes the source when every target reports its transition done.
+            Task.WhenAll(allEllipseAnimations).ContinueWith(_ => this.OnEllipseEnterAnimationFinished(calibrationPoints.Source), TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private async void OnViewModelConnectionCompleted(object sender, CompletionEventArgs<object> e)

@@ -32,8 +32,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
         
         /// <summary>
         /// Async void, so a later state change can start while an earlier fade is still running;
-        /// the collapse after an awaited fade-out runs even if the state has since turned visible
-        /// again.
+        /// the collapse after an awaited fade-out is skipped if the state has changed meanwhile.
         /// </summary>
         private static async void PropertyChangedCallback(DependencyObject sender, DependencyPropertyChangedEventArgs args)
         {
@@ -84,6 +83,11 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
                         var storyboard2 = new SerialAnimator(
                             AnimationHelpers.CreateDoubleAnimationStoryboard(element, UIElement.OpacityProperty, element.Opacity, 0, Duration, false));
                         await storyboard2.StartAsync();
+                    }
+
+                    if (GetState(element) != SmoothVisibilityState.SmoothlyCollapsed)
+                    {
+                        return;
                     }
 
                     // Collapsing only after the fade keeps the element in layout while it fades.
