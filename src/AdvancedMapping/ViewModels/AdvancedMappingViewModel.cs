@@ -91,6 +91,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
             // Page changes must refresh CurrentPageIndex and IsNavigationBarVisible, which are
             // derived from the flow's current page.
             _pageFlow.CurrentPageChanged += CurrentPageChangedHandler;
+            _pageFlow.Done += PageFlowDoneHandler;
         }
         #endregion
 
@@ -237,8 +238,8 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
         #region Dispose
 
         /// <summary>
-        /// Unhooks the page change handler before disposing the flow so no notification reaches a
-        /// disposed view model.
+        /// Unhooks the page change and done handlers before disposing the flow so no notification
+        /// reaches a disposed view model.
         /// </summary>
         protected override void Dispose(bool disposeManaged)
         {
@@ -247,6 +248,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
                 if (_pageFlow != null)
                 {
                     _pageFlow.CurrentPageChanged -= CurrentPageChangedHandler;
+                    _pageFlow.Done -= PageFlowDoneHandler;
                     _pageFlow.Dispose();
                 }
 
@@ -295,26 +297,25 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
                 throw new InvalidOperationException(string.Format(System.Globalization.CultureInfo.CurrentCulture, "SetupDisplayViewModel: Selected eye tracker model ({0}) is not supported by Tobii EyeX Installer", _cachedEyeTrackerData.ModelName));
             }
 
-            // Reports FatalError when the display area cannot be written, but execution continues
-            // into the flow below.
+            // Reports FatalError when the display area cannot be written; the flow is not run.
             if (!_cachedEyeTrackerData.IsXConfigWritable)
             {
                 _dialog.ShowOk("The display area of your eye tracker is not configurable!", "Setup Display Area Error", "OK", MessageBoxIcon.Error);
                 this.LogError("AdvancedMappingViewModel: Can not perform advanced mapping if IsXConfigWritable is false");
                 RaiseCompleted(MappingResult.FatalError);
+                return;
             }
 
             _pageFlow.EyeTrackerData = _cachedEyeTrackerData;
-            // A new handler is attached on every call, so running the flow more than once raises
-            // Completed once per attached handler.
-            _pageFlow.Done += delegate
-            {
-                // Completed is raised twice here: Aborted first, then Success.
-                StopMapping();
-                RaiseCompleted(MappingResult.Success);
-            };
-
             _pageFlow.Run();
+        }
+
+        /// <summary>
+        /// Subscribed once, in the constructor, so each finished flow raises Completed once.
+        /// </summary>
+        private void PageFlowDoneHandler(object sender, EventArgs e)
+        {
+            RaiseCompleted(MappingResult.Success);
         }
 
         private void CurrentPageChangedHandler(object sender, EventArgs e)

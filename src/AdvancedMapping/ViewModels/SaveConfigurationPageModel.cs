@@ -42,6 +42,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
             _showFinishedMessageTimer.Tick += ShowFinishedMessageTimerOnTick;
 
             _saveConfigurationWorker = new SaveConfigurationWorker(machine, configurationProvider);
+            _saveConfigurationWorker.Completed += SaveConfigurationWorkerOnDone;
         }
         #endregion
 
@@ -136,9 +137,6 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
             ErrorMessage = string.Empty;
             SavingInProgress = true;
 
-            // The handler is added on each call, so each further Run adds another subscription and
-            // the completion handler runs once per subscription.
-            _saveConfigurationWorker.Completed += SaveConfigurationWorkerOnDone;
             _saveConfigurationWorker.Start(EyeTrackerData, PhysicalMonitorInstanceId, EyeTrackerToMonitorMapping);
         }
 
