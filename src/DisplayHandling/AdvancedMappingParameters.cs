@@ -173,8 +173,7 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
         }
 
         /// <summary>
-        /// Includes the two unit selections, which Equals ignores. Two equal objects with different
-        /// units can hash differently, so avoid using this as a dictionary key across unit changes.
+        /// Leaves out the two unit selections, as Equals does.
         /// </summary>
         public override int GetHashCode()
         {
@@ -185,8 +184,6 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
                 EyeTrackerXAxisRotation,
                 EyeTrackerYAxisRotation,
                 MonitorXAxisRotation,
-                SelectedAngleUnit,
-                SelectedLengthUnit,
                 MonitorHeight,
                 MonitorWidth
                 );

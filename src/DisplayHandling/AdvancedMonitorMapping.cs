@@ -99,10 +99,8 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
             // Monitor ids are compared by their InstanceId only.
             if (other.MonitorInstanceId.InstanceId != this.MonitorInstanceId.InstanceId) { return false; }
             if (other.Orientation != this.Orientation) { return false; }
-            // Because the operator is not overloaded, this compares the parameters by reference,
-            // not by Equals. Clones with identical values therefore count as unequal here, while
-            // GetHashCode hashes by value.
-            if (other.Parameters != this.Parameters) { return false; }
+            // The parameters are compared by value, as GetHashCode hashes them.
+            if (!Equals(other.Parameters, this.Parameters)) { return false; }
 
             return true;
         }

@@ -98,10 +98,9 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
             {
                 lock (_lockObject)
                 {
-                    // Returns the live list, not a copy; the lock only covers reading the
-                    // reference, so callers enumerating it can race with a refresh that clears and
-                    // refills it.
-                    return _allSystemDisplayDevices;
+                    // Returns a copy, so callers enumerating it do not race with a refresh that
+                    // clears and refills the list.
+                    return _allSystemDisplayDevices.ToList();
                 }
             }
         }
@@ -179,9 +178,9 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
             {
                 lock (_lockObject)
                 {
-                    // SingleOrDefault throws if more than one device sits at the origin, for
-                    // example with mirrored displays.
-                    return _allSystemDisplayDevices?.SingleOrDefault(x => x.Bounds.Left.IsCloseToZero() && x.Bounds.Top.IsCloseToZero());
+                    // With more than one device at the origin, for example with mirrored displays,
+                    // the first one is taken.
+                    return _allSystemDisplayDevices?.FirstOrDefault(x => x.Bounds.Left.IsCloseToZero() && x.Bounds.Top.IsCloseToZero());
                 }
             }
         }
@@ -195,9 +194,9 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
         /// </summary>
         public PixelRect GetScreenBounds(string monitorInstanceId)
         {
-            // Throws NullReferenceException when no monitor matches, because FindScreen returns
-            // null.
-            return FindScreen(monitorInstanceId).Bounds;
+            // When no monitor matches, FindScreen returns null and the bounds are empty.
+            var screen = FindScreen(monitorInstanceId);
+            return screen != null ? screen.Bounds : new PixelRect(Rect.Empty);
         }
 
         /// <summary>
@@ -373,7 +372,7 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
 
         protected override void Dispose(bool disposeManaged)
         {
-            // No dispose needed right now...
+            SystemEvents.DisplaySettingsChanged -= SystemEventsOnDisplaySettingsChanged;
         }
 
         /// <summary>

@@ -53,6 +53,22 @@ namespace Tobii.EyeX.Configuration.Tests.DisplayHandling
             }
         }
 
+        [Theory]
+        [InlineData("unknown-monitor")]
+        [InlineData(null)]
+        public void A_monitor_that_is_not_connected_has_empty_bounds(string monitorId)
+        {
+            var tetConfig = new TestTetConfig();
+            tetConfig.AddDisplay(new TestMonitor("connected", new PixelRect(0, 0, 1920, 1080), new PixelSize(1920, 1080)));
+
+            using (var virtualScreen = new VirtualScreen(tetConfig))
+            {
+                virtualScreen.Init();
+
+                Assert.Equal(new PixelRect(0, 0, 0, 0), virtualScreen.GetScreenBounds(monitorId));
+            }
+        }
+
         [Fact]
         public void A_monitor_that_cannot_be_queried_is_left_out_but_keeps_its_number()
         {
