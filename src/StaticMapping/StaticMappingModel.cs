@@ -68,10 +68,8 @@ namespace Tobii.EyeX.Configuration.StaticMapping
                     RaiseCompleted(MappingResult.FatalError);
                     return;
                 }
-                // On success Completed is raised twice, once inside StoreStaticMapping and once
-                // here; on its failure paths a FatalError is followed by a Success.
+                // StoreStaticMapping raises Completed with its outcome.
                 StoreStaticMapping(eyeTrackerUrl, monitorInstanceId);
-                RaiseCompleted(MappingResult.Success);
             }
             catch (ConfigurationException ex)
             {
@@ -123,10 +121,15 @@ namespace Tobii.EyeX.Configuration.StaticMapping
                         RaiseCompleted(MappingResult.FatalError);
                         return;
                     }
-                    // GetStaticMapping returns null when the display bounds cannot be read, and
-                    // Save is then called on null.
+                    // GetStaticMapping returns null when the display bounds cannot be read.
                     StaticMonitorMapping monitorMapping = StandardMappingHelper.GetStaticMapping(_nativeMethods,
                         monitorInstanceId, eyeTrackerUrl, connectedEyeTracker.GetDisplayArea());
+                    if (monitorMapping == null)
+                    {
+                        this.LogError("Failed to read the display bounds!");
+                        RaiseCompleted(MappingResult.FatalError);
+                        return;
+                    }
                     // The monitor id is stored before the mapping is saved, so a failing Save
                     // leaves the id written.
                     _configurationProvider.SetPhysicalMonitorInstanceId(eyeTrackerUrl, monitorInstanceId);
