@@ -32,8 +32,10 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.Views
 
         private void ModelOnCompleted(object sender, GenericEventArgs<MappingResult> genericEventArgs)
         {
-            // Closing the window also triggers OnClosing, which unsubscribes and stops the
-            // mapping.
+            // A finished mapping is not stopped: OnClosing, which unsubscribes and stops the
+            // mapping, is only for a window closed before the mapping ends.
+            ((AdvancedMappingViewModel)sender).Completed -= ModelOnCompleted;
+            Closing -= OnClosing;
             Close();
         }
 
