@@ -24,14 +24,14 @@ namespace Tobii.EyeX.Configuration
                 };
                 Application.Current.Resources.MergedDictionaries.Add(genericResourceDictionary);
 
-                // Skins are nested inside the generic dictionary so their entries take precedence
+                // Skins are merged after the generic dictionary so their entries take precedence
                 // over the generic ones for the same keys.
                 var brandingUi = new BrandingManager().BrandingUi;
                 // With no branding present, only the generic theme is used.
                 if (brandingUi != null)
                 {
                     foreach (var resourceDictionary in brandingUi.GetSkinResourceDictionaries())
-                        Application.Current.Resources.MergedDictionaries[0].MergedDictionaries.Add(resourceDictionary);
+                        Application.Current.Resources.MergedDictionaries.Add(resourceDictionary);
                 }
             }
         }

@@ -139,19 +139,29 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 				return;
 			}
 
-			// The profile is created before data is stored; if storing then fails, the new profile
-			// still exists and the result is NotSaved.
-			if (!_calibrationDataStorage.TryCreateNewProfile(profileName).Result)
+			// The profile is created before data is stored; if storing then fails (or either task
+			// faults), the new profile still exists and the result is NotSaved.
+			try
 			{
-				this.LogDebug("Failed to set calibration data");
+				if (!_calibrationDataStorage.TryCreateNewProfile(profileName).Result)
+				{
+					this.LogDebug("Failed to set calibration data");
 
-				HandleDone(ConfigurationResult.NotSaved);
-				return;
+					HandleDone(ConfigurationResult.NotSaved);
+					return;
+				}
+
+				if (!_calibrationDataStorage.TrySetCalibrationData(_calibrationFlowConfiguration.EyeTrackerUrl, profileName, _calibrationData.NumberOfCalibrationPoints, _calibrationData.Calibration).Result)
+				{
+					this.LogDebug("Failed to set calibration data");
+
+					HandleDone(ConfigurationResult.NotSaved);
+					return;
+				}
 			}
-
-			if (!_calibrationDataStorage.TrySetCalibrationData(_calibrationFlowConfiguration.EyeTrackerUrl, profileName, _calibrationData.NumberOfCalibrationPoints, _calibrationData.Calibration).Result)
+			catch (Exception exception)
 			{
-				this.LogDebug("Failed to set calibration data");
+				this.LogDebug($"Failed to set calibration data. Possible changed tracking device: {exception.Message}");
 
 				HandleDone(ConfigurationResult.NotSaved);
 				return;

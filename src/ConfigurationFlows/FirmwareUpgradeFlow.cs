@@ -81,12 +81,14 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         {
             // The timer fires once. The result is reported only if the engine is still
             // disconnected, which is checked under the same lock as the connection handler so the
-            // two do not both act.
+            // two do not both act; the connection handler is then detached, so a later connect does
+            // not run the flow again.
             _waitForConnectionTimer.StopTimer();
             lock (_lock)
             {
                 if (!_engineStateStore.Connected)
                 {
+                    _engineStateStore.ServerConnectedChanged -= EngineStateStoreOnServerConnectedChanged;
                     HandleDone(ConfigurationResult.NoEngine);
                 }
             }

@@ -201,7 +201,7 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 		private void EyesPositioningViewModelOnCompleted(object sender, CalibrationResult calibrationResult)
 		{
 			this.LogInfo("Eye positioning view completed with code: " + calibrationResult.ToString());
-			if (calibrationResult == CalibrationResult.ConnectionError || calibrationResult != CalibrationResult.CalibrationError)
+			if (calibrationResult == CalibrationResult.ConnectionError || calibrationResult == CalibrationResult.CalibrationError)
 			{
 				this.LogWarning("Hardware test error in eye positioning view with code: " + calibrationResult.ToString());
 				FailTest();
@@ -293,6 +293,8 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 			catch (Exception ex)
 			{
 				this.LogError("Error while writing hardware Test results: ", ex);
+				// The result is taken already, so the test ends here with Fail rather than never.
+				ShowPassOrFailThenExit(false, ex.Message);
 			}
 		}
 

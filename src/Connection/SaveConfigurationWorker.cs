@@ -106,7 +106,7 @@ namespace Tobii.EyeX.Configuration.Connection
 
         /// <summary>
         /// Only requests cancellation; the worker checks it between steps. Completed is still
-        /// raised, and success is reported whenever no error text was set.
+        /// raised, and success is reported whenever no error text was set and no exception escaped.
         /// </summary>
         public bool Stop()
         {
@@ -268,9 +268,9 @@ namespace Tobii.EyeX.Configuration.Connection
         {
             if (Completed != null)
             {
-                // Success is judged only by the error text. Exceptions that escape DoWork are
-                // carried in the event arguments and are not checked here.
-                var success = String.IsNullOrEmpty(_error);
+                // Success needs an empty error text and no exception escaped from DoWork (one is
+                // carried in the event arguments).
+                var success = eventArg.Error == null && String.IsNullOrEmpty(_error);
                 Completed(this, new GenericEventArgs<bool>(success));
             }
         }

@@ -44,8 +44,8 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
         }
 
         /// <summary>
-        /// Returns the live list itself; the lock is released on return, so enumerating the list
-        /// can overlap with DetectEyeTrackers.
+        /// Returns a copy of the list taken under the lock, so enumerating it can overlap with
+        /// DetectEyeTrackers and Reset.
         /// </summary>
         public IEnumerable<EyeTrackerData> DetectedEyeTrackers
         {
@@ -53,7 +53,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
             {
                 lock (_deviceInfos)
                 {
-                    return _deviceInfos;
+                    return _deviceInfos.ToArray();
                 }
             }
         }

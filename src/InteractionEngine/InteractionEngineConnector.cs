@@ -10,7 +10,7 @@ namespace Tobii.EyeX.Configuration.InteractionEngine
     {
         private readonly IContext _context;
         private readonly int _timeoutMS;
-        private readonly CancellationTokenSource _waitForEngineConnectionCts;
+        private CancellationTokenSource _waitForEngineConnectionCts;
 
         private CancellationTokenRegistration? _cancellationTokenRegistration;
 
@@ -18,7 +18,6 @@ namespace Tobii.EyeX.Configuration.InteractionEngine
         {
             _context = context;
             _timeoutMS = timeoutMS;
-            _waitForEngineConnectionCts = new CancellationTokenSource();
         }
 
         public Task<bool> TryEnableConnection(CancellationToken? token = null)
@@ -30,8 +29,12 @@ namespace Tobii.EyeX.Configuration.InteractionEngine
                 return Task.FromResult(true);
             }
 
+            // Each call waits on a fresh source, since an earlier call may have cancelled the last one.
+            _waitForEngineConnectionCts = new CancellationTokenSource();
+
             // The caller's token cancels the internal source, which ends the wait with false, the
-            // same as a timeout.
+            // same as a timeout. An earlier call's registration is released first.
+            _cancellationTokenRegistration?.Dispose();
             _cancellationTokenRegistration = token?.Register(() =>
             {
                 try

@@ -62,7 +62,8 @@ namespace Tobii.EyeX.Configuration.TetConfig
         }
 
         /// <summary>
-        /// Adds access for all users to read, write and change the Tobii\TetConfig registry hive.
+        /// Adds access for the machine's users to read and write the values of the Tobii\TetConfig
+        /// registry hive; the key's existing access list is kept.
         /// </summary>
         public void AddFullAccessPermissions()
         {
@@ -72,16 +73,16 @@ namespace Tobii.EyeX.Configuration.TetConfig
                     "A successful call to OpenTetconfigKey() must precede a call to AddFullAccessPermissionsForTetConfigKey().");
             }
 
-            var account = (NTAccount)new SecurityIdentifier(WellKnownSidType.WorldSid, null).Translate(typeof(NTAccount));
+            var account = (NTAccount)new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null).Translate(typeof(NTAccount));
             var rule = new RegistryAccessRule(
                 account.ToString(),
-                RegistryRights.FullControl,
+                RegistryRights.ReadKey | RegistryRights.WriteKey,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None,
                 AccessControlType.Allow
             );
 
-            var regSecurity = new RegistrySecurity();
+            var regSecurity = _registryKey.GetAccessControl();
 
             regSecurity.AddAccessRule(rule);
             _registryKey.SetAccessControl(regSecurity);
