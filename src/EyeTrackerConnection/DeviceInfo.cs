@@ -117,8 +117,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
         public DisplayArea DisplayArea { get; private set; }
 
         /// <summary>
-        /// Compares device info only; DisplayArea is ignored here but still feeds GetHashCode, so
-        /// equal objects can hash differently.
+        /// Compares device info only; DisplayArea is ignored here and in GetHashCode.
         /// </summary>
         public bool Equals(EyeTrackerData other)
         {
@@ -127,7 +126,7 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
 
         public override int GetHashCode()
         {
-            return (ExtendedDeviceInfo.GetHashCode() * 397) ^ DisplayArea.GetHashCode();
+            return ExtendedDeviceInfo.GetHashCode();
         }
 
         public override bool Equals(object obj)

@@ -60,8 +60,8 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade
             {
                 this.LogInfo("FirmwareUpgradeModel: Run firmware upgrade called though already busy, returns..");
 
-                _resultType = FirmwareUpgradeResultType.StartError;
-                RaiseFirmwareUpgradeCompletedEvent();
+                // The running upgrade's result is left alone; StartError goes to this call only.
+                RaiseFirmwareUpgradeCompletedEvent(FirmwareUpgradeResultType.StartError);
 
                 return;
             }
@@ -158,9 +158,11 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade
                                          Arguments = firmwareUpgradeExeArgs,
                                      };
 
-            // These handlers are added on every run; Dispose removes only one subscription of
-            // each.
+            // These handlers are removed before they are added, so each run leaves one subscription
+            // of each, which Dispose removes.
+            _process.OutputDataReceived -= OutputDataReceivedHandler;
             _process.OutputDataReceived += OutputDataReceivedHandler;
+            _process.ErrorDataReceived -= ErrorDataReceivedHandler;
             _process.ErrorDataReceived += ErrorDataReceivedHandler;
 
             bool hasExited;
@@ -272,7 +274,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade
             // find it released.
             _process.Close();
 
-            RaiseFirmwareUpgradeCompletedEvent();
+            RaiseFirmwareUpgradeCompletedEvent(_resultType);
         }
 
         private void RaiseFirmwareUpgradeStartedEvent()
@@ -284,12 +286,12 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade
             }
         }
 
-        private void RaiseFirmwareUpgradeCompletedEvent()
+        private void RaiseFirmwareUpgradeCompletedEvent(FirmwareUpgradeResultType resultType)
         {
             EventHandler<FirmwareUpgradeEventArgs> handler = FirmwareUpgradeCompleted;
             if (handler != null)
             {
-                handler(this, new FirmwareUpgradeEventArgs(_resultType));
+                handler(this, new FirmwareUpgradeEventArgs(resultType));
             }
         }
     }

@@ -298,6 +298,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels
         {
             if (_checkForConnectionWorker != null)
             {
+                _checkForConnectionWorker.CancelAsync();
                 _checkForConnectionWorker.DoWork -= CheckForConnectionWorkerOnDoWork;
                 _checkForConnectionWorker.RunWorkerCompleted -= CheckForConnectionWorkerOnRunWorkerCompleted;
                 _checkForConnectionWorker.Dispose();
@@ -307,13 +308,15 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade.ViewModels
 
         /// <summary>
         /// Polls with no delay until a connection opens or cancellation is requested; the
-        /// connection is only a probe and is closed at once.
+        /// connection is only a probe and is closed at once. The worker is the sender, since the
+        /// field may be cleared or replaced on the UI thread meanwhile.
         /// </summary>
         private void CheckForConnectionWorkerOnDoWork(object sender, DoWorkEventArgs doWorkEventArgs)
         {
             IConnectedEyeTracker connectedEyeTracker = null;
+            var worker = (IBackgroundWorker)sender;
 
-            while (!_checkForConnectionWorker.CancellationPending && connectedEyeTracker == null)
+            while (!worker.CancellationPending && connectedEyeTracker == null)
             {
                 try
                 {

@@ -22,9 +22,10 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade.Views
             InitializeComponent();
             Loaded += OnLoaded;
 
-            // The subscription to this static event is never removed, so the event keeps the
-            // window alive after it closes.
+            // The subscription to this static event is removed when the window closes, so the event
+            // does not keep the window alive.
             SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            Closed += (sender, args) => SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
         }
 
         private void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
