@@ -20,7 +20,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
 
         /// <summary>
         /// Each SetStateAsync call is waited on for at most this long; a write that is still
-        /// pending after the timeout is not treated as a failure.
+        /// pending after the timeout ends the store with false.
         /// </summary>
         private const int WaitForSetStateTimeoutMS = 3000;
         private readonly ITetConfigNativeMethods _tetConfig;
@@ -47,26 +47,35 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
             {
                 try
                 {
-                    // The result of Wait is ignored, so a timed-out write still goes on to the
-                    // next step and can still end in true.
-                    _context.SetStateAsync(TrackingSpacesMappingsAddPath, CreateEyeTrackerTrackingSpaceBag(monitorMapping))
-                        .Wait(WaitForSetStateTimeoutMS);
+                    // A write not done within the timeout ends the store with false.
+                    if (!_context.SetStateAsync(TrackingSpacesMappingsAddPath, CreateEyeTrackerTrackingSpaceBag(monitorMapping))
+                        .Wait(WaitForSetStateTimeoutMS))
+                    {
+                        return false;
+                    }
 
                     if (token.IsCancellationRequested)
                     {
                         return false;
                     }
 
-                    _context.SetStateAsync(TrackingSpacesSetPath, CreateTrackingSpacesBag(monitorMapping))
-                        .Wait(WaitForSetStateTimeoutMS);
+                    if (!_context.SetStateAsync(TrackingSpacesSetPath, CreateTrackingSpacesBag(monitorMapping))
+                        .Wait(WaitForSetStateTimeoutMS))
+                    {
+                        return false;
+                    }
 
                     if (token.IsCancellationRequested)
                     {
                         return false;
                     }
 
-                    _context.SetStateAsync(TrackingSpacesGeometriesSetPath, CreateEyeTrackerGeometryBag(monitorMapping))
-                        .Wait(WaitForSetStateTimeoutMS);
+                    if (!_context.SetStateAsync(TrackingSpacesGeometriesSetPath, CreateEyeTrackerGeometryBag(monitorMapping))
+                        .Wait(WaitForSetStateTimeoutMS))
+                    {
+                        return false;
+                    }
+
                     // Cancellation after the geometry write has been issued is not checked, so
                     // this reports success.
                     return true;
@@ -145,12 +154,20 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
         private bool TryGetExternalOffsetMillimeters(string eyeTrackerUrl, string monitorInstanceId, out Vector3 externalOffsetMillimeters)
         {
             const string path = "." + TrackingSpacesGeometriesPath;
-            // The read key joins the tracker URL and the monitor id with " && ". The write in
-            // CreateEyeTrackerGeometryBag may add a mounting cradle suffix, which this read never
-            // adds.
+            // The read key joins the tracker URL and the monitor id with " && ", and adds the
+            // mounting cradle suffix just as CreateEyeTrackerGeometryBag writes it.
             var eyeTrackerMonitorMappingKey = eyeTrackerUrl + " && " + monitorInstanceId;
             try
             {
+                if (!_tetConfig.MonitorIsRemovable(monitorInstanceId))
+                {
+                    var mountingCradleValue = _context.GetState("global.trackingSpaces.internalScreen.mountingCradle").GetStateValueOrDefault<string>();
+                    if (!string.IsNullOrEmpty(mountingCradleValue))
+                    {
+                        eyeTrackerMonitorMappingKey += " && " + mountingCradleValue;
+                    }
+                }
+
                 var trackingSpacesGeometriesCompoundKey = "{" + eyeTrackerMonitorMappingKey + "}" + path;
                 var externalOffsetKey = trackingSpacesGeometriesCompoundKey + ".ExternalOffsetMm";
                 var geometryConfigState = _context.GetStateAsync(trackingSpacesGeometriesCompoundKey).Result;
@@ -186,7 +203,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
             geometriesBag.CreateProperty("ExternalOffsetMm").Value = ToPropertyBag(monitorMapping.ExternalOffsetMillimeters);
             this.LogInfo(string.Format("Set ExternalOffsetMm to {0}", monitorMapping.ExternalOffsetMillimeters));
 
-            // This must use the same " && " separator as the key in
+            // This must use the same key, cradle suffix included, as
             // TryGetExternalOffsetMillimeters for the stored offset to be found again.
             var compoundKey = monitorMapping.EyeTrackerUrl + " && " + monitorMapping.MonitorInstanceId;
 

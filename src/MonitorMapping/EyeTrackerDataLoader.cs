@@ -46,27 +46,24 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
                     {
                         using (var connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(url))
                         {
-                            if (connectedEyeTracker == null)
+                            // No tracker yet counts as a failed attempt: the cancellation check,
+                            // the sleep and the retry counter below still run.
+                            if (connectedEyeTracker != null)
                             {
-                                // This continue skips the retry counter and the sleep, so a
-                                // factory that keeps returning null loops with no limit and no
-                                // cancellation check.
-                                continue;
+                                var deviceInfo = connectedEyeTracker.GetDeviceInfo();
+
+                                var dynamicGeometry = TryGetDynamicGeometry(connectedEyeTracker, deviceInfo.model);
+                                var eyeTrackerSpecifications =
+                                    dynamicGeometry ?? _eyeTrackerSpecificationsProvider.GetSpecifications(deviceInfo.model);
+
+                                return new CachedEyeTrackerData
+                                {
+                                    EyeTrackerUrl = url,
+                                    ModelName = deviceInfo.model,
+                                    SerialNumber = deviceInfo.serial_number,
+                                    EyeTrackerSpecifications = eyeTrackerSpecifications
+                                };
                             }
-
-                            var deviceInfo = connectedEyeTracker.GetDeviceInfo();
-
-                            var dynamicGeometry = TryGetDynamicGeometry(connectedEyeTracker, deviceInfo.model);
-                            var eyeTrackerSpecifications =
-                                dynamicGeometry ?? _eyeTrackerSpecificationsProvider.GetSpecifications(deviceInfo.model);
-
-                            return new CachedEyeTrackerData
-                            {
-                                EyeTrackerUrl = url,
-                                ModelName = deviceInfo.model,
-                                SerialNumber = deviceInfo.serial_number,
-                                EyeTrackerSpecifications = eyeTrackerSpecifications
-                            };
                         }
                     }
                     catch (TobiiApiException ex)

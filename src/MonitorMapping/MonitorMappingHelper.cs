@@ -61,7 +61,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
             try
             {
                 // Opens the display settings page of Control Panel through control.exe.
-                Process.Start("control.exe", "desk.cpl,Settings,@Settings");
+                Process.Start("control.exe", "desk.cpl,Settings,@Settings")?.Dispose();
             }
             catch (Exception ex)
             {

@@ -21,10 +21,10 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         private const string ExternalOffsetStatePath = "configuration.tracker.mounting.externalOffset";
         private const string AngleStatePath = "configuration.tracker.mounting.angle";
         /// <summary>
-        /// One source is shared by every call, so once it is cancelled or its 3 second timer fires,
-        /// every later call fails to connect at once.
+        /// The current call's wait for the engine: each call makes a fresh one, linked to the
+        /// caller's token, that cancels itself after 3 seconds.
         /// </summary>
-        private readonly CancellationTokenSource _waitForEngineConnectionCts;
+        private CancellationTokenSource _waitForEngineConnectionCts;
 
         public CradleOffsetProvider(IContext context)
         {
@@ -61,15 +61,19 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         {
             return Task.Run(() =>
             {
-                // Caller cancellation is forwarded to the shared source; this registration is
-                // never disposed.
-                token.Register(() => _waitForEngineConnectionCts.Cancel());
+                // A cancelled or timed-out source stays so, hence a fresh one for each call; the
+                // one it replaces is cancelled first, and disposing it releases its link to the
+                // caller's token.
+                _waitForEngineConnectionCts.Cancel();
+                _waitForEngineConnectionCts.Dispose();
+                _waitForEngineConnectionCts = CancellationTokenSource.CreateLinkedTokenSource(token);
                 _waitForEngineConnectionCts.CancelAfter(TimeSpan.FromSeconds(3));
                 var tryConnectToEngine = TryConnectToEngine();
                 // Blocks the pool thread for up to 3 seconds.
                 if (!tryConnectToEngine.Result)
                 {
                     this.LogWarning("Failed to connect to engine within 3 seconds, this means we failed to read potential overriding external offset");
+                    _context.DisableConnection();
                     return null;
                 }
                 try
@@ -119,7 +123,11 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         protected override void Dispose(bool isDisposingManagedResources)
         {
             if (isDisposingManagedResources && _waitForEngineConnectionCts != null)
+            {
+                // Cancelled first, so a pending wait for the engine ends.
+                _waitForEngineConnectionCts.Cancel();
                 _waitForEngineConnectionCts.Dispose();
+            }
         }
     }
 }

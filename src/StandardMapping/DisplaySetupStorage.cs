@@ -52,15 +52,18 @@ namespace Tobii.EyeX.Configuration.StandardMapping
 
                 try
                 {
-                    _host.States.SetStateValueAsync(TrackingSpacesMappingsAddPath, CreateEyeTrackerTrackingSpaceBag(monitorMapping)).Wait(WaitForSetStateTimeoutMS);
+                    if (!_host.States.SetStateValueAsync(TrackingSpacesMappingsAddPath, CreateEyeTrackerTrackingSpaceBag(monitorMapping)).Wait(WaitForSetStateTimeoutMS))
+                        return false;
                     if (token.IsCancellationRequested)
                         return false;
 
-                    _host.States.SetStateValueAsync(TrackingSpacesSetPath, CreateTrackingSpacesBag(monitorMapping)).Wait(WaitForSetStateTimeoutMS);
+                    if (!_host.States.SetStateValueAsync(TrackingSpacesSetPath, CreateTrackingSpacesBag(monitorMapping)).Wait(WaitForSetStateTimeoutMS))
+                        return false;
                     if (token.IsCancellationRequested)
                         return false;
 
-                    _host.States.SetStateValueAsync(TrackingSpacesGeometriesSetPath, CreateEyeTrackerGeometryBag(monitorMapping)).Wait(WaitForSetStateTimeoutMS);
+                    if (!_host.States.SetStateValueAsync(TrackingSpacesGeometriesSetPath, CreateEyeTrackerGeometryBag(monitorMapping)).Wait(WaitForSetStateTimeoutMS))
+                        return false;
 
                     return true;
                 }
@@ -166,7 +169,8 @@ namespace Tobii.EyeX.Configuration.StandardMapping
 
                 this.LogInfo($"Stored monitor id {monitorId ?? ""}");
 
-                return true;
+                // No stored id is reported as such, not as a null id.
+                return monitorId != null;
             }
             catch (Exception exception)
             {

@@ -50,28 +50,26 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                     {
                         using (var connectedEyeTracker = _connectedEyeTrackerFactory.CreateConnectedEyeTracker(new EyeTrackerUrl(url.OriginalString)))
                         {
-                            if (connectedEyeTracker == null)
+                            // A null tracker counts as a failed attempt: the finally block, the
+                            // cancellation check and the pause below still run.
+                            if (connectedEyeTracker != null)
                             {
-                                // A null tracker still runs the finally block, so the connection
-                                // is disabled before the next attempt.
-                                continue;
+                                var displayArea = connectedEyeTracker.GetDisplayArea();
+                                var deviceInfo = connectedEyeTracker.GetDeviceInfo();
+                                // Geometry read from the device takes precedence; the static table is
+                                // used only when the device gives none. specs can still be null for an
+                                // unlisted model.
+                                var specs = TryGetDynamicGeometry(connectedEyeTracker, deviceInfo.model) ?? _eyeTrackerSpecificationsProvider.GetSpecifications(deviceInfo.model);
+
+                                return new CachedEyeTrackerData
+                                {
+                                    EyeTrackerUrl = url,
+                                    ModelName = deviceInfo.model,
+                                    SerialNumber = deviceInfo.serial_number,
+                                    DisplayArea = displayArea,
+                                    EyeTrackerSpecifications = specs
+                                };
                             }
-
-                            var displayArea = connectedEyeTracker.GetDisplayArea();
-                            var deviceInfo = connectedEyeTracker.GetDeviceInfo();
-                            // Geometry read from the device takes precedence; the static table is
-                            // used only when the device gives none. specs can still be null for an
-                            // unlisted model.
-                            var specs = TryGetDynamicGeometry(connectedEyeTracker, deviceInfo.model) ?? _eyeTrackerSpecificationsProvider.GetSpecifications(deviceInfo.model);
-
-                            return new CachedEyeTrackerData
-                            {
-                                EyeTrackerUrl = url,
-                                ModelName = deviceInfo.model,
-                                SerialNumber = deviceInfo.serial_number,
-                                DisplayArea = displayArea,
-                                EyeTrackerSpecifications = specs
-                            };
                         }
                     }
                     catch (TobiiApiException ex)

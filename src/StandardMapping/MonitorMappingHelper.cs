@@ -57,7 +57,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
             try
             {
                 // Opens the Windows display settings page; failures are only logged.
-                var ignored = Process.Start("control.exe", "desk.cpl,Settings,@Settings");
+                Process.Start("control.exe", "desk.cpl,Settings,@Settings")?.Dispose();
             }
             catch (Exception ex)
             {

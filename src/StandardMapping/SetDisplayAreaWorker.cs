@@ -35,6 +35,9 @@ namespace Tobii.EyeX.Configuration.StandardMapping
             const int retries = 5;
             for (int i = 0; i < retries; i++)
             {
+                // Each attempt starts as a success, so a later attempt that writes the display
+                // area returns true after earlier ones failed.
+                ok = true;
                 try
                 {
                     using (var connectedEyeTracker =
@@ -42,9 +45,6 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                     {
                         if (connectedEyeTracker == null)
                         {
-                            // ok is never reset to true, so once an attempt fails no later attempt
-                            // can return true; the loop simply runs until retries run out or
-                            // cancellation is seen.
                             ok = false;
                         }
 
@@ -69,10 +69,10 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                     return true;
                 }
 
-                // Cancellation after a failed attempt reports true, not false.
+                // Cancellation after a failed attempt reports false: nothing was written.
                 if (cancellationToken.IsCancellationRequested)
                 {
-                    return true;
+                    return false;
                 }
                 Thread.Sleep(1000);
             }

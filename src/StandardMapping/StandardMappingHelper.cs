@@ -93,7 +93,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         {
             try
             {
-                Process.Start("control.exe", "desk.cpl,Settings,@Settings");
+                Process.Start("control.exe", "desk.cpl,Settings,@Settings")?.Dispose();
             }
             catch (Exception ex)
             {

@@ -46,8 +46,7 @@ namespace Tobii.EyeX.Configuration.Tests.InteractionEngine
         }
 
         /// <summary>
-        /// A built-in monitor's geometry is stored under a key that ends with the mounting cradle, which
-        /// the read never adds: its offset reads back as zero.
+        /// A built-in monitor's geometry is stored, and read back, under a key that ends with the mounting cradle.
         /// </summary>
         [Fact]
         public void A_built_in_monitor_keys_its_geometry_by_the_mounting_cradle()
@@ -61,7 +60,7 @@ namespace Tobii.EyeX.Configuration.Tests.InteractionEngine
                 Assert.True(storage.TryStoreDisplaySetup(mapping, CancellationToken.None).Result);
 
                 Assert.Contains("{" + EngineStatesFile.TrackerUrl + " && " + MonitorId + " && Cradle2}.component.trackingSpaces.geometries.ExternalOffsetMm.Y = -6", engine.Text);
-                Assert.Equal(Vector3.Zero, storage.TryGetDisplaySetupForEyeTrackerAndMonitor(Url, MonitorId).Result.ExternalOffsetMillimeters);
+                Assert.Equal(new Vector3(0, -6, 0), storage.TryGetDisplaySetupForEyeTrackerAndMonitor(Url, MonitorId).Result.ExternalOffsetMillimeters);
             }
         }
 

@@ -90,6 +90,82 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
             }
         }
 
+        /// <summary>
+        /// A new Start and Dispose cancel the load still pending, and its late end neither drives the view model
+        /// nor reads the source Dispose cleared.
+        /// </summary>
+        [Fact]
+        public void A_new_start_or_dispose_cancels_the_pending_load_and_its_late_end_does_nothing()
+        {
+            using (var job = new Job())
+            {
+                var view = job.ShowSetupWindow();
+                view.Start();
+                Assert.True(job.Loader.Tokens[0].IsCancellationRequested);
+
+                view.Dispose();
+                Assert.True(job.Loader.Tokens[1].IsCancellationRequested);
+                job.Loader.Finish(null);
+                job.Loader.Finish(null);
+            }
+        }
+
+        /// <summary>The other version's setup view model, on the input of the test above with a Stop before the Start.</summary>
+        [Fact]
+        public void The_other_versions_setup_cancels_the_pending_load_and_its_late_end_does_nothing()
+        {
+            var loader = new StandardMappingLoader();
+            var view = new Configuration.StandardMapping.ViewModels.MonitorMappingViewModel(null, loader, loader, null, new Configuration.StandardMapping.ViewModels.ScreenPlaneSetupViewModel())
+            {
+                PhysicalMonitorInstanceId = new Config.PhysicalMonitorInstanceId(MonitorId),
+                EyeTrackerUri = new Uri(EngineStatesFile.TrackerUrl)
+            };
+            view.Start();
+            view.Stop();
+            view.Start();
+            view.Dispose();
+
+            Assert.True(loader.Tokens.TrueForAll(token => token.IsCancellationRequested));
+            loader.Finish();
+            loader.Finish();
+        }
+
+        /// <summary>
+        /// No tracker yet counts as a failed attempt: the cancellation seen after it ends the load, in both versions.
+        /// The factory cancels; the live loader runs up to its load of the data, which Mono cannot reach.
+        /// </summary>
+        [Theory]
+        [InlineData("live")]
+        [InlineData("other version")]
+        public void The_tracker_data_load_stops_when_cancelled_while_no_tracker_is_there(string version)
+        {
+            using (var cancel = new CancellationTokenSource())
+            {
+                var factory = new TrackerFactory(call =>
+                {
+                    cancel.Cancel();
+                    return null;
+                });
+
+                var load = version == "live"
+                    ? (Task)new EyeTrackerDataLoader(factory, null).LoadEyeTrackerData(new EyeTrackerUrl(EngineStatesFile.TrackerUrl), cancel.Token)
+                    : new Configuration.StandardMapping.EyeTrackerDataLoader(factory, null, new Client.Host().Context).LoadEyeTrackerData(new Uri(EngineStatesFile.TrackerUrl), cancel.Token);
+
+                Assert.True(load.Wait(5000));
+                Assert.Equal(1, factory.Calls);
+            }
+        }
+
+        [Fact]
+        public void The_other_versions_display_area_write_succeeds_on_a_later_attempt()
+        {
+            var url = EyeTracker.Samples.NewUrl();
+            var factory = new TrackerFactory(call => call == 1 ? null : EyeTracker.Samples.Factory().CreateConnectedEyeTracker(new EyeTrackerUrl(url)));
+
+            Assert.True(new Configuration.StandardMapping.SetDisplayAreaWorker(factory).TrySetDisplayArea(new Uri(url), new StreamEngine.Net.DisplayArea(), CancellationToken.None).Result);
+            Assert.Equal(2, factory.Calls);
+        }
+
         [Theory]
         [InlineData(0.6, 0.3, 0.3, 0.6)]
         [InlineData(0.6, 0.58, 0.55, 0.6)]
@@ -171,24 +247,78 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
             }
         }
 
-        /// <summary>The tracker's data arrives when the test says, and never holds any: the load fails.</summary>
+        /// <summary>The tracker's data arrives when the test says, load after load, and never holds any: the load fails.</summary>
         private sealed class TrackerDataLoader : IEyeTrackerDataLoader
         {
-            private TaskCompletionSource<CachedEyeTrackerData> _load;
+            private readonly Queue<TaskCompletionSource<CachedEyeTrackerData>> _loads = new Queue<TaskCompletionSource<CachedEyeTrackerData>>();
 
-            public int Calls { get; private set; }
+            public int Calls => Tokens.Count;
+
+            public List<CancellationToken> Tokens { get; } = new List<CancellationToken>();
 
             public Task<CachedEyeTrackerData> LoadEyeTrackerData(EyeTrackerUrl url, CancellationToken cancellationToken)
             {
-                Calls++;
-                _load = new TaskCompletionSource<CachedEyeTrackerData>();
-                return _load.Task;
+                Tokens.Add(cancellationToken);
+                var load = new TaskCompletionSource<CachedEyeTrackerData>();
+                _loads.Enqueue(load);
+                return load.Task;
             }
 
             public void Finish(CachedEyeTrackerData data)
             {
-                _load.SetResult(data);
+                _loads.Dequeue().SetResult(data);
             }
+
+            public void Dispose()
+            {
+            }
+        }
+
+        /// <summary>Opens the trackers the test gives, call by call; past ten calls it fails, ending attempts that would never end.</summary>
+        private sealed class TrackerFactory : IConnectedEyeTrackerFactory
+        {
+            private readonly Func<int, IConnectedEyeTracker> _tracker;
+
+            public TrackerFactory(Func<int, IConnectedEyeTracker> tracker)
+            {
+                _tracker = tracker;
+            }
+
+            public int Calls { get; private set; }
+
+            public IConnectedEyeTracker CreateConnectedEyeTracker(EyeTrackerUrl url)
+            {
+                Assert.True(++Calls <= 10, "the attempts never end");
+                return _tracker(Calls);
+            }
+        }
+
+        /// <summary>The same for the other version's setup, whose storage holds no mapping.</summary>
+        private sealed class StandardMappingLoader : Configuration.StandardMapping.IEyeTrackerDataLoader, Configuration.StandardMapping.IDisplaySetupStorage
+        {
+            private readonly Queue<TaskCompletionSource<Configuration.StandardMapping.CachedEyeTrackerData>> _loads = new Queue<TaskCompletionSource<Configuration.StandardMapping.CachedEyeTrackerData>>();
+
+            public List<CancellationToken> Tokens { get; } = new List<CancellationToken>();
+
+            public Task<Configuration.StandardMapping.CachedEyeTrackerData> LoadEyeTrackerData(Uri url, CancellationToken cancellationToken)
+            {
+                Tokens.Add(cancellationToken);
+                var load = new TaskCompletionSource<Configuration.StandardMapping.CachedEyeTrackerData>();
+                _loads.Enqueue(load);
+                return load.Task;
+            }
+
+            public void Finish()
+            {
+                _loads.Dequeue().SetResult(null);
+            }
+
+            public Task<Configuration.StandardMapping.EyeTrackerToMonitorMapping> TryGetDisplaySetupForEyeTrackerAndMonitor(Uri eyeTrackerUrl, Config.PhysicalMonitorInstanceId physicalMonitorInstanceId, CancellationToken token) =>
+                Task.FromResult<Configuration.StandardMapping.EyeTrackerToMonitorMapping>(null);
+
+            public Task<bool> TryStoreDisplaySetup(Configuration.StandardMapping.EyeTrackerToMonitorMapping monitorMapping, CancellationToken token) => throw new NotSupportedException();
+
+            public Task<Config.PhysicalMonitorInstanceId> TryGetMonitorInstanceId(Uri eyeTrackerUrl, CancellationToken token) => throw new NotSupportedException();
 
             public void Dispose()
             {

@@ -183,10 +183,13 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.ViewModels
         /// </summary>
         private void Restart()
         {
-            if (MonitorMappingViewModel != null)
+            // A restart queued before Dispose finds no view model and does nothing.
+            if (MonitorMappingViewModel == null)
             {
-                MonitorMappingViewModel.Stop();
+                return;
             }
+
+            MonitorMappingViewModel.Stop();
 
             Close();
             StartMapping(_eyeTrackerUri, _persistedPhysicalMonitorInstanceId);

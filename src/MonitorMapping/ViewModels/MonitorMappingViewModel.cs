@@ -152,8 +152,11 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.ViewModels
             // instead of reusing the last run's result.
             _monitorMapping = null;
 
+            // A load or save still pending from an earlier Start is cancelled before its source
+            // is replaced.
             if (_cancellationTokenSource != null)
             {
+                _cancellationTokenSource.Cancel();
                 _cancellationTokenSource.Dispose();
             }
 
@@ -182,6 +185,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.ViewModels
             {
                 if (_cancellationTokenSource != null)
                 {
+                    _cancellationTokenSource.Cancel();
                     _cancellationTokenSource.Dispose();
                     _cancellationTokenSource = null;
                 }
@@ -219,9 +223,11 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.ViewModels
             switch (State)
             {
                 case MonitorMappingState.Loading:
+                    // This run's own token: Start and Dispose replace or clear the field.
+                    var cancellationToken = _cancellationTokenSource.Token;
                     try
                     {
-                        _cachedEyeTrackerData = await _loadEyeTrackerDataHelper.LoadEyeTrackerData(EyeTrackerUri, _cancellationTokenSource.Token);
+                        _cachedEyeTrackerData = await _loadEyeTrackerDataHelper.LoadEyeTrackerData(EyeTrackerUri, cancellationToken);
                         _monitorMapping = await _displaySetupResultStore.TryGetDisplaySetupForEyeTrackerAndMonitor(EyeTrackerUri, PhysicalMonitorInstanceId);
                     }
                     catch (TaskCanceledException)
@@ -232,10 +238,10 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.ViewModels
                         break; // Quit task as we had a cancel
                     }
 
-                    // After the awaits, a Stop or a new Start may have cancelled this run;
+                    // After the awaits, a Stop, a new Start or Dispose may have cancelled this run;
                     // returning here keeps a stale load from moving the view model into Mapping or
                     // Error.
-                    if (_cancellationTokenSource.IsCancellationRequested)
+                    if (cancellationToken.IsCancellationRequested)
                     {
                         return;
                     }

@@ -19,8 +19,18 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
             InitializeComponent();
             DataContextChanged += OnDataContextChanged;
             // SystemEvents.SessionSwitch is a static event, so this handler keeps the window
-            // reachable until it is removed.
+            // reachable until it is removed, which closing the window does, together with the
+            // handlers on the model.
             SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            Closed += (sender, args) =>
+            {
+                SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
+                if (DataContext is MonitorMappingModel)
+                {
+                    (DataContext as MonitorMappingModel).NotifyCloseWindow -= ModelOnNotifyCloseWindow;
+                    (DataContext as MonitorMappingModel).ShowMessageBox -= ModelOnShowMessageBox;
+                }
+            };
         }
 
         private void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
@@ -40,12 +50,17 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs
             dependencyPropertyChangedEventArgs)
         {
-            // Handlers are attached each time the context changes but only detached when the model
-            // asks to close, so setting the same model twice subscribes twice.
-            if (DataContext is MonitorMappingModel)
+            // The handlers move from the old model to the new one, so only the current model
+            // reaches this window.
+            if (dependencyPropertyChangedEventArgs.OldValue is MonitorMappingModel)
             {
-                (DataContext as MonitorMappingModel).NotifyCloseWindow += ModelOnNotifyCloseWindow;
-                (DataContext as MonitorMappingModel).ShowMessageBox += ModelOnShowMessageBox;
+                (dependencyPropertyChangedEventArgs.OldValue as MonitorMappingModel).NotifyCloseWindow -= ModelOnNotifyCloseWindow;
+                (dependencyPropertyChangedEventArgs.OldValue as MonitorMappingModel).ShowMessageBox -= ModelOnShowMessageBox;
+            }
+            if (dependencyPropertyChangedEventArgs.NewValue is MonitorMappingModel)
+            {
+                (dependencyPropertyChangedEventArgs.NewValue as MonitorMappingModel).NotifyCloseWindow += ModelOnNotifyCloseWindow;
+                (dependencyPropertyChangedEventArgs.NewValue as MonitorMappingModel).ShowMessageBox += ModelOnShowMessageBox;
             }
         }
 

@@ -196,10 +196,13 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
 
         private void Restart()
         {
-            if (MonitorMappingViewModel != null)
+            // A restart queued before Dispose finds no view model and does nothing.
+            if (MonitorMappingViewModel == null)
             {
-                MonitorMappingViewModel.Stop();
+                return;
             }
+
+            MonitorMappingViewModel.Stop();
             // The current window closes before StartMapping shows the next one; Completed is not
             // raised and the persisted monitor is kept.
             RaiseCloseWindow();

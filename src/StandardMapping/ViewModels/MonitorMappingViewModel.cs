@@ -124,6 +124,9 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
             // re-initialised.
             State = StandardMappingState.Idle;
             _monitorMapping = null;
+            // A load or save still pending from an earlier Start is cancelled before its source
+            // is replaced.
+            _cancellationTokenSource?.Cancel();
             _cancellationTokenSource?.Dispose();
             _cancellationTokenSource = new CancellationTokenSource();
 
@@ -154,6 +157,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
             {
                 if (_cancellationTokenSource != null)
                 {
+                    _cancellationTokenSource.Cancel();
                     _cancellationTokenSource.Dispose();
                     _cancellationTokenSource = null;
                 }
@@ -185,10 +189,12 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
             switch (State)
             {
                 case StandardMappingState.Loading:
+                    // This run's own token: Start and Dispose replace or clear the field.
+                    var cancellationToken = _cancellationTokenSource.Token;
                     try
                     {
-                        _cachedEyeTrackerData = await _loadEyeTrackerDataHelper.LoadEyeTrackerData(EyeTrackerUri, _cancellationTokenSource.Token);
-                        _monitorMapping = await _displaySetupResultStore.TryGetDisplaySetupForEyeTrackerAndMonitor(EyeTrackerUri, PhysicalMonitorInstanceId, _cancellationTokenSource.Token);
+                        _cachedEyeTrackerData = await _loadEyeTrackerDataHelper.LoadEyeTrackerData(EyeTrackerUri, cancellationToken);
+                        _monitorMapping = await _displaySetupResultStore.TryGetDisplaySetupForEyeTrackerAndMonitor(EyeTrackerUri, PhysicalMonitorInstanceId, cancellationToken);
                     }
                     catch (TaskCanceledException)
                     {
@@ -196,9 +202,9 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
                         break;
                     }
 
-                    // Stop may cancel after both loads have finished. Returning here keeps the
-                    // stopped run from starting mapping.
-                    if (_cancellationTokenSource.IsCancellationRequested)
+                    // Stop, a new Start or Dispose may cancel after both loads have finished.
+                    // Returning here keeps the stopped run from starting mapping.
+                    if (cancellationToken.IsCancellationRequested)
                     {
                         return;
                     }

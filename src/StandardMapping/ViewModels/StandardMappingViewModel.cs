@@ -78,8 +78,8 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
             _saveConfigurationWorker = new SaveConfigurationWorker(machine.ConnectedEyeTrackerFactory, _nativeMethods, _configurationProvider);
             ScreenPlaneSetupViewModel = new ScreenPlaneSetupViewModel();
             ScreenPlaneSetupViewModel.ShowIntro = showIntro;
-            // The handler is detached once a mapping finishes, and nothing here attaches it again.
-            // A later Start therefore raises no second completion through it.
+            // The handler is detached once a mapping finishes; Start attaches it again for the
+            // next run.
             ScreenPlaneSetupViewModel.Completed += OnMappingCompleted;
 
             State = StandardMappingState.Idle;
@@ -177,14 +177,23 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
                 throw new InvalidOperationException("Need to set EyeTrackerUri before starting mapping");
             }
             
+            // Unsubscribing first keeps a repeated Start from attaching the handler twice.
+            ScreenPlaneSetupViewModel.Completed -= OnMappingCompleted;
+            ScreenPlaneSetupViewModel.Completed += OnMappingCompleted;
+
             // Resets to Idle first so that a later GoToState(Loading) or GoToState(Mapping) is not
             // ignored as a repeat of the current state.
             State = StandardMappingState.Idle;
 
             _monitorMapping = null;
 
-            // Disposing old cancellation source and creating new one
-            if (_cancellationTokenSource != null) _cancellationTokenSource.Dispose();
+            // Cancelling old cancellation source (a load or save may still be pending), disposing
+            // it and creating new one
+            if (_cancellationTokenSource != null)
+            {
+                _cancellationTokenSource.Cancel();
+                _cancellationTokenSource.Dispose();
+            }
             // Each run gets a fresh source, because a source cancelled by Stop cannot be reset.
             _cancellationTokenSource = new CancellationTokenSource();
 
@@ -213,6 +222,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
             {
                 if (_cancellationTokenSource != null)
                 {
+                    _cancellationTokenSource.Cancel();
                     _cancellationTokenSource.Dispose();
                     _cancellationTokenSource = null;
                 }
@@ -249,24 +259,25 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
             switch (State)
             {
                 case StandardMappingState.Loading:
-                    
+                    // This run's own token: Start and Dispose replace or clear the field.
+                    var cancellationToken = _cancellationTokenSource.Token;
                     try
                     {
                         if (_cachedEyeTrackerData == null)
                         {
-                            _cachedEyeTrackerData = await _loadEyeTrackerDataHelper.LoadEyeTrackerData(EyeTrackerUri, _cancellationTokenSource.Token);
+                            _cachedEyeTrackerData = await _loadEyeTrackerDataHelper.LoadEyeTrackerData(EyeTrackerUri, cancellationToken);
                         }
 
-                        // Stop may have been called while loading, so the flow must not continue
-                        // into mapping.
-                        if (_cancellationTokenSource.IsCancellationRequested) return;
+                        // Stop, a new Start or Dispose may have been called while loading, so the
+                        // flow must not continue into mapping.
+                        if (cancellationToken.IsCancellationRequested) return;
 
                         //We don't want to try and get a cradle offset if the set-up wizard could be run on the tracker's own screen. We handle that here.
                         if (_cachedEyeTrackerData != null && _cachedEyeTrackerData.EyeTrackerSpecifications != null &&
                             !_configurationProvider.MonitorIsRemovable(PhysicalMonitorInstanceId))
                         {
                             //get eye tracker offset from service factory reset
-                            var cradleOffset = await _cradleOffsetProvider.GetCradleOffsets(_cancellationTokenSource.Token);
+                            var cradleOffset = await _cradleOffsetProvider.GetCradleOffsets(cancellationToken);
                             // Offsets are applied only when the provider returns them. Otherwise
                             // the loaded specifications keep their own values.
                             if (cradleOffset != null)
@@ -290,7 +301,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
 
                     // This is checked again after the cradle-offset await, for the same reason as
                     // above.
-                    if (_cancellationTokenSource.IsCancellationRequested) return;
+                    if (cancellationToken.IsCancellationRequested) return;
 
                     // A null load result is treated as a failure, and no mapping is attempted.
                     if (_cachedEyeTrackerData == null)

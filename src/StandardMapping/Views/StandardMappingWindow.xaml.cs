@@ -16,8 +16,19 @@ namespace Tobii.EyeX.Configuration.StandardMapping.Views
             InitializeComponent();
             DataContextChanged += OnDataContextChanged;
             // Locking the session aborts mapping, which ends with the model raising
-            // NotifyCloseWindow and this window closing.
+            // NotifyCloseWindow and this window closing. The static event would keep the window
+            // alive, so closing removes the handler, and the handlers on the model.
             SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
+            Closed += (sender, args) =>
+            {
+                SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
+                var model = DataContext as MonitorMappingModel;
+                if (model != null)
+                {
+                    model.NotifyCloseWindow -= ModelOnNotifyCloseWindow;
+                    model.ShowMessageBox -= ModelOnShowMessageBox;
+                }
+            };
         }
 
         /// <summary>
@@ -38,12 +49,19 @@ namespace Tobii.EyeX.Configuration.StandardMapping.Views
         }
 
         /// <summary>
-        /// Each model assigned as DataContext gets this window's close and message-box handlers.
+        /// Each model assigned as DataContext gets this window's close and message-box handlers;
+        /// the model it replaces loses them.
         /// </summary>
         private void OnDataContextChanged(object sender,
                                           DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
         {
-            var model = DataContext as MonitorMappingModel;
+            var oldModel = dependencyPropertyChangedEventArgs.OldValue as MonitorMappingModel;
+            if (oldModel != null)
+            {
+                oldModel.NotifyCloseWindow -= ModelOnNotifyCloseWindow;
+                oldModel.ShowMessageBox -= ModelOnShowMessageBox;
+            }
+            var model = dependencyPropertyChangedEventArgs.NewValue as MonitorMappingModel;
             if (model != null)
             {
                 model.NotifyCloseWindow += ModelOnNotifyCloseWindow;
