@@ -154,20 +154,11 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
         private bool TryGetExternalOffsetMillimeters(string eyeTrackerUrl, string monitorInstanceId, out Vector3 externalOffsetMillimeters)
         {
             const string path = "." + TrackingSpacesGeometriesPath;
-            // The read key joins the tracker URL and the monitor id with " && ", and adds the
-            // mounting cradle suffix just as CreateEyeTrackerGeometryBag writes it.
+            // The read key is the one CreateEyeTrackerGeometryBag writes under.
             var eyeTrackerMonitorMappingKey = eyeTrackerUrl + " && " + monitorInstanceId;
             try
             {
-                if (!_tetConfig.MonitorIsRemovable(monitorInstanceId))
-                {
-                    var mountingCradleValue = _context.GetState("global.trackingSpaces.internalScreen.mountingCradle").GetStateValueOrDefault<string>();
-                    if (!string.IsNullOrEmpty(mountingCradleValue))
-                    {
-                        eyeTrackerMonitorMappingKey += " && " + mountingCradleValue;
-                    }
-                }
-
+                eyeTrackerMonitorMappingKey = GetGeometryKey(eyeTrackerUrl, monitorInstanceId);
                 var trackingSpacesGeometriesCompoundKey = "{" + eyeTrackerMonitorMappingKey + "}" + path;
                 var externalOffsetKey = trackingSpacesGeometriesCompoundKey + ".ExternalOffsetMm";
                 var geometryConfigState = _context.GetStateAsync(trackingSpacesGeometriesCompoundKey).Result;
@@ -203,13 +194,25 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
             geometriesBag.CreateProperty("ExternalOffsetMm").Value = ToPropertyBag(monitorMapping.ExternalOffsetMillimeters);
             this.LogInfo(string.Format("Set ExternalOffsetMm to {0}", monitorMapping.ExternalOffsetMillimeters));
 
-            // This must use the same key, cradle suffix included, as
-            // TryGetExternalOffsetMillimeters for the stored offset to be found again.
-            var compoundKey = monitorMapping.EyeTrackerUrl + " && " + monitorMapping.MonitorInstanceId;
+            // TryGetExternalOffsetMillimeters reads under the same key, so the stored offset is
+            // found again.
+            var compoundKey = GetGeometryKey(monitorMapping.EyeTrackerUrl.ToString(), monitorMapping.MonitorInstanceId);
+            var geometryArray = _context.CreatePropertyBag(PropertyBagType.Object);
+            geometryArray.CreateProperty(compoundKey).Value = geometriesBag;
+            return geometryArray;
+        }
+
+        /// <summary>
+        /// The geometry key, for the write and the read alike: the tracker URL and the monitor id
+        /// joined with " && ", then the mounting cradle for a built-in monitor.
+        /// </summary>
+        private string GetGeometryKey(string eyeTrackerUrl, string monitorInstanceId)
+        {
+            var compoundKey = eyeTrackerUrl + " && " + monitorInstanceId;
 
             // Only for a non-removable monitor is the mounting cradle value appended, and only
             // when it is non-empty. A removable monitor keeps the plain two-part key.
-            if (!_tetConfig.MonitorIsRemovable(monitorMapping.MonitorInstanceId))
+            if (!_tetConfig.MonitorIsRemovable(monitorInstanceId))
             {
                 var mountingCradle = _context.GetState("global.trackingSpaces.internalScreen.mountingCradle");
                 var mountingCradleValue = mountingCradle.GetStateValueOrDefault<string>();
@@ -218,9 +221,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
                     compoundKey += " && " + mountingCradleValue;
                 }
             }
-            var geometryArray = _context.CreatePropertyBag(PropertyBagType.Object);
-            geometryArray.CreateProperty(compoundKey).Value = geometriesBag;
-            return geometryArray;
+            return compoundKey;
         }
 
         /// <summary>
