@@ -142,15 +142,13 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
         private static double ComputeLeftLineNormalizedPosition(double xOffsetMillimeters, double eyeTrackerWidthMillimeters, double monitorWidthMillimeters)
         {
             var eyeTrackerWidthNormalized = eyeTrackerWidthMillimeters / monitorWidthMillimeters;
-            var leftPos = xOffsetMillimeters / monitorWidthMillimeters + 0.5 - eyeTrackerWidthNormalized * 0.5;
-            return leftPos;
+            return xOffsetMillimeters / monitorWidthMillimeters + 0.5 - eyeTrackerWidthNormalized * 0.5;
         }
 
         private static double ComputeRightLineNormalizedPosition(double xOffsetMillimeters, double eyeTrackerWidthMillimeters, double monitorWidthMillimeters)
         {
             var eyeTrackerWidthNormalized = eyeTrackerWidthMillimeters / monitorWidthMillimeters;
-            var rightPos = xOffsetMillimeters / monitorWidthMillimeters + 0.5 + eyeTrackerWidthNormalized * 0.5;
-            return rightPos;
+            return xOffsetMillimeters / monitorWidthMillimeters + 0.5 + eyeTrackerWidthNormalized * 0.5;
         }
     }
 }

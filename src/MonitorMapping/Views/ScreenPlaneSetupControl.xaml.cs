@@ -456,8 +456,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
             var timeSpan = TimeSpan.FromMilliseconds(animationMilliSeconds);
             var duration = new Duration(timeSpan);
                 
-            object currentFlatEyeTrackerLeft = FlatEyeTrackerOnScreen.GetValue(Canvas.LeftProperty);
-            double startFlatEyeTrackerLeft = (double)currentFlatEyeTrackerLeft;
+            double startFlatEyeTrackerLeft = (double)FlatEyeTrackerOnScreen.GetValue(Canvas.LeftProperty);
             double stopFlatEyeTrackerLeft = XToPixels(Model.TrackerLeft);
             var leftAnimation = new DoubleAnimation
             {
@@ -470,8 +469,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
             Storyboard.SetTargetProperty(leftAnimation,
                 new PropertyPath(Canvas.LeftProperty));
 
-            object currentFlatEyeTrackerWidth = FlatEyeTrackerOnScreen.GetValue(ActualWidthProperty);
-            var startFlatEyeTrackerWidth = (double)currentFlatEyeTrackerWidth;
+            var startFlatEyeTrackerWidth = (double)FlatEyeTrackerOnScreen.GetValue(ActualWidthProperty);
             var stopFlatEyeTrackerWidth = XToPixels(Model.TrackerWidth);
             var widthAnimation = new DoubleAnimation
             {
@@ -484,8 +482,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping.Views
             Storyboard.SetTargetProperty(widthAnimation,
                 new PropertyPath(WidthProperty));
 
-            object currentCanvasTopPositionOfEyeTracker = FlatEyeTrackerOnScreen.GetValue(Canvas.TopProperty);
-            var startCanvasTopPositionOfEyeTrackerValue = (double)currentCanvasTopPositionOfEyeTracker;
+            var startCanvasTopPositionOfEyeTrackerValue = (double)FlatEyeTrackerOnScreen.GetValue(Canvas.TopProperty);
             // The end top is clamped to the maximum after removing the flat-part offset, then the
             // offset is added back for the animation target, so the flat tracker lands over the
             // flat part of the rectangle.
