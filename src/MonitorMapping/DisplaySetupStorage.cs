@@ -242,10 +242,10 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
 
         private PropertyBag ToPropertyBag(Size size)
         {
-            var vectorBag = _context.CreatePropertyBag(PropertyBagType.Object);
-            vectorBag.CreateProperty("Width").Value = size.Width;
-            vectorBag.CreateProperty("Height").Value = size.Height;
-            return vectorBag;
+            var sizeBag = _context.CreatePropertyBag(PropertyBagType.Object);
+            sizeBag.CreateProperty("Width").Value = size.Width;
+            sizeBag.CreateProperty("Height").Value = size.Height;
+            return sizeBag;
         }
 
         private PropertyBag ToPropertyBag(Vector3 vector)

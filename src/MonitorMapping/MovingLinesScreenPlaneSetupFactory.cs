@@ -56,16 +56,16 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
                 return null;
             }
 
-            var labSizeAspectRatio = new AspectRatio(previousMapping.MonitorSizeMillimeters.Width, previousMapping.MonitorSizeMillimeters.Height);
+            var previousSizeAspectRatio = new AspectRatio(previousMapping.MonitorSizeMillimeters.Width, previousMapping.MonitorSizeMillimeters.Height);
 
             // A size whose orientation cannot be determined is treated like no saved size at all.
-            if (labSizeAspectRatio.Orientation == MonitorOrientation.Undetermined)
+            if (previousSizeAspectRatio.Orientation == MonitorOrientation.Undetermined)
             {
                 return null;
             }
 
             // Only the X component of the external offset is passed on; Y and Z are not used here.
-            return new MovingLinesScreenPlaneSetup(eyeTrackerSpecifications, labSizeAspectRatio, previousMapping.MonitorSizeMillimeters, previousMapping.ExternalOffsetMillimeters.X);
+            return new MovingLinesScreenPlaneSetup(eyeTrackerSpecifications, previousSizeAspectRatio, previousMapping.MonitorSizeMillimeters, previousMapping.ExternalOffsetMillimeters.X);
 
         }
 
