@@ -4,7 +4,7 @@ namespace Tobii.EyeX.Configuration.MonitorMapping
 
     /// <summary>
     /// What was read from a tracker for the display setup: its address, model, serial number and mounting
-    /// specifications (the live form of StandardMapping's CachedEyeTrackerData, with the live URL type).
+    /// specifications (StandardMapping's CachedEyeTrackerData of the other version, with this version's URL type).
     /// </summary>
     public class CachedEyeTrackerData
     {

@@ -7,12 +7,12 @@ using Tobii.EyeX.Configuration.MonitorMapping.ViewModels;
 
 namespace Tobii.EyeX.Configuration.MonitorMapping.Views
 {
+    /// <summary>
+    /// Window for the display setup; it drives a MonitorMappingModel found in DataContext and
+    /// does nothing if the context is another type.
+    /// </summary>
     public partial class MonitorMappingWindow : Window
     {
-        /// <summary>
-        /// Window for the display setup; it drives a MonitorMappingModel found in DataContext and
-        /// does nothing if the context is another type.
-        /// </summary>
         public MonitorMappingWindow()
         {
             ResourceDictionaryResolver.ResolveStyles();
