@@ -68,9 +68,8 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                 _waitForEngineConnectionCts.Dispose();
                 _waitForEngineConnectionCts = CancellationTokenSource.CreateLinkedTokenSource(token);
                 _waitForEngineConnectionCts.CancelAfter(TimeSpan.FromSeconds(3));
-                var tryConnectToEngine = TryConnectToEngine();
                 // Blocks the pool thread for up to 3 seconds.
-                if (!tryConnectToEngine.Result)
+                if (!TryConnectToEngine().Result)
                 {
                     this.LogWarning("Failed to connect to engine within 3 seconds, this means we failed to read potential overriding external offset");
                     _context.DisableConnection();

@@ -174,7 +174,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
             }
             catch (Exception exception)
             {
-                this.LogWarning("Failed to get physical monitor id from engine for url " + eyeTrackerUrl + "': " + exception.Message); ;
+                this.LogWarning("Failed to get physical monitor id from engine for url " + eyeTrackerUrl + "': " + exception.Message);
             }
 
             monitorId = null;

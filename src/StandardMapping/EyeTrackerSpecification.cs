@@ -32,7 +32,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
             if (togglesOnSides)
                 return EyeTrackerModel.G6Small;
             else
-                return EyeTrackerModel.G6Large; ;
+                return EyeTrackerModel.G6Large;
         }
     }
 }

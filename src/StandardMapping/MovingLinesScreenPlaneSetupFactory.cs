@@ -113,8 +113,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                 throw new ArgumentNullException("eyeTrackerSpecifications");
             }
 
-            // The object cast forces a reference check even if the type overloads ==.
-            if ((object)monitorInstanceId == null)
+            if (monitorInstanceId == null)
             {
                 throw new ArgumentNullException("monitorInstanceId");
             }

@@ -43,7 +43,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                         return false;
                     }
                     if (cancellationToken.IsCancellationRequested) { return false; }
-                    return (TrySaveConfigurationsInRegistry(eyeTrackerData, monitorInstanceId, monitorMapping));
+                    return TrySaveConfigurationsInRegistry(eyeTrackerData, monitorInstanceId, monitorMapping);
                 }, cancellationToken);
         }
 
@@ -66,7 +66,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                         {
                             result = false;
                         }
-                        this.LogInfo(string.Format(CultureInfo.InvariantCulture, "Write calculated display area to tracker UL {0}, UR {1}, LL {2}", new object[] { monitorMapping.DisplayArea.TopLeft, monitorMapping.DisplayArea.TopRight, monitorMapping.DisplayArea.BottomLeft }));
+                        this.LogInfo(string.Format(CultureInfo.InvariantCulture, "Write calculated display area to tracker UL {0}, UR {1}, LL {2}", monitorMapping.DisplayArea.TopLeft, monitorMapping.DisplayArea.TopRight, monitorMapping.DisplayArea.BottomLeft));
                         eyeTracker?.SetDisplayArea(monitorMapping.DisplayArea);
                     }
                 }

@@ -48,7 +48,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                             ok = false;
                         }
 
-                        LogExtensions.LogInfo(this,
+                        this.LogInfo(
                             string.Format(CultureInfo.InvariantCulture, "Write calculated display area to tracker UL {0}, UR {1}, LL {2}", displayArea.TopLeft, displayArea.TopRight, displayArea.BottomLeft));
                         connectedEyeTracker?.SetDisplayArea(displayArea);
                     }
