@@ -185,10 +185,10 @@ namespace Tobii.EyeX.Configuration.StandardMapping
         {
             try
             {
-                var trackingSpaceCompount = string.Concat("{", monitorInstanceId, "}", ".component.trackingSpaces.spaces");
-                var pmSizePath = trackingSpaceCompount + ".PhysicalMonitorSizeMm";
+                var trackingSpaceCompound = string.Concat("{", monitorInstanceId, "}", ".component.trackingSpaces.spaces");
+                var pmSizePath = trackingSpaceCompound + ".PhysicalMonitorSizeMm";
 
-                var result = _host.Context.GetStateAsync(trackingSpaceCompount).Result;
+                var result = _host.Context.GetStateAsync(trackingSpaceCompound).Result;
                 physicalMonitorSizeMillimeters = result.GetStateValueOrDefault<Size>(pmSizePath);
 
                 return true;

@@ -143,28 +143,28 @@ namespace Tobii.EyeX.Configuration.StandardMapping
             // Offset is how far the lines' midpoint sits from the monitor center, scaled to
             // millimeters. Example: lines at 0.3 and 0.6 on a 600 mm monitor give (0.45 − 0.5) ×
             // 600 = −30 mm. Only X is set.
-            var monitorCenterNormalized = (leftLineNormalizedPosition + rightLineNormalizedPosition) * 0.5;
-            var offsetFromEyeTrackerCenter = monitorCenterNormalized - 0.5;
+            var linesMidpointNormalized = (leftLineNormalizedPosition + rightLineNormalizedPosition) * 0.5;
+            var offsetFromMonitorCenter = linesMidpointNormalized - 0.5;
             var monitorWidth = ComputeMonitorWidth(leftLineNormalizedPosition, rightLineNormalizedPosition,
                 eyeTrackerWidthMillimeters);
-            return new Vector3(offsetFromEyeTrackerCenter * monitorWidth, 0, 0);
+            return new Vector3(offsetFromMonitorCenter * monitorWidth, 0, 0);
         }
 
         private static double ComputeLeftLineNormalizedPosition(double xOffsetMillimeters,
             double eyeTrackerWidthMillimeters, double monitorWidthMillimeters)
         {
-            var eyeTrackerWidth = eyeTrackerWidthMillimeters / monitorWidthMillimeters;
+            var eyeTrackerWidthNormalized = eyeTrackerWidthMillimeters / monitorWidthMillimeters;
             // Inverse of ComputeExternalOffsetMillimeters. Example: offset −30, tracker 180,
             // monitor 600 gives −0.05 + 0.5 − 0.15 = 0.3.
-            return xOffsetMillimeters / monitorWidthMillimeters + 0.5 - eyeTrackerWidth * 0.5;
+            return xOffsetMillimeters / monitorWidthMillimeters + 0.5 - eyeTrackerWidthNormalized * 0.5;
         }
 
         private static double ComputeRightLineNormalizedPosition(double xOffsetMillimeters,
             double eyeTrackerWidthMillimeters,
             double monitorWidthMillimeters)
         {
-            var eyeTrackerWidth = eyeTrackerWidthMillimeters / monitorWidthMillimeters;
-            return xOffsetMillimeters / monitorWidthMillimeters + 0.5 + eyeTrackerWidth * 0.5;
+            var eyeTrackerWidthNormalized = eyeTrackerWidthMillimeters / monitorWidthMillimeters;
+            return xOffsetMillimeters / monitorWidthMillimeters + 0.5 + eyeTrackerWidthNormalized * 0.5;
         }
     }
 }

@@ -243,7 +243,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
             if (displayDevice.IsDuplicated && !MonitorMappingHelper.DisplayDeviceContainsMonitor(displayDevice, _persistedPhysicalMonitorInstanceId))
             {
                 this.LogInfo(string.Format(CultureInfo.InvariantCulture, "MonitorMappingViewModel: Failed to select display device {0} and monitor {1} as duplicated and not previously mapped", displayDevice.DisplayDeviceId, monitorInstanceId.InstanceId));
-                var mbea = MessageBoxEventArgsFactory.CreateYesNoMessageBoxEventArgs(
+                var messageBoxEventArgs = MessageBoxEventArgsFactory.CreateYesNoMessageBoxEventArgs(
                     LanguageResources.StandardMapping_MessageBody_ErrorDuplicatedDisplay,
                     LanguageResources.StandardMapping_MessageHeading_ErrorDuplicatedDisplay,
                     MessageBoxImage.Error, r =>
@@ -253,7 +253,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping.ViewModels
                             MonitorMappingHelper.OpenDisplaySettings();
                         }
                     });
-                RaiseShowMessageBox(mbea);
+                RaiseShowMessageBox(messageBoxEventArgs);
                 return false;
             }
 

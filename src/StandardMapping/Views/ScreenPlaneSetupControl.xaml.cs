@@ -430,12 +430,12 @@ namespace Tobii.EyeX.Configuration.StandardMapping.Views
             Storyboard.SetTargetProperty(scaleHorizontalAnimation, new PropertyPath(WidthProperty));
 
             var topFrom = (double) FlatEyeTrackerOnScreen.GetValue(Canvas.TopProperty);
-            var eyeBottomMarginOfCurrentModel = OffsetFromEyeTrackerTopToFlatPartOfEyeTracker;
+            var offsetToFlatPart = OffsetFromEyeTrackerTopToFlatPartOfEyeTracker;
             // The top is clamped to the lowest allowed position. The flat tracker aims at that top
             // plus the flat-part offset. Example: topFrom 720, offset 10, max 690 gives topTo 690
             // and topNew 700.
-            var topTo = Math.Min(topFrom - eyeBottomMarginOfCurrentModel, MaxCanvasTopPositionOfEyeTracker);
-            var topNew = topTo + eyeBottomMarginOfCurrentModel;
+            var topTo = Math.Min(topFrom - offsetToFlatPart, MaxCanvasTopPositionOfEyeTracker);
+            var topNew = topTo + offsetToFlatPart;
             var moveVerticalAnimation = new DoubleAnimation
             {
                 Duration = duration,
