@@ -59,14 +59,14 @@ namespace Tobii.EyeX.Configuration.Calibration.PopCalibration
         public void ReceivedValidGazeData()
         {
             // timestamp of the previous gaze data event before updating to now.
-            var gazeDataDelta = _lastReceivedGazeDataTimestamp;
+            var previousGazeDataTimestamp = _lastReceivedGazeDataTimestamp;
 
             // Updated before the checks, so a restart or re-stamp never re-reads the old gap on
             // the next sample.
             _lastReceivedGazeDataTimestamp = _timeStamper.GetTimestampMs();
 
             // there is a large gap and gaze data should be redone
-            if (Delta(gazeDataDelta) > TimeSinceUserAwayThreshold)
+            if (Delta(previousGazeDataTimestamp) > TimeSinceUserAwayThreshold)
             {
                 // assume user has lost presence
                 this.LogInfo("there is a large gap between gaze data timestamps, assume user presence was lost and then returned");
