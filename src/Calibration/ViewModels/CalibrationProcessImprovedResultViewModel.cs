@@ -1,5 +1,4 @@
 using System;
-using System.Linq.Expressions;
 using System.Windows.Input;
 using Tobii.EyeX.Configuration.Common;
 using Tobii.Common.Logging;
@@ -52,7 +51,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
             {
                 // Notifies even when the value is unchanged.
                 _numberOfPointsForImprove = value;
-                NotifyPropertyChanged((Expression<Func<int>>) (() => NumberOfPointsForImprove));
+                NotifyPropertyChanged(() => NumberOfPointsForImprove);
             }
         }
 

@@ -36,7 +36,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         private CalibrationParameters _calibrationParameter;
         private Point? _stimuliPosition;
         private double _targetSmallStimuliSize;
-        private readonly CalibrationStatisticsDataHolder _statisticsData = new CalibrationProcessViewModel.CalibrationStatisticsDataHolder();
+        private readonly CalibrationStatisticsDataHolder _statisticsData = new CalibrationStatisticsDataHolder();
         private readonly ExponentialSmoothingFilter _proximityFilter = new ExponentialSmoothingFilter();
         private tobii_device_info_t _deviceInfo;
         private byte[] _previousCalibration;
@@ -301,7 +301,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 
                 _dispatcher.BeginInvoke(() => { Mouse.OverrideCursor = Cursors.Arrow; });
                 var calibration = _tracker.GetCalibration();
-                var result = GetResult(calibration, 0);
+                var result = GetResult(calibration, tobii_error_t.TOBII_ERROR_NO_ERROR);
                 _dispatcher.BeginInvoke(() => CalibrationCompleted(this, new CalibrationProcessEventArgs(calibration, result)));
             }
             catch (TobiiApiException exception)
@@ -700,7 +700,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 if (_calibrationStateManager.FocusChangedDuringCalibration)
                 {
                     this.LogInfo("Focus changed during calibration. Remove point data.");
-                    RemoveCalibrationPointAsync(calibrationTarget.Point);
+                    RemoveCalibrationPoint(calibrationTarget.Point);
                 }
                 else
                 {
@@ -860,7 +860,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
             this.LogInfo("Compute and set calibration: done");
         }
 
-        private void RemoveCalibrationPointAsync(Vector2 point)
+        private void RemoveCalibrationPoint(Vector2 point)
         {
             this.LogInfo("Removing calibration point.");
             try

@@ -34,12 +34,12 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 
         public CalibrationViewModel(IStatisticsRecorder statisticsRecorder,
             EyesPositioningViewModel eyesPositioningViewModel,
-            CalibrationProcessViewModel newCalibrationProcessViewModel,
+            CalibrationProcessViewModel calibrationProcessViewModel,
             CalibrationProcessFailedResultViewModel calibrationProcessFailedResultViewModel)
         {
             _statisticsRecorder = statisticsRecorder;
             _eyesPositioningViewModel = eyesPositioningViewModel;
-            _calibrationProcessViewModel = newCalibrationProcessViewModel;
+            _calibrationProcessViewModel = calibrationProcessViewModel;
             _calibrationProcessFailedResultViewModel = calibrationProcessFailedResultViewModel;
         }
 
@@ -261,8 +261,8 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         {
             // The positioning step is started from its own Activated event. That means it restarts
             // each time the navigator returns to it, for example after Restart.
-            var use = new CalibrationProfileListItem(_calibrationFlowConfiguration.ProfileName, _calibrationFlowConfiguration.TrackedEyes);
-            ((EyesPositioningViewModel)sender).Start(_calibrationFlowConfiguration.EyeTrackerUrl, use);
+            var profile = new CalibrationProfileListItem(_calibrationFlowConfiguration.ProfileName, _calibrationFlowConfiguration.TrackedEyes);
+            ((EyesPositioningViewModel)sender).Start(_calibrationFlowConfiguration.EyeTrackerUrl, profile);
         }
 
         private void CalibrationProcessFailedResultViewModelOnTriedAgain(object sender, EventArgs eventArgs)

@@ -1,5 +1,5 @@
+using System;
 using System.Windows;
-using EventHandler = System.EventHandler;
 
 namespace Tobii.EyeX.Configuration.Calibration.ViewModels
 {
@@ -8,7 +8,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         #region Events
 
         event EventHandler StimuliActivated;
-        event System.EventHandler<CalibrationProcessEventArgs> CalibrationCompleted;
+        event EventHandler<CalibrationProcessEventArgs> CalibrationCompleted;
 
         #endregion
 

@@ -350,7 +350,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
         {
             // This returns double.MaxValue when fewer than two points are given. Points are
             // compared by reference, so two entries at the same position give a distance of 0.
-            double distanceModifier = double.MaxValue;
+            double closestDistance = double.MaxValue;
 
             foreach (CalibrationPoint point in calibrationPoints)
             {
@@ -365,14 +365,14 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                     otherPos *= ScreenBounds;
 
                     double distance = (pos - otherPos).Length();
-                    if (distance < distanceModifier)
+                    if (distance < closestDistance)
                     {
-                        distanceModifier = distance;
+                        closestDistance = distance;
                     }
                 }
             }
 
-            return distanceModifier;
+            return closestDistance;
         }
 
         private void OnGazeData(object sender, GazeData e)
@@ -388,8 +388,8 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 // Z is negative when the left eye origin is valid, so its magnitude is clamped to
                 // at most 1 and smoothed. For example, a smoothed 0.45 gives a modifier of 1 +
                 // 2/0.9*0.45 = 2, which doubles the capture radius used by GetClosestIndex.
-                float noramlizedDistance = Math.Min(-e.Left.GazeOriginInTrackBoxNormalized.Z, 1);
-                _proximityFilter.AddNewGazePoint(0, new Vector2(noramlizedDistance, 0), 0.6);
+                float normalizedDistance = Math.Min(-e.Left.GazeOriginInTrackBoxNormalized.Z, 1);
+                _proximityFilter.AddNewGazePoint(0, new Vector2(normalizedDistance, 0), 0.6);
                 ProximityModifier = 1 + 2 / 0.9 * _proximityFilter.Current.X;
             }
             else if (e.Left.GazeOriginValidity == Validity.Valid && e.Left.GazeOriginInTrackBoxNormalized.Z > 0)
@@ -754,7 +754,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 if (_calibrationStateManager.FocusChangedDuringCalibration)
                 {
                     this.LogInfo("Focus changed during calibration. Remove point data.");
-                    RemoveCalibrationPointAsync(calibrationTarget.Point);
+                    RemoveCalibrationPoint(calibrationTarget.Point);
                     return;
                 }
 
@@ -923,7 +923,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
             this.LogInfo("Compute and set calibration: done");
         }
 
-        private void RemoveCalibrationPointAsync(Vector2 point)
+        private void RemoveCalibrationPoint(Vector2 point)
         {
             this.LogInfo("Removing calibration point.");
 

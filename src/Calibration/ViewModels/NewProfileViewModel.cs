@@ -114,7 +114,7 @@ namespace Tobii.EyeX.Configuration.Calibration.ViewModels
                 return false;
             }
 
-            if (Name == "Guest")
+            if (Name == CalibrationHelper.GuestCalibrationProfileName)
             {
                 ErrorMessage = LanguageResources.NewProfile_MessageBody_ErrorGuestReservedName;
                 return false;
