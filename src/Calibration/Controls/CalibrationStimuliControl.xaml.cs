@@ -315,12 +315,11 @@ namespace Tobii.EyeX.Configuration.Calibration.Controls
         {
             // Subtracts half the stimulus size so the centre of the grid, not its top-left corner,
             // sits on the point.
-            var newPoint = new Point
+            return new Point
             {
                 X = relativePoint.X*actualWidth - stimuliSize*1d/2,
                 Y = relativePoint.Y*actualHeight - stimuliSize*1d/2
             };
-            return newPoint;
         }
 
         #endregion

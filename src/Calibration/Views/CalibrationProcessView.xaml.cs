@@ -23,12 +23,8 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
 
         private void CalibrationStimuliControlOnStimuliActivated(object sender, EventArgs e)
         {
-            var viewModel = DataContext as CalibrationProcessViewModel;
-            if (viewModel != null)
-            {
-                // The live view model raises StimuliActivated itself when it activates a point:
-                // there is nothing to tell it here.
-            }
+            // The live view model raises StimuliActivated itself when it activates a point:
+            // there is nothing to tell it here.
         }
 
         /// <summary>

@@ -157,13 +157,12 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             var translateY = new DoubleAnimation(newPos.Y - spawnPosition.Y, duration) {EasingFunction = new CubicEase{EasingMode = EasingMode.EaseInOut}};
             var scaleX = new DoubleAnimation(1, duration) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
             var scaleY = new DoubleAnimation(1, duration) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut } };
-            // Despite the name, this fades the target in, from 0 to 1.
-            var removeOpacity = new DoubleAnimation(0,1,duration){EasingFunction = new QuinticEase{EasingMode = EasingMode.EaseInOut}};
-            Storyboard.SetTargetProperty(removeOpacity, new PropertyPath(UIElement.OpacityProperty));
+            var fadeIn = new DoubleAnimation(0,1,duration){EasingFunction = new QuinticEase{EasingMode = EasingMode.EaseInOut}};
+            Storyboard.SetTargetProperty(fadeIn, new PropertyPath(UIElement.OpacityProperty));
 
             var storyboard = CreateTranslateAndScaleStoryboard(scaleX, scaleY, translateX, translateY, scaleXStoryboardString,scaleYStoryboardString,translateXStoryboardString,translateYStoryboardString);
 
-            storyboard.Children.Add(removeOpacity);
+            storyboard.Children.Add(fadeIn);
             return storyboard;
         }
 

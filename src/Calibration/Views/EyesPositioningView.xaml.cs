@@ -76,17 +76,17 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             var user32 = new Tobii.EyeX.Common.Interop.User32();
             var windowHandle = window.GetHandle();
 
-            uint refProcessId;
-            user32.GetWindowThreadProcessId(windowHandle, out refProcessId);
+            uint windowProcessId;
+            user32.GetWindowThreadProcessId(windowHandle, out windowProcessId);
             // The continuation makes only Win32 calls with the captured handle; the window object
             // is used again only after the await.
             var result = await Task.Delay(100).ContinueWith(_ =>
             {
                 IntPtr foregroundWindow = user32.GetForegroundWindow();
-                uint freProcessId;
-                user32.GetWindowThreadProcessId(foregroundWindow, out freProcessId);
+                uint foregroundProcessId;
+                user32.GetWindowThreadProcessId(foregroundWindow, out foregroundProcessId);
 
-                if(refProcessId == freProcessId)
+                if(windowProcessId == foregroundProcessId)
                 {
                     window.LogDebug($"Window '{logEventName}', SetTopmostStatus: IGNORE - same process");
                     return false;

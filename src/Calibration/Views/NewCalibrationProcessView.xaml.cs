@@ -39,7 +39,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
 
             // The spawn point is taken on Loaded because ActualWidth and ActualHeight are zero
             // before layout, e.g. a 1920x1080 area gives (960, 540).
-            this.Loaded += (sender, e) => _spawnPosition = new Tobii.EyeX.Common.Mathematics.Vector2(RenderArea.ActualWidth / 2, RenderArea.ActualHeight / 2);
+            this.Loaded += (sender, e) => _spawnPosition = new Vector2(RenderArea.ActualWidth / 2, RenderArea.ActualHeight / 2);
         }
 
         private static double GetRandomNumber(double minimum, double maximum)
@@ -120,8 +120,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
 
         private async void OnViewModelShowCalibrationCompleted(object sender, CompletionEventArgs<object> e)
         {
-            var animationResult = ((Storyboard)FindResource("CalibrationCompletedTextAnimation")).BeginAsync(CalibrationCompletedBlock);
-            await animationResult;
+            await ((Storyboard)FindResource("CalibrationCompletedTextAnimation")).BeginAsync(CalibrationCompletedBlock);
             e.Source.SetResult(null);
         }
 
@@ -141,8 +140,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
                     e.Source.SetResult(false);
                     break;
                 case ResetReason.BadCalibration:
-                    var animationResult = ((Storyboard)FindResource("ResetCanvas")).BeginAsync(RenderArea);
-                    await animationResult;
+                    await ((Storyboard)FindResource("ResetCanvas")).BeginAsync(RenderArea);
                     // The result is set only after the fade-out finishes and the canvas is
                     // cleared, so the next point set starts on an empty canvas.
                     RenderArea.Children.Clear();
@@ -270,14 +268,14 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
                 ellipseTransformGroup.Children.Add(new TranslateTransform(0, 0));
                 calibrationTarget.Container.RenderTransform = ellipseTransformGroup;
 
-                var aniamtionTime = TimeSpan.FromMilliseconds(1000);
+                var animationTime = TimeSpan.FromMilliseconds(1000);
                 // A lone point gets a slower entry, 1.5 s instead of 1 s.
                 if (calibrationPoints.Value.Count == 1)
                 {
-                    aniamtionTime = TimeSpan.FromMilliseconds(1500);
+                    animationTime = TimeSpan.FromMilliseconds(1500);
                 }
 
-                var animationResult = NewCalibrationProcessStoryboardFactory.CreateTargetTransitionAnimation(p, _spawnPosition, aniamtionTime).BeginAsync(calibrationTarget.Container);
+                var animationResult = NewCalibrationProcessStoryboardFactory.CreateTargetTransitionAnimation(p, _spawnPosition, animationTime).BeginAsync(calibrationTarget.Container);
                 // Each target marks itself finished when its own entry animation ends; the
                 // completion below checks these flags.
                 var animationCompletionTask = animationResult.ContinueWith(_ => calibrationTarget.AnimationFinished());

@@ -47,7 +47,7 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
             }
         }
 
-        private void ViewModelOnCloseWindow(object sender, EventArgs calibrationProcessEventArgs)
+        private void ViewModelOnCloseWindow(object sender, EventArgs e)
         {
             if (DataContext is NewProfileViewModel viewModel)
             {
