@@ -23,8 +23,8 @@ namespace Tobii.EyeX.Configuration.Calibration.Views
 
         private void CalibrationStimuliControlOnStimuliActivated(object sender, EventArgs e)
         {
-            // The live view model raises StimuliActivated itself when it activates a point:
-            // there is nothing to tell it here.
+            // The view model raises StimuliActivated itself when it activates a point: there is
+            // nothing to tell it here.
         }
 
         /// <summary>
