@@ -246,7 +246,7 @@ namespace Tobii.EyeX.Configuration.EyePositioning
             // Ceiling rounds the line values up.
             if (zDistance <= _minDistanceInMM)
             {
-                EyeSize = EyesPositioningParametersCalculator.BigEyeSize;
+                EyeSize = BigEyeSize;
             }
             else if (zDistance > _minDistanceInMM && zDistance < closeEdge)
             {
@@ -320,11 +320,11 @@ namespace Tobii.EyeX.Configuration.EyePositioning
             {
                 Status = EyesPositionStatus.CannotTrackBothEyes;
             }
-            else if (EyeSize <= EyesPositioningParametersCalculator.SmallEyeSize)
+            else if (EyeSize <= SmallEyeSize)
             {
                 Status = EyesPositionStatus.MoveCloser;
             }
-            else if (EyeSize >= EyesPositioningParametersCalculator.BigEyeSize)
+            else if (EyeSize >= BigEyeSize)
             {
                 Status = EyesPositionStatus.LeanBack;
             }
