@@ -40,7 +40,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping
             {
                 // Looks up the page model by its page type each time, and returns null if no model
                 // has that type or it is a different class.
-                return Array.Find(GetPageModels(), x => x.PageType == PageType.PCSSelectMonitor) as SelectMonitorPageModel;
+                return Array.Find(GetPageModels(), x => x.PageType == PageType.SelectMonitor) as SelectMonitorPageModel;
             }
         }
 
@@ -48,7 +48,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping
         {
             get
             {
-                return Array.Find(GetPageModels(), x => x.PageType == PageType.AdvancedMappingType) as AdvancedMappingPageModel;
+                return Array.Find(GetPageModels(), x => x.PageType == PageType.DisplayMapping) as AdvancedMappingPageModel;
             }
         }
 
@@ -56,7 +56,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping
         {
             get
             {
-                return Array.Find(GetPageModels(), x => x.PageType == PageType.SaveConfiguration) as SaveConfigurationPageModel;
+                return Array.Find(GetPageModels(), x => x.PageType == PageType.SaveDisplayMapping) as SaveConfigurationPageModel;
             }
         }
 
@@ -137,7 +137,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping
                 // Only models specific for the mapping view
                 SetPageModels(
                     GetPageModels().Where(
-                        x => ((int)x.PageType > (int)PageType.PCSSelectMonitor)).ToArray());
+                        x => x.PageType > PageType.SelectMonitor).ToArray());
             }
         }
 
@@ -152,7 +152,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping
         {
             switch (CurrentPage)
             {
-                case PageType.PCSSelectMonitor:
+                case PageType.SelectMonitor:
                     var selectMonitorPage = SelectMonitorPageModel;
                     this.LogInfo(
                         String.Format(
@@ -160,25 +160,25 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping
                             "PageFlow: Entering the Monitor Selection page."));
                     selectMonitorPage.EyeTrackerUri = EyeTrackerUri;
                     break;
-                case PageType.AdvancedMappingType:
+                case PageType.DisplayMapping:
                     this.LogInfo(String.Format(CultureInfo.CurrentCulture, "PageFlow: Entering the Monitor Mapping page."));
-                    var eth = AdvancedMappingPageModel;
+                    var advancedMappingPage = AdvancedMappingPageModel;
                     // Subscribes each time the page is entered, and the closing action
                     // unsubscribes, so repeated visits do not stack handlers.
-                    eth.Done += MappingDone;
-                    eth.PhysicalMonitorInstanceId = _selectedPhysicalMonitorInstanceId;
-                    eth.CachedEyeTrackerData = EyeTrackerData;
+                    advancedMappingPage.Done += MappingDone;
+                    advancedMappingPage.PhysicalMonitorInstanceId = _selectedPhysicalMonitorInstanceId;
+                    advancedMappingPage.CachedEyeTrackerData = EyeTrackerData;
                     break;
-                case PageType.SaveConfiguration:
+                case PageType.SaveDisplayMapping:
                     this.LogInfo(String.Format(CultureInfo.CurrentCulture, "PageFlow: Entering the save configuration page."));
-                    var sc = SaveConfigurationPageModel;
+                    var saveConfigurationPage = SaveConfigurationPageModel;
                     
-                    sc.PhysicalMonitorInstanceId = _selectedPhysicalMonitorInstanceId;
-                    sc.EyeTrackerData = EyeTrackerData;
+                    saveConfigurationPage.PhysicalMonitorInstanceId = _selectedPhysicalMonitorInstanceId;
+                    saveConfigurationPage.EyeTrackerData = EyeTrackerData;
                     // Reads the mapping from the mapping page model, so the save step uses
                     // whatever that page last produced.
-                    sc.EyeTrackerToMonitorMapping = AdvancedMappingPageModel.Mapping;
-                    sc.Done += SaveConfigurationsDone;
+                    saveConfigurationPage.EyeTrackerToMonitorMapping = AdvancedMappingPageModel.Mapping;
+                    saveConfigurationPage.Done += SaveConfigurationsDone;
                     break;
             }
         }
@@ -187,17 +187,17 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping
         {
             switch (CurrentPage)
             {
-                case PageType.PCSSelectMonitor:
+                case PageType.SelectMonitor:
                     // The selected monitor is recorded here, when the page is left, and later
                     // pages read this copy.
                     _selectedPhysicalMonitorInstanceId = SelectMonitorPageModel.SelectedPhysicalMonitorInstanceId;
                     this.LogInfo(String.Format(CultureInfo.CurrentCulture, "PageFlow: Leaving the monitor selection page. Selected monitor instance id: " + SelectMonitorPageModel.SelectedPhysicalMonitorInstanceId));
                     break;
-                case PageType.AdvancedMappingType:
+                case PageType.DisplayMapping:
                     this.LogInfo(String.Format(CultureInfo.CurrentCulture, "PageFlow: Leaving the monitor mapping page."));
                     AdvancedMappingPageModel.Done -= MappingDone;
                     break;
-                case PageType.SaveConfiguration:
+                case PageType.SaveDisplayMapping:
                     this.LogInfo(String.Format(CultureInfo.CurrentCulture, "PageFlow: Leaving the save configuration page."));
                     SaveConfigurationPageModel.Done -= SaveConfigurationsDone;
                     break;

@@ -89,7 +89,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
 
         public PageType PageType
         {
-            get { return PageType.AdvancedMapping; }
+            get { return PageType.SelectMonitor; }
         }
 
 		public void Run()
