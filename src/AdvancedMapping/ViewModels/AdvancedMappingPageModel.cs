@@ -102,10 +102,9 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
                 throw new InvalidOperationException("SelectedPhysicalMonitorInstanceId must be set before executing Run().");
             }
 
-            var result = EyeTrackerToMonitorMapping.Load(_settingsStore, _nativeMethods, CachedEyeTrackerData.EyeTrackerUrl, PhysicalMonitorInstanceId, CachedEyeTrackerData.IsXConfigWritable);
             // When the stored mapping is not an AdvancedMonitorMapping, the cast gives null, so
             // the page reports itself as unmapped.
-            Mapping = result as AdvancedMonitorMapping;
+            Mapping = EyeTrackerToMonitorMapping.Load(_settingsStore, _nativeMethods, CachedEyeTrackerData.EyeTrackerUrl, PhysicalMonitorInstanceId, CachedEyeTrackerData.IsXConfigWritable) as AdvancedMonitorMapping;
 
             // With no advanced mapping, the tool starts from Empty parameters.
             var parameters = Mapping != null ? Mapping.Parameters : AdvancedMappingParameters.Empty;

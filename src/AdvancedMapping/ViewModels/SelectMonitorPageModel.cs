@@ -119,7 +119,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
             // would throw.
             var selectedDisplayDevice = _virtualScreen.FindDisplayDevice(MonitorSelectionCore.SelectedDisplayDevice.DisplayDeviceInstanceId);
 
-            if (selectedDisplayDevice != null && selectedDisplayDevice.IsDuplicated && !DuplicatedDisplayDeviceContainsPersistedMonitorId(selectedDisplayDevice))
+            if (selectedDisplayDevice != null && selectedDisplayDevice.IsDuplicated && !DuplicatedDisplayDeviceContainsSelectedMonitorId(selectedDisplayDevice))
 	        {
 	            var result = _dialog.ShowYesNoDialog(LanguageResources.StandardMapping_MessageBody_ErrorDuplicatedDisplay,
 	                LanguageResources.StandardMapping_MessageHeading_ErrorDuplicatedDisplay, MessageBoxIcon.Error);
@@ -219,7 +219,7 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
 	        return displayDeviceAspectRatio.IsSameIgnoreOrientation(monitorRecommendedAspectRatio);
 	    }
         
-	    private bool DuplicatedDisplayDeviceContainsPersistedMonitorId(IDisplayDevice displayDevice)
+	    private bool DuplicatedDisplayDeviceContainsSelectedMonitorId(IDisplayDevice displayDevice)
 	    {
 	        if (displayDevice == null)
 	            return false;
@@ -234,9 +234,9 @@ namespace Tobii.EyeX.Configuration.AdvancedMapping.ViewModels
 	    {
             // Display change events can arrive off the UI thread; the work is re-posted to the
             // dispatcher because RefreshDevices updates bound collections.
-            if (System.Windows.Application.Current != null && !System.Windows.Application.Current.CheckAccess())
+            if (Application.Current != null && !Application.Current.CheckAccess())
 	        {
-                System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(HandleDisplaySettingsChanged));
+                Application.Current.Dispatcher.BeginInvoke(new Action(HandleDisplaySettingsChanged));
 	            return;
 	        }
 
