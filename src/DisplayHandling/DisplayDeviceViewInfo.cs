@@ -13,7 +13,7 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
         /// <summary>
         /// Creates an instance of DisplayDeviceViewInfo
         /// </summary>
-        public DisplayDeviceViewInfo(Rect normalizedBounds, AspectRatio aspectRatio, string presentationName, string displayDeviceInstanceId, IEnumerable<IScreen> monitorDeviceIds)
+        public DisplayDeviceViewInfo(Rect normalizedBounds, AspectRatio aspectRatio, string presentationName, string displayDeviceInstanceId, IEnumerable<IScreen> monitors)
         {
             NormalizedBounds = normalizedBounds;
             AspectRatio = aspectRatio;
@@ -21,7 +21,7 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
             DisplayDeviceInstanceId = displayDeviceInstanceId;
             // Copies the sequence into a new list so later changes to the source do not show
             // through Monitors; a null sequence throws here.
-            Monitors = new List<IScreen>(monitorDeviceIds);
+            Monitors = new List<IScreen>(monitors);
         }
 
         /// <summary>

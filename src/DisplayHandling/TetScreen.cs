@@ -37,7 +37,7 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
         /// <summary>
         /// Gets the monitor instance identifier of the monitor returned from the EyeX Engine.
         /// </summary>
-        /// <returns>The monitor instance identifier identifying the eye tracker.</returns>
+        /// <returns>The monitor instance identifier identifying the monitor.</returns>
         public string MonitorInstanceId { get; private set; }
 
         /// <summary>

@@ -154,15 +154,15 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
                 lock (_lockObject)
                 {
                     var virtualScreenBounds = GetRawBounds();
-                    foreach (var ddp in _allSystemDisplayDevices)
+                    foreach (var displayDevice in _allSystemDisplayDevices)
                     {
-                        var ddpBounds = ddp.Bounds;
+                        var displayDeviceBounds = displayDevice.Bounds;
                         yield return new DisplayDeviceViewInfo(
-                            Normalize(ddpBounds, virtualScreenBounds),
-                            new AspectRatio(ddpBounds),
-                            ddp.PresentationName,
-                            ddp.DisplayDeviceId,
-                            ddp.DisplayMonitors.ToList());
+                            Normalize(displayDeviceBounds, virtualScreenBounds),
+                            new AspectRatio(displayDeviceBounds),
+                            displayDevice.PresentationName,
+                            displayDevice.DisplayDeviceId,
+                            displayDevice.DisplayMonitors.ToList());
                     }
                 }
             }
@@ -207,9 +207,9 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
         {
             lock (_lockObject)
             {
-                foreach (var dd in _allSystemDisplayDevices)
+                foreach (var displayDevice in _allSystemDisplayDevices)
                 {
-                    MonitorIdentificationWindow.Display(dd.PresentationName, dd.Bounds.ToDiuRect(visual));
+                    MonitorIdentificationWindow.Display(displayDevice.PresentationName, displayDevice.Bounds.ToDiuRect(visual));
                 }
             }
         }
@@ -228,9 +228,9 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
 
             lock (_lockObject)
             {
-                foreach (var dd in _allSystemDisplayDevices)
+                foreach (var displayDevice in _allSystemDisplayDevices)
                 {
-                    foreach (var screen in dd.DisplayMonitors)
+                    foreach (var screen in displayDevice.DisplayMonitors)
                     {
                         // Ordinal comparison: ids match only when exactly equal, including case.
                         if (string.Equals(screen.MonitorInstanceId, monitorInstanceId, StringComparison.Ordinal))
@@ -396,9 +396,9 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
                 // half-filled list. The enumeration (native calls) runs inside this lock because
                 // the iterator is lazy.
                 _allSystemDisplayDevices.Clear();
-                foreach (var ddp in displayDeviceList)
+                foreach (var displayDevice in displayDeviceList)
                 {
-                    _allSystemDisplayDevices.Add(ddp);
+                    _allSystemDisplayDevices.Add(displayDevice);
                 }
             }
         }
@@ -479,12 +479,12 @@ namespace Tobii.EyeX.Configuration.DisplayHandling
                     return new PixelRect(Rect.Empty);
                 }
 
-                // Starting from an empty Rect makes the first Union adopt the first bounds, not
-                // include the origin.
+                // new Rect() is a zero-size rect at the origin, not Rect.Empty, so the union
+                // always takes in the origin as well.
                 var virtualScreenBounds = new Rect();
-                foreach (var ddp in _allSystemDisplayDevices)
+                foreach (var displayDevice in _allSystemDisplayDevices)
                 {
-                    virtualScreenBounds.Union(ddp.Bounds.ToRect());
+                    virtualScreenBounds.Union(displayDevice.Bounds.ToRect());
                 }
 
                 return new PixelRect(virtualScreenBounds);
