@@ -89,7 +89,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade
                 return;
             }
 
-            if ((_process != null))
+            if (_process != null)
             {
                 _process.OutputDataReceived -= OutputDataReceivedHandler;
                 _process.ErrorDataReceived -= ErrorDataReceivedHandler;

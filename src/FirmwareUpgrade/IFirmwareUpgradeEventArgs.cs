@@ -12,7 +12,7 @@ namespace Tobii.EyeX.Configuration.FirmwareUpgrade
         /// One shared instance backs EmptyResult; because its properties are settable, changing it
         /// changes what every caller sees.
         /// </summary>
-        private static readonly FirmwareUpgradeResult Empty = new FirmwareUpgradeResult((FirmwareUpgradeResultType.Unknown), string.Empty);
+        private static readonly FirmwareUpgradeResult Empty = new FirmwareUpgradeResult(FirmwareUpgradeResultType.Unknown, string.Empty);
 
         public FirmwareUpgradeResult(FirmwareUpgradeResultType resultType, string message)
         {
