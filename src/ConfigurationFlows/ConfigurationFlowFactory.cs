@@ -25,14 +25,12 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 
 		public IConfigurationFlow CreateNewProfileFlow()
 		{
-			var createNewProfileFlow = _container.Resolve<CreateNewProfileFlow>();
-			return createNewProfileFlow;
+			return _container.Resolve<CreateNewProfileFlow>();
 		}
 
 		public IConfigurationFlow CreateEyePositionFlow()
 		{
-			var eyePositionFlow = _container.Resolve<EyePositioningFlow>();
-			return eyePositionFlow;
+			return _container.Resolve<EyePositioningFlow>();
 		}
 
 		public IConfigurationFlow CreateCalibrationFlow(CalibrationType calibrationType)
@@ -45,8 +43,7 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 
 		public IConfigurationFlow CreateResolveConfigurationFlow()
 		{
-			var resolveConfigurationFlow = _container.Resolve<ResolveConfigurationFlow>();
-			return resolveConfigurationFlow;
+			return _container.Resolve<ResolveConfigurationFlow>();
 		}
 		public IConfigurationFlow CreateHardwareTestFlow(int requiredSamples, int sampleTimeSeconds, int timeoutSeconds, bool performMonitorValidation)
 		{

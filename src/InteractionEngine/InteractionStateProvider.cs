@@ -129,7 +129,7 @@ namespace Tobii.EyeX.Configuration.InteractionEngine
                 generation =
                     _context.GetState("eyeTracking.info.generation")
                         .GetStateValueOrDefault<string>("eyeTracking.info.generation");
-                return !string.IsNullOrEmpty(generation) && !string.IsNullOrEmpty(generation);
+                return !string.IsNullOrEmpty(generation);
             }
             catch (System.Exception e)
             {
