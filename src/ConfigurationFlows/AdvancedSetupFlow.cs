@@ -20,7 +20,7 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
         private readonly object _lock = new object();
         private volatile bool _isRunning;
 
-        internal AdvancedSetupFlow(IMachine  machine, Config.IConfigurationProvider configurationProvider, ISettingsStore settingsStore, IDialog dialog, IInvoker invoker)
+        internal AdvancedSetupFlow(IMachine  machine, IConfigurationProvider configurationProvider, ISettingsStore settingsStore, IDialog dialog, IInvoker invoker)
         {
             _invoker = invoker;
             _virtualScreen = machine.VirtualScreen;

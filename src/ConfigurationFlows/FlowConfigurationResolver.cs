@@ -60,7 +60,7 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
                 return null;
             }
 
-            Tobii.EyeX.Common.Mathematics.Size displaySize;
+            Size displaySize;
             if (!_interactionStateProvider.TryGetDisplaySize(out displaySize))
             {
                 this.LogError("No defined display size");

@@ -9,7 +9,7 @@ namespace Tobii.EyeX.Configuration.Extensions
         /// <summary>
         /// Copies position and size field by field; no unit or DPI conversion is applied.
         /// </summary>
-        public static PixelRect ToPixelRect(this Tobii.EyeX.Common.Mathematics.Rectangle rect)
+        public static PixelRect ToPixelRect(this Rectangle rect)
         {
             return new PixelRect(rect.X, rect.Y, rect.Width, rect.Height);
         }
@@ -23,7 +23,7 @@ namespace Tobii.EyeX.Configuration.Extensions
         /// WPF Size throws on a negative width or height, so the rectangle needs non-negative
         /// extents.
         /// </summary>
-        public static Rect ToRect(this Tobii.EyeX.Common.Mathematics.Rectangle rectangle)
+        public static Rect ToRect(this Rectangle rectangle)
         {
             return new Rect(new Point(rectangle.X, rectangle.Y), new System.Windows.Size(rectangle.Width, rectangle.Height));
         }
