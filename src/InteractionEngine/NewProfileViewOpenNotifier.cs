@@ -23,7 +23,7 @@ namespace Tobii.EyeX.Configuration.InteractionEngine
             //Inform engine that new profile view is active to allow engine to e.g. defer some operations until the new profile dialog is closed
             this.LogInfo("Set signal.configflow.newprofileviewactive to true");
             
-            var resultCode = _context.SetState("signal.configflow.newprofileviewactive", true).Result;
+            var resultCode = _context.SetState(ConfigurationStatePath.NewProfileViewActive, true).Result;
             if (resultCode != ResultCode.Ok)
             {
                 this.LogError(String.Format("Failed to set state signal.configflow.newprofileviewactive to true with error code {0}", resultCode));
@@ -38,7 +38,7 @@ namespace Tobii.EyeX.Configuration.InteractionEngine
             //Inform engine that new profile view is closed
             this.LogInfo("Set signal.configflow.newprofileviewactive to false");
             
-            var resultCode = _context.SetState("signal.configflow.newprofileviewactive", false).Result;
+            var resultCode = _context.SetState(ConfigurationStatePath.NewProfileViewActive, false).Result;
             if (resultCode != ResultCode.Ok)
             {
                 this.LogError(String.Format("Failed to set state signal.configflow.newprofileviewactive to false with error code {0}", resultCode));
