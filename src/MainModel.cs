@@ -16,10 +16,6 @@ namespace Tobii.EyeX.Configuration
     /// </summary>
     public class MainModel : DisposableBase
     {
-        /// <summary>
-        /// Connects to the Interaction Engine, runs the one flow named by the configuration and
-        /// reports its result through the exit code.
-        /// </summary>
         private readonly IContext _context;
         private readonly IConfigurationFlowFactory _configurationFlowFactory;
         private IConfigurationFlow _configurationFlow;
@@ -37,6 +33,10 @@ namespace Tobii.EyeX.Configuration
             CloseApplication(eventArgs.ConfigurationResult);
         }
 
+        /// <summary>
+        /// Connects to the Interaction Engine, runs the one flow named by the configuration and
+        /// reports its result through the exit code.
+        /// </summary>
         public void Run(ApplicationConfiguration configuration)
         {
             try
@@ -111,7 +111,7 @@ namespace Tobii.EyeX.Configuration
                     return _configurationFlowFactory.CreateCalibrationFlow(CalibrationType.Recalibration);
 
                 case FlowType.SetupDisplay:
-                    // false selects the setup display flow variant without its optional behaviour.
+                    // false: this setup display flow does not run within the resolve flow.
                     return _configurationFlowFactory.CreateSetupDisplayConfigurationFlow(false);
 
                 case FlowType.CreateNewProfile:
