@@ -42,7 +42,7 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 		/// Used as the default when the factory is given zero or a negative value, as are the two
 		/// constants below.
 		/// </summary>
-		private const int DefaulTimeoutSeconds = 7;
+		private const int DefaultTimeoutSeconds = 7;
 		private const int DefaultRequiredSamples = 60;
 		private const int DefaultSampleTimeSeconds = 3;
 		private readonly IInvoker _invoker;
@@ -87,7 +87,7 @@ namespace Tobii.EyeX.Configuration.ConfigurationFlows
 			EyesPositioningViewModel.Completed += EyesPositioningViewModelOnCompleted;
 			// The factory may overwrite these three after resolving, so they must stay settable
 			// and are read only when validation starts.
-			TimeoutSeconds = DefaulTimeoutSeconds;
+			TimeoutSeconds = DefaultTimeoutSeconds;
 			RequiredSamples = DefaultRequiredSamples;
 			SampleTimeSeconds = DefaultSampleTimeSeconds;
 		}
