@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Client), which cannot be had: its context, over
+// Stand-in for the device maker's older engine client, which cannot be had: its context, over
 // the interaction engine client stand-in's context (the same engine).
 namespace Tobii.EyeX.Client
 {

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Client), which cannot be had: the connection state.
+// Stand-in for the device maker's older engine client, which cannot be had: the connection state.
 namespace Tobii.EyeX.Client
 {
     /// <summary>

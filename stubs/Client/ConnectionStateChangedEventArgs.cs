@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Client), which cannot be had: a connection change.
+// Stand-in for the device maker's older engine client, which cannot be had: a connection change.
 namespace Tobii.EyeX.Client
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Client), which cannot be had: its state writer.
+// Stand-in for the device maker's older engine client, which cannot be had: its state writer.
 namespace Tobii.EyeX.Client
 {
     using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Client), which cannot be had: the connection to
+// Stand-in for the device maker's older engine client, which cannot be had: the connection to
 // the engine. It talks to the same in-process engine as the interaction engine client stand-in (stubs/Interaction).
 namespace Tobii.EyeX.Client
 {

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's shared helper library (namespace P.Common.Extensions), which cannot be had.
+// Stand-in for the device maker's shared helper library, which cannot be had.
 // Real computations: the display-setup and calibration decisions use them.
 namespace Tobii.EyeX.Common.Extensions
 {

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's shared helper library (namespace P.Common), which cannot be had.
+// Stand-in for the device maker's shared helper library, which cannot be had.
 namespace Tobii.EyeX.Common
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's shared helper library (namespace P.Common.WindowsRegistry), which cannot be had.
+// Stand-in for the device maker's shared helper library, which cannot be had.
 // The maker's installation registers the support link; none is installed with the stand-ins.
 namespace Tobii.EyeX.Common.WindowsRegistry
 {

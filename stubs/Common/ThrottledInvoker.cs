@@ -1,4 +1,4 @@
-// Stand-in for the device maker's shared helper library (namespace P.Common.Utils), which cannot be had.
+// Stand-in for the device maker's shared helper library, which cannot be had.
 namespace Tobii.EyeX.Common.Utils
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's configuration library (namespace P.Config), which cannot be had: the configuration's status.
+// Stand-in for the device maker's configuration library, which cannot be had: the configuration's status.
 namespace Tobii.EyeX.Config
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's configuration library (namespace P.Config), which cannot be had: how a tracker is mounted.
+// Stand-in for the device maker's configuration library, which cannot be had: how a tracker is mounted.
 namespace Tobii.EyeX.Config
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's configuration library (namespace P.Config), which cannot be had: the configuration store.
+// Stand-in for the device maker's configuration library, which cannot be had: the configuration store.
 namespace Tobii.EyeX.Config
 {
     using System;

@@ -1,6 +1,7 @@
 // Stand-in for the device maker's interaction engine client (its DisposableBase), which cannot be had.
-// It sits in the namespace M itself: the live files that derive from it import M.Interaction.Model, .Client or
-// neither, while Context.cs and MainModel.cs import both M.Interaction.Model and P.Common (CS0104 there).
+// It sits in the client's parent namespace: the live files that derive from it import the client's .Model, .Client or
+// neither, while Context.cs and MainModel.cs import both the client's .Model and the shared helper library's
+// namespace (CS0104 there).
 namespace Tobii
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's interaction engine client (namespace M.Interaction.Framework), which cannot be had.
+// Stand-in for the device maker's interaction engine client, which cannot be had.
 namespace Tobii.Interaction.Framework
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's interaction engine client (namespace M.Interaction), which cannot be had.
+// Stand-in for the device maker's interaction engine client, which cannot be had.
 // The engine is a local service; this stand-in keeps its states in process, seeded from and persisted to a
 // plain text file (see README.md).
 namespace Tobii.Interaction

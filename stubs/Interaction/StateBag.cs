@@ -1,5 +1,4 @@
-// Stand-in for the device maker's interaction engine client (its state value, namespace M.Interaction.Model),
-// which cannot be had.
+// Stand-in for the device maker's interaction engine client (its state value), which cannot be had.
 namespace Tobii.Interaction.Model
 {
     using System;

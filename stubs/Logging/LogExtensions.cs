@@ -1,4 +1,4 @@
-// Stand-in for the device maker's logging library (namespace M.Common.Logging), which cannot be had.
+// Stand-in for the device maker's logging library, which cannot be had.
 // The extension methods write to System.Diagnostics.Trace.
 namespace Tobii.Common.Logging
 {

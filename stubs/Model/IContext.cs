@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Model), which cannot be had: the engine context.
+// Stand-in for the device maker's older engine client, which cannot be had: the engine context.
 namespace Tobii.EyeX.Model
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Model), which cannot be had: a state payload.
+// Stand-in for the device maker's older engine client, which cannot be had: a state payload.
 namespace Tobii.EyeX.Model
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's older engine client (namespace P.Model), which cannot be had: the kind of a bag.
+// Stand-in for the device maker's older engine client, which cannot be had: the kind of a bag.
 namespace Tobii.EyeX.Model
 {
     /// <summary>

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's raw stream library (namespace M.StreamEngine): the process-wide API context.
+// Stand-in for the device maker's raw stream library: the process-wide API context.
 namespace Tobii.StreamEngine
 {
     using System;

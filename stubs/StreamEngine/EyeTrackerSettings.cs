@@ -1,4 +1,4 @@
-// Stand-in for the device maker's raw stream library (namespace M.StreamEngine): the settings of the simulated tracker.
+// Stand-in for the device maker's raw stream library: the settings of the simulated tracker.
 // Source: the defaults below, overridden by the key=value lines of the file that the environment variable
 // EYETRACKER_SETTINGS names (if set). Keys: url (only this address answers; unset: every tet-tcp:// and
 // tet-usb:// address), connected (true/false), model, serial_number, firmware_version, generation,

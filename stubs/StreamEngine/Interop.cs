@@ -1,4 +1,4 @@
-// Stand-in for the device maker's raw stream library (namespace M.StreamEngine): its calls, on the simulated tracker.
+// Stand-in for the device maker's raw stream library: its calls, on the simulated tracker.
 // Licence keys: whatever key it is handed, it answers that the key is not valid.
 namespace Tobii.StreamEngine
 {

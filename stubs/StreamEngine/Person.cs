@@ -1,4 +1,4 @@
-// Stand-in for the device maker's raw stream library (namespace M.StreamEngine): the person who sits before the
+// Stand-in for the device maker's raw stream library: the person who sits before the
 // simulated tracker. Both eyes are seen at the settings' distance and look where the mouse pointer is on the primary
 // screen (user32, Windows only); where the pointer cannot be read, at the centre of the display.
 namespace Tobii.StreamEngine

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's raw stream library (namespace M.StreamEngine): the eye tracker itself, simulated.
+// Stand-in for the device maker's raw stream library: the eye tracker itself, simulated.
 // It answers at a tracker URL (see EyeTrackerSettings), reports what its settings say, keeps the calibration points
 // added and computes calibration data from them, keeps the display area it is given, and, as if a person sat before it,
 // sends each tracking connection gaze samples at its settings' rate (see Person); its caller may feed samples too.

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's raw stream library (namespace M.StreamEngine), which cannot be had: its value types.
+// Stand-in for the device maker's raw stream library, which cannot be had: its value types.
 namespace Tobii.StreamEngine
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: the result of its calls.
+// Stand-in for the device maker's .NET stream library, which cannot be had: the result of its calls.
 namespace Tobii.StreamEngine.Net
 {
     /// <summary>

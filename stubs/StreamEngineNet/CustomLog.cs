@@ -1,4 +1,4 @@
-// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: the program's log sink.
+// Stand-in for the device maker's .NET stream library, which cannot be had: the program's log sink.
 namespace Tobii.StreamEngine.Net
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: what a tracker tells of itself.
+// Stand-in for the device maker's .NET stream library, which cannot be had: what a tracker tells of itself.
 namespace Tobii.StreamEngine.Net
 {
     using System;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: its calls, on the same simulated tracker as the raw library's stand-in.
+// Stand-in for the device maker's .NET stream library, which cannot be had: its calls, on the same simulated tracker as the raw library's stand-in.
 namespace Tobii.StreamEngine.Net
 {
     using System.Collections.Generic;

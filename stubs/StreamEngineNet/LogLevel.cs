@@ -1,4 +1,4 @@
-// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: the level of a log message.
+// Stand-in for the device maker's .NET stream library, which cannot be had: the level of a log message.
 namespace Tobii.StreamEngine.Net
 {
     /// <summary>

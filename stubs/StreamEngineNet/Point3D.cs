@@ -1,4 +1,4 @@
-// Stand-in for the device maker's .NET stream library (namespace M.StreamEngine.Net), which cannot be had: a point in the tracker's space.
+// Stand-in for the device maker's .NET stream library, which cannot be had: a point in the tracker's space.
 namespace Tobii.StreamEngine.Net
 {
     using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's branding controls (namespace P.Branding.Controls), which cannot be had.
+// Stand-in for the device maker's branding controls, which cannot be had.
 namespace Tobii.EyeX.Branding.Controls
 {
     using System.Windows.Controls;

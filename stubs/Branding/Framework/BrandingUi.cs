@@ -1,4 +1,4 @@
-// Stand-in for the device maker's branding library (namespace P.Branding.Framework), which cannot be had.
+// Stand-in for the device maker's branding library, which cannot be had.
 namespace Tobii.EyeX.Branding.Framework
 {
     using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the device maker's maths library (namespace P.Common.Mathematics), which cannot be had.
+// Stand-in for the device maker's maths library, which cannot be had.
 namespace Tobii.EyeX.Common.Mathematics
 {
     using System;
