@@ -17,7 +17,7 @@ namespace Tobii.EyeX.Configuration.Tests.HardwareTest
     using Xunit;
 
     /// <summary>
-    /// The jobs HardwareTest and HardwareTestWithMonitorVerification. HardwareTestFlow cannot be built under Mono:
+    /// The flows HardwareTest and HardwareTestWithMonitorVerification. HardwareTestFlow cannot be built under Mono:
     /// its constructor takes and configures the EyesPositioningViewModel, whose Color/SolidColorBrush fields need
     /// PresentationCore. So these tests drive the classes on either side of it, as Context registers them: the
     /// command line and MainModel before it, and the tracker, GazeDataValidator (with the program's timers),

@@ -19,7 +19,7 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
     using Xunit;
 
     /// <summary>
-    /// The SetupDisplay job, through the classes Context joins for it: the flow, the mapping model,
+    /// The SetupDisplay flow, through the classes Context joins for it: the flow, the mapping model,
     /// its view model and the line view model, the virtual screen over a test description of the
     /// monitors, the display setup storage over the engine stand-in.
     /// Under Mono the tracker's specifications (WPF Vector3D), the model's StartMapping (it names
@@ -36,56 +36,56 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
         [InlineData("another tracker asked for", "tet-tcp://another-tracker.local.")]
         public void Without_the_engine_configuration_the_flow_ends_InteractionEngineFailed_before_any_window(string reason, string trackerUrlArgument)
         {
-            using (var job = new Job())
+            using (var setup = new DisplaySetup())
             {
                 if (reason == "engine not connected")
                 {
-                    job.Engine.Host.DisableConnection();
+                    setup.Engine.Host.DisableConnection();
                 }
 
                 // Run returning at all shows that no window was asked for: under Mono that would throw.
-                job.Flow.Run(trackerUrlArgument == null ? null : new EyeTrackerUrl(trackerUrlArgument));
+                setup.Flow.Run(trackerUrlArgument == null ? null : new EyeTrackerUrl(trackerUrlArgument));
 
-                Assert.Equal(new ConfigurationResult?[] { ConfigurationResult.InteractionEngineFailed }, job.Results.ToArray());
-                Assert.Equal(0, job.Loader.Calls);
+                Assert.Equal(new ConfigurationResult?[] { ConfigurationResult.InteractionEngineFailed }, setup.Results.ToArray());
+                Assert.Equal(0, setup.Loader.Calls);
             }
         }
 
         [Fact]
         public void Tracker_data_that_cannot_be_loaded_shows_the_error_and_retry_loads_it_again()
         {
-            using (var job = new Job())
+            using (var setup = new DisplaySetup())
             {
-                var view = job.ShowSetupWindow();
+                var view = setup.ShowSetupWindow();
                 Assert.True(view.ShowWaiting);
 
-                job.Loader.Finish(null);
+                setup.Loader.Finish(null);
                 WaitUntil(() => view.ShowError);
                 Assert.False(view.ShowWaiting);
 
                 view.Retry();
                 Assert.True(view.ShowWaiting);
-                Assert.Equal(2, job.Loader.Calls);
+                Assert.Equal(2, setup.Loader.Calls);
 
-                job.Loader.Finish(null);
+                setup.Loader.Finish(null);
                 WaitUntil(() => view.ShowError);
-                Assert.Empty(job.Results);
+                Assert.Empty(setup.Results);
             }
         }
 
         [Fact]
         public void The_user_cancelling_stops_the_setup_and_ends_the_flow_Aborted()
         {
-            using (var job = new Job())
+            using (var setup = new DisplaySetup())
             {
-                var view = job.ShowSetupWindow();
-                job.Loader.Finish(null);
+                var view = setup.ShowSetupWindow();
+                setup.Loader.Finish(null);
                 WaitUntil(() => view.ShowError);
 
                 // Cancel, Escape, closing the window and a session lock all stop the mapping.
-                job.Model.StopMapping();
+                setup.Model.StopMapping();
 
-                Assert.Equal(new ConfigurationResult?[] { ConfigurationResult.Aborted }, job.Results.ToArray());
+                Assert.Equal(new ConfigurationResult?[] { ConfigurationResult.Aborted }, setup.Results.ToArray());
                 Assert.False(view.ShowError);
             }
         }
@@ -97,16 +97,16 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
         [Fact]
         public void A_new_start_or_dispose_cancels_the_pending_load_and_its_late_end_does_nothing()
         {
-            using (var job = new Job())
+            using (var setup = new DisplaySetup())
             {
-                var view = job.ShowSetupWindow();
+                var view = setup.ShowSetupWindow();
                 view.Start();
-                Assert.True(job.Loader.Tokens[0].IsCancellationRequested);
+                Assert.True(setup.Loader.Tokens[0].IsCancellationRequested);
 
                 view.Dispose();
-                Assert.True(job.Loader.Tokens[1].IsCancellationRequested);
-                job.Loader.Finish(null);
-                job.Loader.Finish(null);
+                Assert.True(setup.Loader.Tokens[1].IsCancellationRequested);
+                setup.Loader.Finish(null);
+                setup.Loader.Finish(null);
             }
         }
 
@@ -191,13 +191,13 @@ namespace Tobii.EyeX.Configuration.Tests.MonitorMapping
             }
         }
 
-        /// <summary>The job's classes joined as Context joins them, on one 1920 x 1080 monitor.</summary>
-        private sealed class Job : IDisposable
+        /// <summary>The SetupDisplay flow's classes joined as Context joins them, on one 1920 x 1080 monitor.</summary>
+        private sealed class DisplaySetup : IDisposable
         {
             private readonly VirtualScreen _virtualScreen;
             private readonly IDisplaySetupStorage _storage;
 
-            public Job()
+            public DisplaySetup()
             {
                 Engine = new EngineStatesFile(EngineStatesFile.Seed);
                 var tetConfig = new TestTetConfig();
