@@ -96,7 +96,7 @@ namespace Tobii.EyeX.Client
 
         private void OnEngineConnectionStateChanged(object sender, InteractionStateChangedEventArgs e)
         {
-            _connectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs((ConnectionState)(int)e.State));
+            _connectionStateChanged?.Invoke(this, new ConnectionStateChangedEventArgs((ConnectionState)e.State));
         }
     }
 }
