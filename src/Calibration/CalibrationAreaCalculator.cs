@@ -16,7 +16,7 @@ namespace Tobii.EyeX.Configuration.Calibration
         {
             // Diagonal from width and height. Example: 600 by 340 mm gives about 689.6 mm.
             var screenBoundsDiagonalMM =
-                (Math.Sqrt(Math.Pow(monitorSizeMM.Width, 2) + Math.Pow(monitorSizeMM.Height, 2)));
+                Math.Sqrt(Math.Pow(monitorSizeMM.Width, 2) + Math.Pow(monitorSizeMM.Height, 2));
 
             // Check if the latest calculated diagonal length is smaller than the desired
             if (screenBoundsDiagonalMM - MaxCalibrationDisplayDiagonalMM < acceptedToleranceMM)

@@ -333,8 +333,8 @@ namespace Tobii.EyeX.Configuration.EyePositioning
             {
                 Status = EyesPositionStatus.MoveRight;
             }
-            else if ((RightEyePosition != null && RightEyePosition.Value.X >= ((((1 - _validTrackBoxXYPlaneInPercent) / 2) + _validTrackBoxXYPlaneInPercent))) ||
-                     (LeftEyePosition != null && LeftEyePosition.Value.X >= ((((1 - _validTrackBoxXYPlaneInPercent) / 2) + _validTrackBoxXYPlaneInPercent))))
+            else if ((RightEyePosition != null && RightEyePosition.Value.X >= (1 - _validTrackBoxXYPlaneInPercent) / 2 + _validTrackBoxXYPlaneInPercent) ||
+                     (LeftEyePosition != null && LeftEyePosition.Value.X >= (1 - _validTrackBoxXYPlaneInPercent) / 2 + _validTrackBoxXYPlaneInPercent))
             {
                 Status = EyesPositionStatus.MoveLeft;
             }
@@ -343,8 +343,8 @@ namespace Tobii.EyeX.Configuration.EyePositioning
             {
                 Status = EyesPositionStatus.MoveDown;
             }
-            else if ((RightEyePosition != null && RightEyePosition.Value.Y >= ((((1 - _validTrackBoxXYPlaneInPercent) / 2) + _validTrackBoxXYPlaneInPercent))) ||
-                     (LeftEyePosition != null && LeftEyePosition.Value.Y >= ((((1 - _validTrackBoxXYPlaneInPercent) / 2) + _validTrackBoxXYPlaneInPercent))))
+            else if ((RightEyePosition != null && RightEyePosition.Value.Y >= (1 - _validTrackBoxXYPlaneInPercent) / 2 + _validTrackBoxXYPlaneInPercent) ||
+                     (LeftEyePosition != null && LeftEyePosition.Value.Y >= (1 - _validTrackBoxXYPlaneInPercent) / 2 + _validTrackBoxXYPlaneInPercent))
             {
                 Status = EyesPositionStatus.MoveUp;
             }
