@@ -68,12 +68,12 @@ namespace Tobii.EyeX.Configuration.EyeTrackerConnection
 
         public static bool operator ==(ExtendedDeviceInfo devInfo1, ExtendedDeviceInfo devInfo2)
         {
-            return (devInfo1.Equals(devInfo2));
+            return devInfo1.Equals(devInfo2);
         }
 
         public static bool operator !=(ExtendedDeviceInfo devInfo1, ExtendedDeviceInfo devInfo2)
         {
-            return (!(devInfo1.Equals(devInfo2)));
+            return !devInfo1.Equals(devInfo2);
         }
 
         /// <summary>
