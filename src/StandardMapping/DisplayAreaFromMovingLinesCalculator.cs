@@ -125,7 +125,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
 
         private DisplayArea GetPointsFromScreenSize()
         {
-            if (!(_physicalScreenSize.HasValue))
+            if (!_physicalScreenSize.HasValue)
             {
                 throw new InvalidOperationException("Cannot calculate X configuration without physical screen size parameter properly set.");
             }

@@ -120,7 +120,7 @@ namespace Tobii.EyeX.Configuration.StandardMapping
                 }
 
                 var totalWidthMm = EyeTrackerStaticSpecificationsProvider.GetTotalWidth(modelName, (NumberOfGuides)geo.guides, geo.width_mm);
-                return new EyeTrackerSpecifications((NumberOfGuides)geo.guides, geo.width_mm, totalWidthMm, Angle.FromDegrees((double)geo.angle_deg), new System.Windows.Media.Media3D.Vector3D(geo.internal_offset_mm_xyz.x, geo.internal_offset_mm_xyz.y, geo.internal_offset_mm_xyz.z), new System.Windows.Media.Media3D.Vector3D(geo.external_offset_mm_xyz.x, geo.external_offset_mm_xyz.y, geo.external_offset_mm_xyz.z));
+                return new EyeTrackerSpecifications((NumberOfGuides)geo.guides, geo.width_mm, totalWidthMm, Angle.FromDegrees(geo.angle_deg), new System.Windows.Media.Media3D.Vector3D(geo.internal_offset_mm_xyz.x, geo.internal_offset_mm_xyz.y, geo.internal_offset_mm_xyz.z), new System.Windows.Media.Media3D.Vector3D(geo.external_offset_mm_xyz.x, geo.external_offset_mm_xyz.y, geo.external_offset_mm_xyz.z));
             }
             catch (TobiiApiException ex) when (ex.ResultCode == Tobii.StreamEngine.tobii_error_t.TOBII_ERROR_NOT_SUPPORTED || ex.ResultCode == Tobii.StreamEngine.tobii_error_t.TOBII_ERROR_NOT_AVAILABLE)
             {
